@@ -27,6 +27,7 @@ namespace WelreNix.PsaTray
             // locale.
             try { return Convert.ToDouble(v, System.Globalization.CultureInfo.InvariantCulture); } catch { return 0; }
         }
+        public static bool Bool(Dictionary<string, object> d, string k) { return Bool(d, k, false); }
         public static bool Bool(Dictionary<string, object> d, string k, bool fallback)
         {
             // Only a real bool counts; the string "true" or a number returns fallback.

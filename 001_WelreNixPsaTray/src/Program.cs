@@ -90,7 +90,11 @@ namespace WelreNix.PsaTray
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 try { ModernUi.Start(); } catch { }   // before anything opens a dialog/overlay
                 try { XboxModeAtSignIn.AtStartup(); } catch { }
-                Application.Run(new TelrezoTrayApp(args));
+                // The Telrezo tray runs on the same message loop beside the main tray, only where
+                // Telrezo is enrolled or asked for: it opens its set-up prompt soon after it starts.
+                TelrezoTrayApp telrezo = Telrezo.Enrolled() || Array.IndexOf(args, "--telrezo") >= 0 ? new TelrezoTrayApp(args) : null;
+                Application.Run(new TrayApp(args));
+                GC.KeepAlive(telrezo);
                 GC.KeepAlive(mutex);
             }
         }

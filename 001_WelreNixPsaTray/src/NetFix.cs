@@ -1,0 +1,4 @@
+namespace WelreNix.PsaTray
+{
+    internal static class NetFix { public sealed class Finding { } }
+}

@@ -1,0 +1,4 @@
+namespace WelreNix.PsaTray
+{
+    internal static class WinStartup { public sealed class Item { } }
+}
