@@ -65,7 +65,7 @@ namespace Stubs
         {
             Port = port; DataPath = dataPath; LogPath = logPath;
             RoutesSignIn(); RoutesTray(); RoutesTeamChat(); RoutesDrive(); RoutesRmm(); RoutesTrayParts();
-            RoutesFix(); RoutesAssistant(); RoutesService(); RoutesTelrezo(); RoutesSupport(); RoutesDriveSession();
+            RoutesFix(); RoutesAssistant(); RoutesService(); RoutesTelrezo(); RoutesSupport(); RoutesDriveSession(); RoutesRemote();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
             new Thread(Serve) { IsBackground = true, Name = "stub server" }.Start();
@@ -84,6 +84,7 @@ namespace Stubs
         partial void RoutesTelrezo();
         partial void RoutesSupport();
         partial void RoutesDriveSession();
+        partial void RoutesRemote();
 
         /// <summary>Adds a route: "POST /lansavel/team-chat/{id}/do"; {name} matches one path segment. Method "*" matches any.</summary>
         public void Route(string method, string path, Func<Req, object> handler)
