@@ -145,6 +145,8 @@ namespace WelreNix.PsaTray
             options.DropDownItems.Add(Check("Pop up incoming calls", settings.PopupCalls, delegate(bool v) { settings.PopupCalls = v; }));
             options.DropDownItems.Add(Check("Pop up call reminders", settings.PopupCallReminders, delegate(bool v) { settings.PopupCallReminders = v; }));
             options.DropDownItems.Add(Check("Pop up tickets assigned to me", settings.TicketAlerts, delegate(bool v) { settings.TicketAlerts = v; }));
+            options.DropDownItems.Add(Check("Start with Windows", settings.StartWithWindows, delegate(bool v) { settings.StartWithWindows = v; settings.ApplyStartWithWindows(); }));
+            options.DropDownItems.Add(Check("Xbox mode at sign-in", XboxModeAtSignIn.Remembered(), delegate(bool v) { XboxModeAtSignIn.Apply(v); }));
             int pin = TrayPin.State();
             // A negative state means pinning cannot be read here, so the option is left out.
             if (pin >= 0)

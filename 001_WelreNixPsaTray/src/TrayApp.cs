@@ -90,6 +90,8 @@ namespace WelreNix.PsaTray
         public TrayApp(string[] args)
         {
             settings = Settings.Load();
+            // Repoints a stale Run value at this exe, or removes it when the user turned it off.
+            try { settings.ApplyStartWithWindows(); } catch { }
             TrayLock.LoadCache();
             // A hidden control whose handle is created here, on the UI thread, so background
             // threads and RMM callbacks can BeginInvoke onto it. BeginInvoke needs a created
