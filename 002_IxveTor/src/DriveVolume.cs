@@ -15,7 +15,7 @@ namespace IxveTor
         private static string lastSig;
         private static int busy;
 
-        public static string MountDir { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "WelreNix", "CALRIVAN Drive", "Volume"); } }
+        public static string MountDir { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "WelreNix", "TordaRio", "Volume"); } }
         private static string Marker { get { return Path.Combine(MountDir, ".tordario-volume"); } }
         private static string StateFile { get { return Path.Combine(Store.DataDir, "drive-volume.txt"); } }   // cache disk path | provisioned size (GB)
 

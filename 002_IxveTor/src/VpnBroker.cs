@@ -90,7 +90,7 @@ namespace IxveTor
         {
             try
             {
-                using (var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Quasavel Group\OBLENIA"))
+                using (var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(Store.RegPath))
                     return k != null && string.Equals(k.GetValue("VpnAlwaysOn") as string, "1", StringComparison.Ordinal);
             }
             catch { return false; }
@@ -145,7 +145,7 @@ namespace IxveTor
                 Store.Log("VPN: the tunnel was up but the VPN server is not answering (no handshake, no internet) — stopped it so this PC keeps its internet.");
                 try
                 {
-                    using (var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Quasavel Group\OBLENIA"))
+                    using (var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(Store.RegPath))
                         if (k != null) k.SetValue("VpnFailOpenAt", nowUnix.ToString(), Microsoft.Win32.RegistryValueKind.String);
                 }
                 catch { }
@@ -386,7 +386,7 @@ namespace IxveTor
                     if (exe != "") Run(exe, "/uninstalltunnelservice " + TunnelName);
                 }
                 // Clear the strict-mode flag so a later profile swap can't inherit it.
-                try { using (var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Quasavel Group\OBLENIA")) if (k != null) k.SetValue("VpnAlwaysOn", "0", Microsoft.Win32.RegistryValueKind.String); } catch { }
+                try { using (var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(Store.RegPath)) if (k != null) k.SetValue("VpnAlwaysOn", "0", Microsoft.Win32.RegistryValueKind.String); } catch { }
                 return Ok();
             }
             if (action != "setup") return Fail("Unknown action.");
@@ -396,7 +396,7 @@ namespace IxveTor
             // safety net never acts on a stale setting. Absent = off.
             try
             {
-                using (var mk = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Quasavel Group\OBLENIA"))
+                using (var mk = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(Store.RegPath))
                     if (mk != null) mk.SetValue("VpnAlwaysOn", Get(req, "always_on") == "1" || Get(req, "always_on") == "true" ? "1" : "0", Microsoft.Win32.RegistryValueKind.String);
             }
             catch { }
@@ -438,7 +438,7 @@ namespace IxveTor
             string ourResolver = "";
             try
             {
-                using (var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Quasavel Group\OBLENIA", false))
+                using (var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(Store.RegPath, false))
                     if (k != null) ourResolver = (Convert.ToString(k.GetValue("WfResolver", "")) ?? "").Trim();
             }
             catch { }
@@ -577,7 +577,7 @@ namespace IxveTor
             string host = "";
             try
             {
-                using (var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Quasavel Group\OBLENIA", false))
+                using (var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(Store.RegPath, false))
                 {
                     if (k != null)
                     {
