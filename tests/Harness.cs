@@ -62,7 +62,7 @@ namespace Tests
     }
 
     /// <summary>The tray (TrayApp) on its own STA thread with a message loop, settings in a test folder (HGPSA_TRAY_TEST_HOME).</summary>
-    public sealed class TrayHost : IDisposable
+    internal sealed class TrayHost : IDisposable
     {
         public readonly string Home = Temp.Dir("tray");
         public TrayApp App;
@@ -97,8 +97,19 @@ namespace Tests
 
         public ContextMenuStrip Menu { get { return Get<ContextMenuStrip>(App, "menu"); } }
         public NotifyIcon Icon { get { return Get<NotifyIcon>(App, "icon"); } }
-        /// <summary>The text of the last balloon shown (ShowBalloonTip sets it).</summary>
-        public string LastBalloon { get { return Ui(() => Icon.BalloonTipText); } }
+        /// <summary>The text of the balloon showing: Mono shows it as a BalloonWindow form titled with the text
+        /// (the four-argument ShowBalloonTip sets no property); else the icon's BalloonTipText.</summary>
+        public string LastBalloon
+        {
+            get
+            {
+                return Ui(() =>
+                {
+                    Form b = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.GetType().Name == "BalloonWindow");
+                    return b != null ? b.Text : Icon.BalloonTipText;
+                });
+            }
+        }
 
         /// <summary>Rebuilds the menu as an open would, and finds the item by the starts of its texts along the path of submenus; null when absent.</summary>
         public ToolStripItem Item(params string[] path)
@@ -156,7 +167,8 @@ namespace Tests
 
         public void Dispose()
         {
-            try { Ui(() => { Icon.Visible = false; foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close(); App.ExitThread(); }); } catch { }
+            // Exit as the tray's own Quit does: it stops the poller and the RMM channel too.
+            try { Ui(() => { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close(); Call(App, "Exit"); }); } catch { }
             thread.Join(5000);
         }
     }

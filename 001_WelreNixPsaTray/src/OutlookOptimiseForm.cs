@@ -144,6 +144,7 @@ namespace WelreNix.PsaTray
                     if (IsHandleCreated)
                         BeginInvoke(new MethodInvoker(() =>
                         {
+                            if (!OutlookOpt.Installed()) { statusLbl.Text = "Outlook isn't set up on this PC, so there's nothing to tune."; busy = false; return; }
                             foreach (OutlookOpt.Item it in items) AddCard(it);
                             int todo = 0;
                             foreach (OutlookOpt.Item it in items) if (!it.Optimal) todo++;

@@ -552,7 +552,7 @@ namespace WelreNix.PsaTray
                 {
                     // Whitespace runs collapse to one space, as in HTML rendering.
                     if (c == '\r' || c == '\n' || c == '\t') c = ' ';
-                    if (c == ' ' && (text.Length == 0 || text[text.Length - 1] == ' ')) { i++; continue; }
+                    if (c == ' ' && (text.Length == 0 ? box.TextLength == 0 || char.IsWhiteSpace(box.Text[box.TextLength - 1]) : text[text.Length - 1] == ' ')) { i++; continue; }
                     text.Append(c);
                     i++;
                 }

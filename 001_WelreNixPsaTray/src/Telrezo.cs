@@ -36,7 +36,8 @@ namespace WelreNix.PsaTray
         static string TokenFile { get { return Path.Combine(DataDir, "token.dat"); } }
         static string StateFile { get { return Path.Combine(DataDir, "state.json"); } }
         static string CommandFile { get { return Path.Combine(DataDir, "command.json"); } }
-        static string Server() { return "https://portal.example"; }
+        // The "Server" value beside DeviceKey points the service and the portal link elsewhere (same rules as the tray's server).
+        internal static string Server() { try { using (RegistryKey k = Registry.LocalMachine.OpenSubKey(RegKey)) { string v = k != null ? Api.CleanServer(k.GetValue("Server") as string) : null; if (v != null) return v; } } catch { } return "https://portal.example"; }
 
         // ---- enrollment (the install credential) ------------------------
         public static string Token()
@@ -421,7 +422,7 @@ namespace WelreNix.PsaTray
                 int pend; int.TryParse(V("pending"), out pend);
                 if (pend > 0) menu.Items.Add(Disabled(pend + " request" + (pend == 1 ? "" : "s") + " awaiting approval in your portal"));
                 menu.Items.Add(Item("Check now", delegate(object s, EventArgs e) { Telrezo.RequestRecheck(); }));
-                menu.Items.Add(Item("Open my portal…", delegate(object s, EventArgs e) { try { Process.Start("https://portal.example/telrezo/app"); } catch { } }));
+                menu.Items.Add(Item("Open my portal…", delegate(object s, EventArgs e) { try { Process.Start(Telrezo.Server() + "/telrezo/app"); } catch { } }));
             }
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add(Disabled(company + "  1.35.96"));

@@ -806,7 +806,8 @@ namespace WelreNix.PsaTray
 
                 // The long poll asks the server to wait 25 seconds, and the request times out
                 // after 40, so the server's wait ends first.
-                var hr = client.Get("/v1/libs/" + HgdClient.Q(st.Id) + "/changes?since=" + st.Seq + "&wait=25&limit=500", 40000);
+                long since = st.Seq;   // a reset of Seq while this poll waits (unlock, restore, 409) must outlive its reply
+                var hr = client.Get("/v1/libs/" + HgdClient.Q(st.Id) + "/changes?since=" + since + "&wait=25&limit=500", 40000);
                 if (!hr.Ok)
                 {
                     // A 401 refreshes the session token before the retry.
@@ -834,12 +835,13 @@ namespace WelreNix.PsaTray
                     catch (Exception e) { Log("TordaRio: " + S(it, "path") + ": " + e.Message); }
                     // Seq moves past an item even when applying it threw, so one bad item cannot
                     // stall the library.
-                    st.Seq = Math.Max(st.Seq, L(it, "seq"));
+                    long next = Math.Max(since, L(it, "seq"));
+                    if (Interlocked.CompareExchange(ref st.Seq, next, since) != since) break; since = next;
                 }
                 long toSeq = L(hr.Data, "seq");
                 // Only when the server sent no items may seq jump to the server's value. Otherwise
                 // seq follows the items actually applied.
-                if (toSeq > st.Seq && items.Length == 0) st.Seq = toSeq;   // empty locked roots advance past their history
+                if (toSeq > since && items.Length == 0) Interlocked.CompareExchange(ref st.Seq, toSeq, since);   // empty locked roots advance past their history
                 if (items.Length != 0) { SaveState(st); Touched(); }
                 StatusText = "Up to date";
             }
@@ -972,7 +974,7 @@ namespace WelreNix.PsaTray
                 return;
             }
             if (CfApi.Dehydrated(full)) UpdateDehydrated(full, size, mtime);
-            else UpdateHydrated(st, path, full, size, mtime, hash);   // writing over real bytes (pinned file)
+            else if (!UpdateHydrated(st, path, full, size, mtime, hash)) return;   // writing over real bytes (pinned file); not applied: the old record stays
             // Mtime is stored in ticks of the local file's write time, not the server's seconds.
             // LocallyChanged compares against ticks.
             st.Files[path] = new HgdLocal { Path = path, Kind = "f", Ver = ver, Hash = hash, Size = size, Mtime = SafeMtime(full), Canary = canary };
@@ -1043,11 +1045,11 @@ namespace WelreNix.PsaTray
 
         // A downloaded file changed on the server: rebuild it in a temporary
         // file, check its hash, then swap it in.
-        private static void UpdateHydrated(HgdLibState st, string path, string full, long size, long mtime, string hash)
+        private static bool UpdateHydrated(HgdLibState st, string path, string full, long size, long mtime, string hash)
         {
             // Fewest bytes: fetch only the changed chunks and splice local ones in place.
             var cr = client.Get("/v1/libs/" + HgdClient.Q(st.Id) + "/chunks?path=" + HgdClient.Q(path), 60000);
-            if (!cr.Ok) return;
+            if (!cr.Ok) return false;
             // The pin state is read before the file is replaced.
             bool wasPinned = CfApi.Pinned(full);
             // Reuse chunks we already have: same byte-range hash means same bytes.
@@ -1090,7 +1092,7 @@ namespace WelreNix.PsaTray
                 // discarded and the original stays untouched.
                 if (ok) { sha.TransformFinalBlock(new byte[0], 0, 0); ok = ok && TordaRio.HgdChunker.Hex(sha.Hash) == hash; }
             }
-            if (!ok) { try { File.Delete(tmp); } catch { } return; }
+            if (!ok) { try { File.Delete(tmp); } catch { } return false; }
             try
             {
                 File.SetLastWriteTimeUtc(tmp, new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(mtime));
@@ -1109,7 +1111,9 @@ namespace WelreNix.PsaTray
             {
                 Log("TordaRio: could not update " + full + ": " + e.Message);
                 try { File.Delete(tmp); } catch { }
+                return false;
             }
+            return true;
         }
 
         // A canary file is kept as a hidden system file.

@@ -304,6 +304,7 @@ namespace WelreNix.PsaTray
                     catch { }
                 });
             });
+            WireDrive();
 
             Rmm.WireRemote(delegate(string sid, string tech, string mode)
             {
@@ -331,6 +332,7 @@ namespace WelreNix.PsaTray
                         // Connect events show the banner every time. The toast is added only when
                         // the RMM asks for a notification.
                         ShowSessionBanner(sid, tech);
+                        if (Settings.TestFolder == "") Installer.Launch(Application.ExecutablePath, "--support-sys-helper " + sid);   // the session's desktop side (SupportDesktop)
                         if (isNotify)
                             Toast.Show("hg-remote", Brand.Orange, "Remote support",
                                 tech + " has connected to your PC",

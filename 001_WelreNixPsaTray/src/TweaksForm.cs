@@ -228,8 +228,8 @@ namespace WelreNix.PsaTray
                             // directly.
                             if (resp == null) { statusLbl.Text = "Couldn’t reach the Larkspur agent."; applyBtn.Enabled = true; resetBtn.Enabled = true; return; }
                             if (!resp.ContainsKey("ok") || !Convert.ToBoolean(resp["ok"]))
-                                statusLbl.Text = Json.Str(resp, "error") != "" ? Json.Str(resp, "error") : "That couldn’t be applied.";
-                            LoadInfo(); // refresh the readout either way
+                            { statusLbl.Text = Json.Str(resp, "error") != "" ? Json.Str(resp, "error") : "That couldn’t be applied."; applyBtn.Enabled = true; resetBtn.Enabled = true; return; }
+                            LoadInfo(); // refresh the readout once applied
                         });
                     else busy = false;
                 }

@@ -158,12 +158,14 @@ namespace WelreNix.PsaTray
                 var count = new Dictionary<string, int>();
                 var latest = new Dictionary<string, DateTime>();
                 var kind = new Dictionary<string, string>();
+                var hangs = new Dictionary<string, int>();
                 foreach (var e in all)
                 {
                     // Seeding latest with DateTime.MinValue makes the check below adopt the first
                     // entry's time, unless that time is itself MinValue.
-                    if (!count.ContainsKey(e.App)) { order.Add(e.App); count[e.App] = 0; latest[e.App] = DateTime.MinValue; kind[e.App] = e.Kind; }
+                    if (!count.ContainsKey(e.App)) { order.Add(e.App); count[e.App] = 0; latest[e.App] = DateTime.MinValue; kind[e.App] = e.Kind; hangs[e.App] = 0; }
                     count[e.App]++;
+                    if (e.Kind == "hang") hangs[e.App]++;
                     // The comparison is strict, so on equal times the earlier entry's kind wins.
                     // Example: a crash at 10:00 then a hang at 11:00 gives count 2, kind "hang",
                     // last 11:00.
@@ -191,11 +193,11 @@ namespace WelreNix.PsaTray
                                     // MinValue here means no entry carried a usable time, so the
                                     // "last" text is left empty.
                                     string when = latest[app] == DateTime.MinValue ? "" : latest[app].ToString("d MMM, HH:mm");
-                                    AddRow(app, n, when, kind[app]);
-                                    // The plural is "s" for hang and "es" for any other kind: 1
-                                    // gives "1 crash", 3 gives "3 crashes", 2 gives "2 hangs".
-                                    // AddRow uses the same rule.
-                                    sb.AppendLine(app + " — " + n + " " + kind[app] + (n == 1 ? "" : (kind[app] == "hang" ? "s" : "es")) + ", last " + when);
+                                    AddRow(app, Tally(n, hangs[app]), when, kind[app]);
+                                    // Crashes and hangs are counted apart: one of each gives
+                                    // "1 crash, 1 hang", never "2 hangs".
+                                    // AddRow shows the same text.
+                                    sb.AppendLine(app + " — " + Tally(n, hangs[app]) + ", last " + when);
                                 }
                             }
                             // TrimEnd drops the trailing line break left by AppendLine. With no
@@ -224,7 +226,14 @@ namespace WelreNix.PsaTray
             list.Controls.Add(l);
         }
 
-        private void AddRow(string app, int count, string when, string kind)
+        /// <summary>Each kind counted apart: "2 crashes", "1 hang", "1 crash, 1 hang".</summary>
+        internal static string Tally(int n, int hangs)
+        {
+            string c = (n - hangs) + (n - hangs == 1 ? " crash" : " crashes"), h = hangs + (hangs == 1 ? " hang" : " hangs");
+            return hangs == 0 ? c : hangs == n ? h : c + ", " + h;
+        }
+
+        private void AddRow(string app, string tally, string when, string kind)
         {
             // Width is taken from the list's client width at creation time. The fixed Brand.S(46)
             // height holds the two labels placed at Brand.S(6) and Brand.S(25).
@@ -232,7 +241,7 @@ namespace WelreNix.PsaTray
             string icon = kind == "hang" ? "⏳" : "⚠";
             var name = new Label { Text = icon + " " + app, AutoSize = true, Font = new Font("Segoe UI", 10.5f, FontStyle.Bold), ForeColor = Ink, Location = new Point(Brand.S(12), Brand.S(6)), BackColor = Color.Transparent };
             card.Controls.Add(name);
-            var sub = new Label { Text = count + " " + kind + (count == 1 ? "" : (kind == "hang" ? "s" : "es")) + " · last " + when, AutoSize = true, Font = new Font("Segoe UI", 8.5f), ForeColor = Muted, Location = new Point(Brand.S(12), Brand.S(25)), BackColor = Color.Transparent };
+            var sub = new Label { Text = tally + " · last " + when, AutoSize = true, Font = new Font("Segoe UI", 8.5f), ForeColor = Muted, Location = new Point(Brand.S(12), Brand.S(25)), BackColor = Color.Transparent };
             card.Controls.Add(sub);
             list.Controls.Add(card);
         }

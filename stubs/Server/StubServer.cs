@@ -155,16 +155,21 @@ namespace Stubs
             string auth = h.Headers["Authorization"] ?? "";
             if (auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)) r.Key = auth.Substring(7).Trim();
             using (MemoryStream ms = new MemoryStream()) { h.InputStream.CopyTo(ms); r.Raw = ms.ToArray(); }
-            string text = (h.ContentType ?? "").StartsWith("multipart") ? "(multipart " + r.Raw.Length + " bytes)" : Encoding.UTF8.GetString(r.Raw);
+            string ct = h.ContentType ?? "";
+            string text = ct.StartsWith("multipart") || ct.StartsWith("application/octet-stream") ? "(" + ct.Split(';')[0] + " " + r.Raw.Length + " bytes)" : Encoding.UTF8.GetString(r.Raw);
             try { Dictionary<string, object> b = json.DeserializeObject(text) as Dictionary<string, object>; if (b != null) r.Body = b; } catch { }
             lock (LogPath)
                 File.AppendAllText(LogPath, json.Serialize(Obj("time", DateTime.UtcNow.ToString("o"), "method", r.Method, "path", r.Path,
                     "query", h.Url.Query, "auth", r.Key != null, "body", text)) + "\n");
 
             object result = null; bool found = false;
+            // "fail": {"/path": 503} in the data file makes that call answer the status, so a run can try error paths.
+            object failWith; DObj("fail").TryGetValue(r.Path, out failWith);
+            if (failWith != null) { result = new Reply(Convert.ToInt32(failWith), Obj("ok", false, "error", "The stand-in was told to fail " + r.Path + ".")); found = true; }
             KeyValuePair<Regex, Func<Req, object>>[] all; lock (routes) all = routes.ToArray();
             foreach (KeyValuePair<Regex, Func<Req, object>> rt in all)
             {
+                if (found) break;
                 Match m = rt.Key.Match(r.Method + " " + r.Path);
                 if (!m.Success) continue;
                 foreach (string g in rt.Key.GetGroupNames()) if (!char.IsDigit(g[0])) r.Args[g] = Uri.UnescapeDataString(m.Groups[g].Value);
