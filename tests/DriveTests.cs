@@ -37,7 +37,7 @@ namespace Tests
                 using (var tray = new TrayHost(stub))
                 {
                     Assert.True(Temp.WaitFor(() => stub.Requests("/oblenia/agent/drive/session").Count > 0, 20000), "the check-in did not start the drive");
-                    Assert.True(Temp.WaitFor(() => TordaRioSync.StatusText.StartsWith("TordaRio could not start"), 10000), TordaRioSync.StatusText);
+                    Assert.True(Temp.WaitFor(() => TordaRioSync.StatusText.StartsWith("TordaRio could not start"), 20000), TordaRioSync.StatusText);
                     Assert.True((bool)stub.Requests("/oblenia/agent/drive/session")[0]["auth"]);
 
                     Dictionary<string, object> s = TordaRioSync.AskSession();

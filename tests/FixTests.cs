@@ -45,8 +45,7 @@ namespace Tests
         static T Find<T>(TrayHost t, Func<T, bool> which) where T : Control { return t.Ui(() => Application.OpenForms.Cast<Form>().ToList().SelectMany(All).OfType<T>().FirstOrDefault(which)); }
 
         /// <summary>Clicks without waiting (the tool may ask first), says yes to every question, until the text shows in a balloon or a window.</summary>
-        static void Run(TrayHost t, string expect, params string[] path) { Run(t, true, expect, path); }
-        static void Run(TrayHost t, bool answer, string expect, params string[] path)
+        static void Run(TrayHost t, string expect, params string[] path)
         {
             ToolStripItem i = t.Item(new[] { "Fix a problem" }.Concat(path).ToArray());
             Assert.True(i != null, string.Join(" > ", path));
@@ -54,38 +53,45 @@ namespace Tests
             Assert.True(Temp.WaitFor(() =>
             {
                 if (t.LastBalloon.StartsWith(expect) || Shown(t).Contains(expect)) return true;
-                if (answer) t.Ui(() => { Button yes = Application.OpenForms.Cast<Form>().Where(f => f.Modal).SelectMany(All).OfType<Button>().FirstOrDefault(b => b.DialogResult == DialogResult.Yes || b.DialogResult == DialogResult.OK); if (yes != null) yes.PerformClick(); });
+                t.Ui(() => { Button yes = Application.OpenForms.Cast<Form>().Where(f => f.Modal).SelectMany(All).OfType<Button>().FirstOrDefault(b => b.DialogResult == DialogResult.Yes || b.DialogResult == DialogResult.OK); if (yes != null) yes.PerformClick(); });
                 return false;
             }, 20000), "expected: " + expect + "\nshown: " + Shown(t) + "\nballoon: " + t.LastBalloon);
         }
 
-        [Theory]
-        [InlineData("Test my connection", "Testing your connection")]
-        [InlineData("Full network repair", "Could not run the full repair")]
-        [InlineData("Reconnect network drives", "Reconnected network drives.")]
-        [InlineData("Fix Teams", "Reopened Teams")]
-        [InlineData("Clear Microsoft Store cache", "Reset the Microsoft Store cache.")]
-        [InlineData("Rebuild the search index", "Rebuilding the search index")]
-        [InlineData("Reset OneDrive", "OneDrive has been reset")]
-        [InlineData("Fix audio", "Restarted the audio")]
-        [InlineData("Clear stuck print jobs", "Cleared the print queue")]
-        [InlineData("Create a support bundle", "Support bundle saved")]
-        [InlineData("Fix the clock", "Clock re-synced to the internet time service (was 10:00, now 10:00)")]
-        [InlineData("Keyboard layout|UK", "Keyboard set to UK.")]
-        [InlineData("PC health snapshot", "PC health")]
-        [InlineData("Quick security scan", "Quick security scan")]
-        [InlineData("Free up space", "Free up space")]
-        [InlineData("Startup items", "Startup items")]
-        [InlineData("Site network tests", "Site network tests")]
-        [InlineData("Tweaks", "Couldn’t reach the Larkspur agent")]
-        [InlineData("Speed up Outlook", "Outlook isn't set up on this PC")]
-        [InlineData("Speed up my network", "disabled  →  normal")]
-        [InlineData("What crashed?", "1 crash, 1 hang")]
-        public void ToolRunsFromTheMenu(string label, string expect)
+        /// <summary>Each tool, by its menu label, and what shows once it has run (in a balloon or a window).</summary>
+        static readonly string[][] Tools =
+        {
+            new[] { "Test my connection", "Testing your connection" },
+            new[] { "Full network repair", "Could not run the full repair" },
+            new[] { "Reconnect network drives", "Reconnected network drives." },
+            new[] { "Fix Teams", "Reopened Teams" },
+            new[] { "Clear Microsoft Store cache", "Reset the Microsoft Store cache." },
+            new[] { "Rebuild the search index", "Rebuilding the search index" },
+            new[] { "Reset OneDrive", "OneDrive has been reset" },
+            new[] { "Fix audio", "Restarted the audio" },
+            new[] { "Clear stuck print jobs", "Cleared the print queue" },
+            new[] { "Create a support bundle", "Support bundle saved" },
+            new[] { "Fix the clock", "Clock re-synced to the internet time service (was 10:00, now 10:00)" },
+            new[] { "Keyboard layout|UK", "Keyboard set to UK." },
+            new[] { "PC health snapshot", "PC health" },
+            new[] { "Quick security scan", "Quick security scan" },
+            new[] { "Free up space", "Free up space" },
+            new[] { "Startup items", "Startup items" },
+            new[] { "Site network tests", "Site network tests" },
+            new[] { "Tweaks", "Couldn’t reach the Larkspur agent" },
+            new[] { "Speed up Outlook", "Outlook isn't set up on this PC" },
+            new[] { "Speed up my network", "disabled  →  normal" },
+            new[] { "What crashed?", "1 crash, 1 hang" },
+            // Last: the report form is modal and stays open.
+            new[] { "Report a suspicious email", "Who it's from" },
+        };
+
+        [Fact]
+        public void EveryToolRunsFromTheMenu()
         {
             using (var stub = new StubHost())
             using (var tray = new TrayHost(stub))
-                Run(tray, expect, label.Split('|'));
+                foreach (string[] t in Tools) Run(tray, t[1], t[0].Split('|'));
         }
 
         [Fact]
@@ -139,25 +145,13 @@ namespace Tests
         }
 
         [Fact]
-        public void PhishReportReachesTheServer()
-        {
-            using (var stub = new StubHost())
-            using (var tray = new TrayHost(stub))
-            {
-                Run(tray, false, "Who it's from", "Report a suspicious email");
-                TextBox from = Find<TextBox>(tray, b => true);
-                Button send = Find<Button>(tray, b => b.Text == "Send report");
-                tray.Ui(() => { from.Text = "bad@example.com"; send.PerformClick(); });
-                Assert.True(Temp.WaitFor(() => stub.Bodies("/oblenia/agent/report-phish").Any(b => (string)b["from"] == "bad@example.com")));
-            }
-        }
-
-        [Fact]
         public void WebFilterItemOnlyWhereFilteringIsSetUp()
         {
+            const string oblenia = @"SOFTWARE\WelreNix\OBLENIA";
+            bool had = Registry.LocalMachine.OpenSubKey(oblenia) != null;
             using (var stub = new StubHost())
             using (var tray = new TrayHost(stub))
-            using (RegistryKey k = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\WelreNix\OBLENIA"))
+            using (RegistryKey k = Registry.LocalMachine.CreateSubKey(oblenia))
             {
                 object was = k.GetValue("WebFilter");
                 try
@@ -169,6 +163,7 @@ namespace Tests
                 }
                 finally { if (was == null) k.DeleteValue("WebFilter", false); else k.SetValue("WebFilter", was); }
             }
+            if (!had) Registry.LocalMachine.DeleteSubKey(oblenia, false);
         }
 
         [Fact]

@@ -111,22 +111,31 @@ namespace Tests
             }
         }
 
-        /// <summary>Rebuilds the menu as an open would, and finds the item by the starts of its texts along the path of submenus; null when absent.</summary>
+        /// <summary>Rebuilds the menu as an open would, and finds the item by the starts of its texts along the path of
+        /// submenus, in the menu or else in the "☰ Menu" overflow (AddOverflowItems); null when absent.</summary>
         public ToolStripItem Item(params string[] path)
         {
             return Ui(() =>
             {
                 Call(App, "BuildMenu");
-                ToolStripItemCollection items = Menu.Items;
-                ToolStripItem found = null;
-                foreach (string p in path)
-                {
-                    found = items == null ? null : items.Cast<ToolStripItem>().FirstOrDefault(i => (i.Text ?? "").Trim().StartsWith(p, StringComparison.OrdinalIgnoreCase));
-                    if (found == null) return null;
-                    items = found is ToolStripDropDownItem dd ? dd.DropDownItems : null;
-                }
-                return found;
+                ToolStripItem inMenu = Find(Menu.Items, path);
+                if (inMenu != null) return inMenu;
+                var overflow = new ContextMenuStrip();
+                Call(App, "AddOverflowItems", overflow.Items);
+                return Find(overflow.Items, path);
             });
+        }
+
+        static ToolStripItem Find(ToolStripItemCollection items, string[] path)
+        {
+            ToolStripItem found = null;
+            foreach (string p in path)
+            {
+                found = items == null ? null : items.Cast<ToolStripItem>().FirstOrDefault(i => (i.Text ?? "").Trim().StartsWith(p, StringComparison.OrdinalIgnoreCase));
+                if (found == null) return null;
+                items = found is ToolStripDropDownItem dd ? dd.DropDownItems : null;
+            }
+            return found;
         }
 
         public void Click(params string[] path)

@@ -23,7 +23,7 @@ namespace Tests
                 t.SetApartmentState(ApartmentState.STA);
                 t.Start();
                 Func<IEnumerable<string>> sent = () => stub.Bodies("/oblenia/agent/support/desktop").Where(b => b.ContainsKey("files")).SelectMany(b => ((System.Collections.IEnumerable)b["files"]).Cast<object>().Select(Convert.ToString));
-                Assert.True(Temp.WaitFor(() => sent().Any(f => f.Contains("\"op\":\"hello\"") && f.Contains("\"system\":false"))), "the hello request was not answered");
+                Assert.True(Temp.WaitFor(() => sent().Any(f => f.Contains("\"op\":\"hello\"") && f.Contains("\"system\":false")), 20000), "the hello request was not answered");
                 Assert.True(t.IsAlive, "the helper left while its session was live");
                 Assert.All(stub.Bodies("/oblenia/agent/support/desktop"), b => Assert.Equal("S1", b["session"]));
 

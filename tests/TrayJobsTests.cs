@@ -326,6 +326,67 @@ namespace Tests
         }
 
         [Fact]
+        public void NotificationsGateNoticesAndAcknowledgementsReachTheServer()
+        {
+            var notices = new[]
+            {
+                Jobs.D("id", 1, "key", "pol-1", "title", "Patch tonight", "body", "Leave the PC on."),
+                Jobs.D("id", 2, "critical", true, "key", "crit-2", "title", "Disk failing", "body", "Back up now."),
+            };
+            Func<TrayHost, List<string>> shown = t => t.Forms<UserMessageWindow>().Select(w => t.Ui(() => string.Join(" | ", Jobs.All(w).Select(c => c.Text)))).ToList();
+            using (var stub = new StubHost())
+            using (var tray = new TrayHost(stub))
+            {
+                try
+                {
+                    tray.Click("Notifications: All", "Critical only");
+                    Assert.Equal(NotifyGate.Critical, NotifyGate.Mode);
+                    stub.Write(new { status = new { notices } });
+                    Jobs.Poll(stub, tray);
+                    // Critical only: the critical notice shows, the other is held back.
+                    Assert.Single(shown(tray));
+                    Assert.Contains("Disk failing", shown(tray)[0]);
+                    UserMessageWindow crit = tray.Forms<UserMessageWindow>().Single();
+                    tray.Ui(() => crit.Controls.OfType<Button>().Single(b => b.Text == "Acknowledge").PerformClick());
+                    Assert.True(Temp.WaitFor(() => stub.Bodies("/hgpsa/tray/ack").Any(b => (string)b["key"] == "crit-2")), "no ack");
+                    Assert.Contains("crit-2", TrayHost.Get<Settings>(tray.App, "settings").AckedPids);
+
+                    tray.Click("Notifications: Critical only", "Off for 1 hour");
+                    Assert.NotNull(tray.Item("Notifications: Off until " + DateTimeOffset.UtcNow.AddHours(1).LocalDateTime.ToString("ddd HH:")));
+                    Assert.False(NotifyGate.ShowCritical);
+
+                    // All again: the held notice shows now; acknowledged elsewhere, it closes.
+                    tray.Click("Notifications: Off", "All notifications");
+                    Jobs.Poll(stub, tray);
+                    Assert.Contains("Patch tonight", shown(tray).Single());
+                    stub.Write(new { status = new { acked = new[] { "pol-1" } } });
+                    Jobs.Poll(stub, tray);
+                    Assert.Empty(shown(tray));
+                }
+                finally { NotifyGate.Set(NotifyGate.All, 0); }
+            }
+        }
+
+        [Fact]
+        public void KeyboardMenuOnlyWhenItsSwitchIsOn()
+        {
+            using (var stub = new StubHost())
+            using (var tray = new TrayHost(stub))
+            {
+                try
+                {
+                    Assert.True(Temp.WaitFor(() => stub.Requests("/oblenia/agent/checkin").Count > 0), "no check-in");
+                    Assert.Null(tray.Item("Keyboard"));
+                    stub.Write(new { rmm = new { brand = new { features = new { keyboard = true } } } });
+                    Rmm.CheckinSoon();
+                    Assert.True(Temp.WaitFor(() => tray.Item("Keyboard") != null), "no keyboard menu");
+                    Assert.NotNull(tray.Item("Keyboard", "Disable Keyboard"));
+                }
+                finally { Brand.ApplyConfig(null); }
+            }
+        }
+
+        [Fact]
         public void ThemeChoiceIsKeptAndAboutNamesTheSignIn()
         {
             using (var stub = new StubHost())
@@ -340,6 +401,15 @@ namespace Tests
                     Assert.True(((ToolStripMenuItem)((ToolStripMenuItem)Jobs.Overflow(tray).First(i => i.Text == "Theme")).DropDownItems[1]).Checked);
                 }
                 finally { TrayTheme.Current = was; }
+
+                // About names the server and the account this PC is signed in with.
+                ToolStripItem aboutItem = tray.Item("About ");
+                Jobs.ClickLater(tray, () => aboutItem.PerformClick());
+                Form about = Jobs.WaitForm<Form>(tray, f => f.Text.StartsWith("About "));
+                string text = tray.Ui(() => string.Join("\n", Jobs.All(about).Select(c => c.Text)));
+                Assert.Contains("Server: " + stub.Url, text);
+                Assert.Contains("Signed in as: Test User", text);
+                tray.Ui(() => about.Close());
             }
         }
     }
@@ -390,6 +460,20 @@ namespace Tests
                 tray.Ui(() => { pick.Controls.OfType<ListBox>().Single().SelectedIndex = 0; pick.AcceptButton.PerformClick(); });
                 Assert.True(Temp.WaitFor(() => said().Contains("Shared an article: Reset a password")), said());
 
+                // Attach a file: it is uploaded and shows in the thread with its name and size.
+                string doc = Path.Combine(stub.Dir, "notes.txt");
+                File.WriteAllText(doc, "twelve bytes");
+                Jobs.ClickLater(tray, () => ((Button)part("attach")).PerformClick());
+                Form dlg = Jobs.WaitForm<Form>(tray, f => f.Text == "Upload supporting documentation/image");
+                tray.Ui(() =>
+                {
+                    object fd = TrayHost.Get<object>(dlg, "owner");
+                    Func<string, object> field = n => typeof(FileDialog).GetField(n, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(fd);
+                    ((ComboBox)field("fileNameComboBox")).Text = doc;
+                    ((Button)field("openSaveButton")).PerformClick();
+                });
+                Assert.True(Temp.WaitFor(() => said().Contains("📎 notes.txt (12 B)")), said());
+
                 // Start a chat with a colleague: it opens beside the others.
                 Jobs.ClickLater(tray, () => ((Button)part("startChat")).PerformClick());
                 PersonPicker person = Jobs.WaitForm<PersonPicker>(tray);
@@ -423,7 +507,7 @@ namespace Tests
                     Dictionary<string, object> snoozed = stub.Bodies("/oblenia/agent/vpn-state").Last();
                     Assert.Equal("snoozed", snoozed["state"]);
                     Assert.InRange(Convert.ToInt64(snoozed["until"]) - DateTimeOffset.UtcNow.ToUnixTimeSeconds(), 3500, 3600);
-                    Assert.Contains("stop \"WireGuardTunnel$hgvpn\"", File.ReadAllText(Path.Combine(Jobs.Bin, "sc-calls.txt")));
+                    Assert.Contains("stop WireGuardTunnel$hgvpn", File.ReadAllText(Path.Combine(Jobs.Bin, "sc-calls.txt")));
                     Assert.True(Temp.WaitFor(() => tray.LastBalloon == "VPN off for 1 hour; it reconnects on its own."));
                     Assert.StartsWith("🔓 VPN: Office — Off (until " + DateTime.Now.AddHours(1).ToString("HH:"), tray.Item("🔓 VPN").Text);
                 }
@@ -499,6 +583,91 @@ namespace Tests
             {
                 using (RegistryKey k = Registry.CurrentUser.CreateSubKey(Run)) k.DeleteValue("HgTestAgent", false);
                 File.Delete(baseline);
+            }
+        }
+    }
+
+    /// <summary>The one-shot modes Main runs before any tray (Installer.Ensure) and the preview.</summary>
+    public class OneShotModeTests
+    {
+        [Fact]
+        public void PreviewShowsItsSampleToastsAndEnds()
+        {
+            using (var stub = new StubHost())
+            using (var tray = new TrayHost(stub, true, "--preview"))
+            {
+                Assert.Equal(new[] { "call-1", "chat-1", "ticket-1", "treply-1" }, Jobs.Toasts(tray).OrderBy(t => t));
+                Assert.True(Temp.WaitFor(() => !TrayHost.Get<bool>(tray.App, "running"), 20000), "the preview did not end");
+                Assert.Empty(stub.Requests("/hgpsa/tray/status"));
+            }
+        }
+
+        [Fact]
+        public void InstallServiceRunsTheEmbeddedServiceAndGivesItsExitCode()
+        {
+            // The embedded service installs through sc.exe in %SystemRoot%\System32: here the stand-in answers.
+            string root = Temp.Dir("sysroot"), work = Temp.Dir("install");
+            Directory.CreateDirectory(Path.Combine(root, "System32"));
+            File.Copy(Path.Combine(Jobs.Bin, "sc.exe"), Path.Combine(root, "System32", "sc.exe"));
+            Process.Start("chmod", "+x " + Path.Combine(root, "System32", "sc.exe")).WaitForExit();
+            File.WriteAllText(Path.Combine(Jobs.Bin, "sc.txt"), "[SC] StartService: START_PENDING\n");
+            File.Delete(Path.Combine(Jobs.Bin, "sc-calls.txt"));
+            string before;
+            using (RegistryKey k = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\WelreNix\OBLENIA")) before = Convert.ToString(k.GetValue("Server", ""));
+            try
+            {
+                using (var stub = new StubHost())
+                {
+                    var psi = new ProcessStartInfo("mono", "\"" + typeof(TrayApp).Assembly.Location + "\" --install-service " + stub.Url) { UseShellExecute = false, WorkingDirectory = work };
+                    psi.EnvironmentVariables["SystemRoot"] = root;
+                    using (Process p = Process.Start(psi))
+                    {
+                        Assert.True(p.WaitForExit(60000), "the install did not end");
+                        Assert.Equal(0, p.ExitCode);
+                    }
+                    string calls = File.ReadAllText(Path.Combine(Jobs.Bin, "sc-calls.txt"));
+                    Assert.Contains("create OBLENIA binPath=", calls);
+                    Assert.Contains("start OBLENIA", calls);
+                    using (RegistryKey k = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WelreNix\OBLENIA")) Assert.Equal(stub.Url, k.GetValue("Server"));
+                }
+            }
+            finally
+            {
+                File.Delete(Path.Combine(Jobs.Bin, "sc.txt"));
+                using (RegistryKey k = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\WelreNix\OBLENIA")) k.SetValue("Server", before);
+            }
+        }
+
+        [Fact]
+        public void RequestAdminSendsTheFileThroughTheRmm()
+        {
+            using (var stub = new StubHost(new { rmm_elevation = new { state = "pending" } }))
+            {
+                Environment.SetEnvironmentVariable("HGPSA_TRAY_TEST_HOME", Temp.Dir("admin"));
+                var s = new Settings { Server = stub.Url };
+                s.Key = StubHost.Key;
+                s.Save();
+                string file = Path.Combine(stub.Dir, "setup.exe");
+                File.WriteAllText(file, "MZ installer");
+                Exception failed = null;
+                var run = new Thread(() => { try { Installer.Ensure(new[] { "--request-admin", file }); } catch (Exception e) { failed = e; } });
+                run.SetApartmentState(ApartmentState.STA);
+                run.Start();
+                // The reason box, then the answer, on the one-shot's own thread.
+                Form ask = null;
+                Assert.True(Temp.WaitFor(() => (ask = Application.OpenForms.Cast<Form>().ToList().FirstOrDefault(f => f.Text == "Request admin rights")) != null), "no reason box");
+                ask.Invoke((MethodInvoker)delegate { Jobs.All(ask).OfType<TextBox>().First().Text = "Install the printer driver"; ask.DialogResult = DialogResult.OK; });
+                Form box = null;
+                Assert.True(Temp.WaitFor(() => (box = Application.OpenForms.Cast<Form>().ToList().FirstOrDefault(f => f.Text == Brand.Name)) != null), "no answer box");
+                string said = (string)box.Invoke((Func<string>)(() => string.Join("\n", Jobs.All(box).Select(c => c.Text))));
+                box.Invoke((MethodInvoker)delegate { box.Close(); });
+                Assert.True(run.Join(10000) && failed == null, "" + failed);
+                Assert.Contains("Sent to an engineer to approve.", said);
+                Dictionary<string, object> sent = stub.Bodies("/oblenia/agent/elevation").Single();
+                Assert.Equal("setup.exe", sent["label"]);
+                Assert.Equal(file, sent["path"]);
+                Assert.Equal(Jobs.Sha(File.ReadAllBytes(file)), sent["sha256"]);
+                Assert.Equal("Install the printer driver", sent["reason"]);
             }
         }
     }

@@ -82,10 +82,12 @@ namespace WelreNix.PsaTray
                 keyOf = key; serverOf = server; onSgn = sgnWarning; onInfo = info; onMessage = message;
                 // WireRemote follows; until it does, no remote request is taken.
                 onAsk = null; onConnected = null; onEnded = null;
-                // A new tray starts afresh: its messages and requests have not been shown yet.
+                // A new tray starts afresh: its messages and requests have not been shown yet,
                 seenMessages.Clear(); askedSessions.Clear(); liveSession = ""; lastOffer = "";
                 LanztLocalPausedUntil = 0; WfLocalPauseUntil = 0; OfferPending = false; LanztWrongPassword = false;
                 Fill(null);
+                // and hands its settings on again at its first check-in.
+                probesSig = driveSig = firewallSig = menuSig = null;
                 gen = ++generation;
                 old = wake;
                 mine = wake = new AutoResetEvent(false);
