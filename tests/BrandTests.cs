@@ -20,13 +20,13 @@ namespace Tests
                 using (var h = new TrayHost(stub))
                 {
                     // Defaults: the keyboard menu is off until the admin turns it on, tickets are on.
-                    Assert.Null(h.Item("Keyboard"));
-                    Assert.NotNull(h.Item("Log Ticket"));
+                    Assert.Null(h.InMenu("Keyboard"));
+                    Assert.NotNull(h.InMenu("Log Ticket"));
                     stub.Write(new { rmm = new { brand = new { name = "Acme IT", features = new { tickets = false, keyboard = true } } } });
                     Rmm.CheckinSoon();
                     Assert.True(Temp.WaitFor(() => Brand.Custom));
-                    Assert.Null(h.Item("Log Ticket"));
-                    Assert.NotNull(h.Item("Keyboard"));
+                    Assert.Null(h.InMenu("Log Ticket"));
+                    Assert.NotNull(h.InMenu("Keyboard"));
                     Assert.NotNull(h.Item("About Acme IT PSA Tray"));
                 }
             }

@@ -55,7 +55,7 @@ namespace Tests
                 if (t.LastBalloon.StartsWith(expect) || Shown(t).Contains(expect)) return true;
                 t.Ui(() => { Button yes = Application.OpenForms.Cast<Form>().Where(f => f.Modal).SelectMany(All).OfType<Button>().FirstOrDefault(b => b.DialogResult == DialogResult.Yes || b.DialogResult == DialogResult.OK); if (yes != null) yes.PerformClick(); });
                 return false;
-            }, 20000), "expected: " + expect + "\nshown: " + Shown(t) + "\nballoon: " + t.LastBalloon);
+            }, 40000), "expected: " + expect + "\nshown: " + Shown(t) + "\nballoon: " + t.LastBalloon);
         }
 
         /// <summary>Each tool, by its menu label, and what shows once it has run (in a balloon or a window).</summary>

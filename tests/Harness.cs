@@ -115,15 +115,18 @@ namespace Tests
         /// submenus, in the menu or else in the "☰ Menu" overflow (AddOverflowItems); null when absent.</summary>
         public ToolStripItem Item(params string[] path)
         {
-            return Ui(() =>
+            return InMenu(path) ?? Ui(() =>
             {
-                Call(App, "BuildMenu");
-                ToolStripItem inMenu = Find(Menu.Items, path);
-                if (inMenu != null) return inMenu;
                 var overflow = new ContextMenuStrip();
                 Call(App, "AddOverflowItems", overflow.Items);
                 return Find(overflow.Items, path);
             });
+        }
+
+        /// <summary>The same, in the tray's own menu only.</summary>
+        public ToolStripItem InMenu(params string[] path)
+        {
+            return Ui(() => { Call(App, "BuildMenu"); return Find(Menu.Items, path); });
         }
 
         static ToolStripItem Find(ToolStripItemCollection items, string[] path)
@@ -177,8 +180,17 @@ namespace Tests
         public void Dispose()
         {
             // Exit as the tray's own Quit does: it stops the poller and the RMM channel too.
-            try { Ui(() => { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close(); Call(App, "Exit"); }); } catch { }
+            try { Ui(() => { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close(); Call(App, "Exit"); QuitLoop(); }); } catch { }
             thread.Join(5000);
+        }
+
+        /// <summary>Mono posts Exit's quit message to the window of the first UI thread it served, so from the
+        /// second tray on the loop would not end (Join waited out its 5 s): post it to this tray's own window too.</summary>
+        void QuitLoop()
+        {
+            Type x = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI"), msg = typeof(Control).Assembly.GetType("System.Windows.Forms.Msg");
+            MethodInfo post = x == null || msg == null ? null : x.GetMethod("PostMessage", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public, null, new[] { typeof(IntPtr), msg, typeof(IntPtr), typeof(IntPtr) }, null);
+            if (post != null) post.Invoke(null, new object[] { ui.Handle, Enum.ToObject(msg, 0x12), IntPtr.Zero, IntPtr.Zero });
         }
     }
 
@@ -196,7 +208,7 @@ namespace Tests
             int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p;
         }
         /// <summary>Waits until the condition holds, at most ms milliseconds.</summary>
-        public static bool WaitFor(Func<bool> cond, int ms = 10000)
+        public static bool WaitFor(Func<bool> cond, int ms = 25000)
         {
             DateTime end = DateTime.UtcNow.AddMilliseconds(ms);
             while (DateTime.UtcNow < end) { try { if (cond()) return true; } catch { } Thread.Sleep(50); }

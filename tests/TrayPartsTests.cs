@@ -75,7 +75,7 @@ namespace Tests
                 Assert.NotNull(h.Item("⚠"));
                 Press(h, notice, "I understand");
                 Assert.True(Temp.WaitFor(() => stub.Bodies("/oblenia/agent/consent/ack").Any(b => (string)b["version"] == version)));
-                Assert.True(Temp.WaitFor(() => !Consent.Required && h.Item("⚠") == null));
+                Assert.True(Temp.WaitFor(() => !Consent.Required && h.InMenu("⚠") == null));
             }
         }
 

@@ -77,10 +77,11 @@ namespace WelreNix.PsaTray
             {
                 if (sig == lastSig) return;
                 lastSig = sig;
+                // The switches first: Custom turning true is what readers wait on.
+                features = f;
                 customName = name == "" ? null : name;
                 accent = col.HasValue ? col.Value.ToArgb() : 0;
                 if (col.HasValue) lock (oldAccents) oldAccents.Add(col.Value.ToArgb());
-                features = f;
             }
             Action h = Changed;
             if (h != null) { try { h(); } catch { } }

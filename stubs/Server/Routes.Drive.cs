@@ -4,7 +4,7 @@
 // hands out as State "key:<token>"). Data file key read here:
 //   "driveFiles": {"<lib>": {"<path>": "text content"}}   a library's starting files, stored the first time the
 //                 library is used (any other library id starts empty)
-// State: "drive:<lib>" = the library (entries by path, each holding its last change and seq), "chunk:<sha256>" =
+// State: "lib:<lib>" = the library (entries by path, each holding its last change and seq), "chunk:<sha256>" =
 // chunk bytes, "upload:<id>" = an upload waiting for its chunks.
 using System;
 using System.Collections.Generic;
@@ -32,9 +32,9 @@ namespace Stubs
         DriveLib Lib(string id)
         {
             object v;
-            if (State.TryGetValue("drive:" + id, out v)) return (DriveLib)v;
+            if (State.TryGetValue("lib:" + id, out v)) return (DriveLib)v;
             DriveLib lib = new DriveLib();
-            State["drive:" + id] = lib;
+            State["lib:" + id] = lib;
             Dictionary<string, object> files = DObj("driveFiles").ContainsKey(id) ? DObj("driveFiles")[id] as Dictionary<string, object> : null;
             if (files != null)
                 foreach (KeyValuePair<string, object> f in files)
