@@ -28,9 +28,11 @@ namespace Tests
             StandIn("powercfg", "case \"$1\" in /setdcvalueindex) echo \"$5\" > '" + dir + "/esb';; /query) printf 'Current DC Power Setting Index: 0x%08x\\n' \"$(cat '" + dir + "/esb' 2>/dev/null || echo 20)\";; esac");
             StandIn("ipconfig", ""); StandIn("wsreset.exe", "");
             Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+            // The internet checks connect here, not to the public addresses the code names.
+            Environment.SetEnvironmentVariable("HGPSA_NET_PROBE", "127.0.0.1:" + dead);
         }
 
-        public void Dispose() { Environment.SetEnvironmentVariable("PATH", path); }
+        public void Dispose() { Environment.SetEnvironmentVariable("PATH", path); Environment.SetEnvironmentVariable("HGPSA_NET_PROBE", null); }
 
         void StandIn(string name, string body)
         {

@@ -34,7 +34,7 @@ namespace WelreNix.PsaTray
             // The best of three connects, so one slow handshake doesn't count against the line.
             for (int i = 0; i < 3; i++)
             {
-                int ms = SiteNet.Connect("1.1.1.1", 443, 3000);
+                int ms = SiteNet.Connect(SiteNet.Probes()[0].Key, SiteNet.Probes()[0].Value, 3000);
                 if (ms < 0) break;
                 if (r.LatencyMs < 0 || ms < r.LatencyMs) r.LatencyMs = ms;
             }

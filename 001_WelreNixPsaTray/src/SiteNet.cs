@@ -121,10 +121,20 @@ namespace WelreNix.PsaTray
         private static Result Internet(string title)
         {
             // Two well-known public addresses, so one provider's outage isn't read as ours.
-            int ms = Connect("1.1.1.1", 443, 3000);
-            if (ms < 0) ms = Connect("8.8.8.8", 443, 3000);
+            int ms = -1;
+            foreach (KeyValuePair<string, int> p in Probes()) if ((ms = Connect(p.Key, p.Value, 3000)) >= 0) break;
             if (ms < 0) return R(title, Level.Bad, "No internet connection", "Nothing answered on the internet; the router or the line may be down.");
             return ms > 150 ? R(title, Level.Warn, "Connected, but slow to respond (" + ms + " ms)", "") : R(title, Level.Ok, "Connected (" + ms + " ms)", "");
+        }
+
+        /// <summary>The public addresses the internet checks connect to; the HGPSA_NET_PROBE setting ("host:port")
+        /// points them at another machine, as a test points them at this one.</summary>
+        internal static KeyValuePair<string, int>[] Probes()
+        {
+            string p = Environment.GetEnvironmentVariable("HGPSA_NET_PROBE") ?? "";
+            int i = p.LastIndexOf(':'), port;
+            if (i > 0 && int.TryParse(p.Substring(i + 1), out port)) return new[] { new KeyValuePair<string, int>(p.Substring(0, i), port) };
+            return new[] { new KeyValuePair<string, int>("1.1.1.1", 443), new KeyValuePair<string, int>("8.8.8.8", 443) };
         }
 
         private static Result Portal(string title)
