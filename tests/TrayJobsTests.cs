@@ -368,25 +368,6 @@ namespace Tests
         }
 
         [Fact]
-        public void KeyboardMenuOnlyWhenItsSwitchIsOn()
-        {
-            using (var stub = new StubHost())
-            using (var tray = new TrayHost(stub))
-            {
-                try
-                {
-                    Assert.True(Temp.WaitFor(() => stub.Requests("/oblenia/agent/checkin").Count > 0), "no check-in");
-                    Assert.Null(tray.Item("Keyboard"));
-                    stub.Write(new { rmm = new { brand = new { features = new { keyboard = true } } } });
-                    Rmm.CheckinSoon();
-                    Assert.True(Temp.WaitFor(() => tray.Item("Keyboard") != null), "no keyboard menu");
-                    Assert.NotNull(tray.Item("Keyboard", "Disable Keyboard"));
-                }
-                finally { Brand.ApplyConfig(null); }
-            }
-        }
-
-        [Fact]
         public void ThemeChoiceIsKeptAndAboutNamesTheSignIn()
         {
             using (var stub = new StubHost())

@@ -23,14 +23,14 @@ namespace WelreNix.PsaTray
 
         private const string Host = "speed.cloudflare.com";
         // The endpoint sends back as many bytes as asked for: 25 MB is more than 8 s can take on most lines.
-        private const string DownUrl = "https://" + Host + "/__down?bytes=25000000";
+        private const string DownPath = "/__down?bytes=25000000";
 
         public static Result Run()
         {
             Result r = new Result();
             // Looked up before anything else touches the name, so no cache answers for it.
             Stopwatch sw = Stopwatch.StartNew();
-            try { Task<IPAddress[]> t = Dns.GetHostAddressesAsync(Host); if (t.Wait(5000) && t.Result.Length > 0) r.DnsMs = (int)sw.ElapsedMilliseconds; } catch { }
+            try { Task<IPAddress[]> t = Dns.GetHostAddressesAsync(SiteNet.Host(Host, false)); if (t.Wait(5000) && t.Result.Length > 0) r.DnsMs = (int)sw.ElapsedMilliseconds; } catch { }
             // The best of three connects, so one slow handshake doesn't count against the line.
             for (int i = 0; i < 3; i++)
             {
@@ -54,7 +54,7 @@ namespace WelreNix.PsaTray
             try
             {
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-                HttpWebRequest rq = (HttpWebRequest)WebRequest.Create(DownUrl);
+                HttpWebRequest rq = (HttpWebRequest)WebRequest.Create("https://" + SiteNet.Host(Host, true) + DownPath);
                 rq.Timeout = 10000; rq.ReadWriteTimeout = 5000;
                 using (WebResponse rs = rq.GetResponse())
                 using (Stream s = rs.GetResponseStream())

@@ -107,7 +107,7 @@ namespace WelreNix.PsaTray
             Stopwatch sw = Stopwatch.StartNew();
             try
             {
-                Task<IPAddress[]> t = Dns.GetHostAddressesAsync("www.microsoft.com");
+                Task<IPAddress[]> t = Dns.GetHostAddressesAsync(Host("www.microsoft.com", false));
                 if (t.Wait(5000) && t.Result.Length > 0)
                 {
                     long ms = sw.ElapsedMilliseconds;
@@ -137,12 +137,20 @@ namespace WelreNix.PsaTray
             return new[] { new KeyValuePair<string, int>("1.1.1.1", 443), new KeyValuePair<string, int>("8.8.8.8", 443) };
         }
 
+        /// <summary>A public host a check names, or the HGPSA_NET_PROBE machine in its place (withPort: "host:port", for a URL).</summary>
+        internal static string Host(string name, bool withPort)
+        {
+            if (Environment.GetEnvironmentVariable("HGPSA_NET_PROBE") == null) return name;
+            KeyValuePair<string, int> p = Probes()[0];
+            return withPort ? p.Key + ":" + p.Value : p.Key;
+        }
+
         private static Result Portal(string title)
         {
             // Windows' own probe: anything but its exact text means a sign-in page is answering instead.
             try
             {
-                HttpWebRequest rq = (HttpWebRequest)WebRequest.Create("http://www.msftconnecttest.com/connecttest.txt");
+                HttpWebRequest rq = (HttpWebRequest)WebRequest.Create("http://" + Host("www.msftconnecttest.com", true) + "/connecttest.txt");
                 rq.Timeout = 5000; rq.ReadWriteTimeout = 5000; rq.AllowAutoRedirect = false;
                 using (HttpWebResponse rs = (HttpWebResponse)rq.GetResponse())
                 using (StreamReader sr = new StreamReader(rs.GetResponseStream()))

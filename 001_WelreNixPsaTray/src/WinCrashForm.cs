@@ -195,7 +195,7 @@ namespace WelreNix.PsaTray
                                     string when = latest[app] == DateTime.MinValue ? "" : latest[app].ToString("d MMM, HH:mm");
                                     AddRow(app, Tally(n, hangs[app]), when, kind[app]);
                                     // Crashes and hangs are counted apart: one of each gives
-                                    // "1 crash, 1 hang", never "2 hangs".
+                                    // "1 crash, 1 hang".
                                     // AddRow shows the same text.
                                     sb.AppendLine(app + " — " + Tally(n, hangs[app]) + ", last " + when);
                                 }

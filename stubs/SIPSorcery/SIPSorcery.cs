@@ -3,7 +3,7 @@
 // the browser's offer and refuses one whose video section carries none of the track's codecs (H.264), writes
 // the local answer for the offer's sections, hands out a host candidate on the bind address, reports itself
 // connected once the answer is set and a remote candidate is known (ICE needs one to check against), and
-// counts the video frames handed to it. It carries no ICE checks, DTLS, SCTP or RTP: nothing leaves the
+// drops the video frames handed to it. It carries no ICE checks, DTLS, SCTP or RTP: nothing leaves the
 // machine, and since the browser opens the data channels over SCTP, ondatachannel never fires here.
 using System;
 using System.Collections.Generic;
@@ -66,8 +66,6 @@ namespace SIPSorcery.Net
         public event Action<RTCIceConnectionState> oniceconnectionstatechange;
         public event Action<RTCDataChannel> ondatachannel;
         public RTCPeerConnectionState connectionState = RTCPeerConnectionState.@new;
-        /// <summary>Video frames handed over while connected.</summary>
-        public int FramesSent;
 
         readonly RTCConfiguration config;
         readonly List<MediaStreamTrack> tracks = new List<MediaStreamTrack>();
@@ -161,10 +159,7 @@ namespace SIPSorcery.Net
             onconnectionstatechange?.Invoke(connectionState);
         }
 
-        public void SendVideo(uint durationRtpUnits, byte[] sample)
-        {
-            if (connectionState == RTCPeerConnectionState.connected && sample != null && sample.Length > 0) FramesSent++;
-        }
+        public void SendVideo(uint durationRtpUnits, byte[] sample) { }
 
         public void close()
         {

@@ -117,7 +117,7 @@ namespace Stubs
 
         public object D(string k) { object v; return Data.TryGetValue(k, out v) ? v : null; }
         public Dictionary<string, object> DObj(string k) { return D(k) as Dictionary<string, object> ?? new Dictionary<string, object>(); }
-        public object[] DArr(string k) { object[] a = D(k) as object[]; if (a != null) return a; System.Collections.ArrayList l = D(k) as System.Collections.ArrayList; return l != null ? l.ToArray() : new object[0]; }
+        public object[] DArr(string k) { return ToArr(D(k)); }
         public string DStr(string k) { object v = D(k); return v == null ? "" : Convert.ToString(v); }
 
         /// <summary>Keys handed out at sign-in, and any listed under "keys" in the data file, are accepted.</summary>
