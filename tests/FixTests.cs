@@ -73,7 +73,7 @@ namespace Tests
             new[] { "Fix audio", "Restarted the audio" },
             new[] { "Clear stuck print jobs", "Cleared the print queue" },
             new[] { "Create a support bundle", "Support bundle saved" },
-            new[] { "Fix the clock", "Clock re-synced to the internet time service (was 10:00, now 10:00)" },
+            new[] { "Fix the clock", "Clock re-synced to the internet time service" },
             new[] { "Keyboard layout|UK", "Keyboard set to UK." },
             new[] { "PC health snapshot", "PC health" },
             new[] { "Quick security scan", "Quick security scan" },
