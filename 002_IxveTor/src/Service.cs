@@ -68,10 +68,10 @@ namespace IxveTor
             if (code != "" && !CheckIn.IsCode(code)) return 2;
 
             // A running copy holds the exe: stop it before the new one goes in.
-            if (Sc("query " + Name).IndexOf("STATE", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (VpnBroker.Sc("query " + Name).IndexOf("STATE", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                Sc("stop " + Name);
-                for (int i = 0; i < 30 && Sc("query " + Name).IndexOf("STOPPED", StringComparison.OrdinalIgnoreCase) < 0; i++) Thread.Sleep(1000);
+                VpnBroker.Sc("stop " + Name);
+                for (int i = 0; i < 30 && VpnBroker.Sc("query " + Name).IndexOf("STOPPED", StringComparison.OrdinalIgnoreCase) < 0; i++) Thread.Sleep(1000);
             }
             string exe = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "WelreNix", Name, "IxveTor.exe");
             try
@@ -92,24 +92,15 @@ namespace IxveTor
             }
 
             string bin = "binPath= \"\\\"" + exe + "\\\"\" start= auto";
-            string made = Sc("create " + Name + " " + bin + " DisplayName= \"" + Name + "\"");
-            if (made.IndexOf("1073", StringComparison.Ordinal) >= 0) made = Sc("config " + Name + " " + bin);   // 1073: it exists already
-            Sc("failure " + Name + " reset= 86400 actions= restart/60000/restart/60000/restart/60000");
-            string started = Sc("start " + Name);
+            string made = VpnBroker.Sc("create " + Name + " " + bin + " DisplayName= \"" + Name + "\"");
+            if (made.IndexOf("1073", StringComparison.Ordinal) >= 0) made = VpnBroker.Sc("config " + Name + " " + bin);   // 1073: it exists already
+            VpnBroker.Sc("failure " + Name + " reset= 86400 actions= restart/60000/restart/60000/restart/60000");
+            string started = VpnBroker.Sc("start " + Name);
             bool ok = started.IndexOf("START_PENDING", StringComparison.OrdinalIgnoreCase) >= 0 || started.IndexOf("RUNNING", StringComparison.OrdinalIgnoreCase) >= 0;
             Store.Log("Install " + Version + " for " + server + (ok ? ": started." : ": the service did not start (" + (made + " " + started).Trim() + ")."));
             return ok ? 0 : 1;
         }
 
-        private static string Sc(string args)
-        {
-            try
-            {
-                ProcessStartInfo psi = new ProcessStartInfo(SysExe.Of("sc.exe"), args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
-                using (Process p = Process.Start(psi)) return ProcOut.Read(p, 60000);
-            }
-            catch (Exception ex) { return ex.Message; }
-        }
     }
 
     // The service's own check-in: enrols from the tray's enrol.code until it has a key, then hands

@@ -1026,7 +1026,7 @@ namespace IxveTor
             try { EnsureWireGuardCurrent(); } catch { }
         }
 
-        private static string Sc(string args) { return Run(SysExe.Of("sc.exe"), args); }
+        internal static string Sc(string args) { return Run(SysExe.Of("sc.exe"), args); }
 
         private static string Run(string exe, string args)
         {
