@@ -84,7 +84,7 @@ namespace Tests
             new[] { "Speed up Outlook", "Outlook isn't set up on this PC" },
             new[] { "Speed up my network", "disabled  →  normal" },
             new[] { "What crashed?", "1 crash, 1 hang" },
-            // Last: the report form is modal and stays open.
+            // Last: the report form is modal and stays open until it is sent.
             new[] { "Report a suspicious email", "Who it's from" },
         };
 
@@ -93,7 +93,13 @@ namespace Tests
         {
             using (var stub = new StubHost())
             using (var tray = new TrayHost(stub))
+            {
                 foreach (string[] t in Tools) Run(tray, t[1], t[0].Split('|'));
+                TextBox from = Find<TextBox>(tray, x => x.FindForm() is PhishReportForm);
+                Button send = Find<Button>(tray, b => b.Text == "Send report");
+                tray.Ui(() => { from.Text = "bad@example.com"; send.PerformClick(); });
+                Assert.True(Temp.WaitFor(() => stub.Bodies("/oblenia/agent/report-phish").Any(b => (string)b["from"] == "bad@example.com")));
+            }
         }
 
         [Fact]
@@ -102,7 +108,7 @@ namespace Tests
             using (var stub = new StubHost())
             using (var tray = new TrayHost(stub))
             {
-                Run(tray, "Reset the WinHTTP proxy.", "Check & fix DNS / proxy");
+                Run(tray, "Reset the WinHTTP proxy.", "Check && fix DNS / proxy");
                 Assert.Contains("ipconfig /flushdns", Log);
                 Assert.Contains("netsh winhttp show proxy", Log);
                 Run(tray, "Battery saver only works", "Battery saver");

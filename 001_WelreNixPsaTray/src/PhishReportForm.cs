@@ -52,6 +52,7 @@ namespace WelreNix.PsaTray
             var cancel = new Button { Text = "Cancel", AutoSize = true, MinimumSize = new Size(88, 30), Margin = new Padding(6, 0, 0, 0) };
             send.Click += delegate { ok = true; Close(); };
             cancel.Click += delegate { ok = false; Close(); };
+            btns.Controls.Add(send); btns.Controls.Add(cancel);
             AcceptButton = send; CancelButton = cancel;
 
             Controls.Add(hint); Controls.Add(lf); Controls.Add(from); Controls.Add(ls); Controls.Add(subject); Controls.Add(ln); Controls.Add(note);

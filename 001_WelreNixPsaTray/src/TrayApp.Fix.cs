@@ -18,7 +18,7 @@ namespace WelreNix.PsaTray
             ToolStripItemCollection f = fix.DropDownItems;
 
             f.Add(Item("Test my connection", delegate { TestConnection(); }));
-            f.Add(Item("Check & fix DNS / proxy…", delegate { NetCheck(); }));
+            f.Add(Item("Check && fix DNS / proxy…", delegate { NetCheck(); }));
             // Releasing the filter's DNS only means something where web filtering is set up.
             if (WebFilter.Enrolled()) f.Add(Item("No internet (web filter)…", delegate { ReleaseFilterForInternet(); }));
             f.Add(Item("Why can't I reach this?…", delegate { OpenReachability(); }));

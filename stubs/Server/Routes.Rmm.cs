@@ -41,14 +41,16 @@ namespace Stubs
                 int ea = RmmNum(RmmState("elev_active_until")), ep = RmmNum(RmmState("elev_pending_until"));
                 if (ea > now) RmmSub(d, "elev")["remaining"] = ea - now;
                 else if (ep > now) RmmSub(d, "elev")["pending"] = ep - now;
-                // Acknowledged broadcasts are not sent again.
+                // Acknowledged broadcasts, and alerts whose key the tray acknowledged, are not sent again.
                 if (d.ContainsKey("messages"))
                 {
                     List<object> keep = new List<object>();
+                    List<string> acks = Acks();
                     foreach (object m in RmmArr(d["messages"]))
                     {
                         Dictionary<string, object> md = m as Dictionary<string, object>;
-                        if (md == null || !md.ContainsKey("id") || RmmState("acked:" + md["id"]) == null) keep.Add(m);
+                        if (md == null || ((!md.ContainsKey("id") || RmmState("acked:" + md["id"]) == null)
+                            && (!md.ContainsKey("key") || !acks.Contains(Convert.ToString(md["key"]))))) keep.Add(m);
                     }
                     d["messages"] = keep.ToArray();
                 }

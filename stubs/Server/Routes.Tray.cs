@@ -77,14 +77,16 @@ namespace Stubs
             });
         }
 
+        /// <summary>The notice and alert keys acknowledged through /hgpsa/tray/ack.</summary>
+        List<string> Acks() { lock (Sync) return State.ContainsKey("acks") ? new List<string>((List<string>)State["acks"]) : new List<string>(); }
+
         partial void RoutesTray()
         {
             Route("POST", "/hgpsa/tray/status", r =>
             {
                 if (!KeyOk(r)) return SignedOutReply();
                 Dictionary<string, object> st = OkCopy(DObj("status"));
-                List<string> acks;
-                lock (Sync) acks = State.ContainsKey("acks") ? new List<string>((List<string>)State["acks"]) : new List<string>();
+                List<string> acks = Acks();
                 object[] notices = st.ContainsKey("notices") ? ToArr(st["notices"]) : new object[0];
                 st["notices"] = notices.Where(n => { Dictionary<string, object> d = n as Dictionary<string, object>; return d == null || !d.ContainsKey("key") || !acks.Contains(Convert.ToString(d["key"])); }).ToArray();
                 st["acked"] = (st.ContainsKey("acked") ? ToArr(st["acked"]) : new object[0]).Concat(acks).Distinct().ToArray();
