@@ -73,14 +73,18 @@ namespace Tests
             bool stop = false;
             var service = new Thread(() =>
             {
+                // The next instance is offered before the answered one closes: on Mono a client queued meanwhile
+                // is dropped when the last instance closes.
+                var pipe = new NamedPipeServerStream("OBLENIA-VPN", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
                 while (!stop)
                 {
                     try
                     {
-                        using (var pipe = new NamedPipeServerStream("OBLENIA-VPN", PipeDirection.InOut, 1))
+                        pipe.WaitForConnection();
+                        using (var answered = pipe)
                         {
-                            pipe.WaitForConnection();
-                            var req = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(new StreamReader(pipe, Encoding.UTF8).ReadLine() ?? "{}") ?? new Dictionary<string, object>();
+                            pipe = new NamedPipeServerStream("OBLENIA-VPN", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
+                            var req = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(new StreamReader(answered, Encoding.UTF8).ReadLine() ?? "{}") ?? new Dictionary<string, object>();
                             lock (asked) asked.Add(req);
                             string action = req.ContainsKey("action") ? (string)req["action"] : "";
                             object reply =
@@ -89,11 +93,12 @@ namespace Tests
                                 action == "bl-key" ? new { ok = true, escrowed = true, key_id = keyId } :
                                 action == "bl-enable" && (string)req["key_id"] == keyId ? new { ok = true, message = "BitLocker is encrypting the system drive; the PC can be used meanwhile." } :
                                 (object)new { ok = false, error = "the recovery key has not been stored with Quasavel Group yet." };
-                            new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true }.WriteLine(new JavaScriptSerializer().Serialize(reply));
+                            new StreamWriter(answered, new UTF8Encoding(false)) { AutoFlush = true }.WriteLine(new JavaScriptSerializer().Serialize(reply));
                         }
                     }
                     catch { Thread.Sleep(100); }
                 }
+                pipe.Dispose();
             }) { IsBackground = true };
             service.Start();
             try

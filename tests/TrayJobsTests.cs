@@ -474,6 +474,9 @@ namespace Tests
         {
             File.WriteAllText(Path.Combine(Jobs.Bin, "sc.txt"), "SERVICE_NAME: WireGuardTunnel$hgvpn\n        STATE              : 4  RUNNING\n");
             WinVpn.PollSoon();
+            // An earlier test's sc answer (cached for 5 s) and last report are not this one's.
+            TrayHost.Set(typeof(WinVpn), "runningAt", DateTime.MinValue);
+            TrayHost.Set(typeof(WinVpn), "lastReported", "");
             using (var stub = new StubHost(new { vpn = new { assigned = true, name = "Office", type = "wireguard", id = 3, config = "[Interface]" } }))
             using (var tray = new TrayHost(stub))
             {
