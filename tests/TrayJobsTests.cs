@@ -553,19 +553,24 @@ namespace Tests
                     // The first scan only records what is there.
                     Assert.True(Temp.WaitFor(() => File.Exists(baseline), 15000), "no baseline");
                     Assert.Single(stub.Requests("/oblenia/agent/privacy-policy"));
-                    using (RegistryKey k = Registry.CurrentUser.CreateSubKey(Run)) k.SetValue("HgTestAgent", "\"/opt/odd/agent.exe\" --quiet");
+                    string menu = Path.Combine(Temp.Dir("privacy"), "Start Menu"), link = Path.Combine(menu, "agent.lnk");
+                    Directory.CreateDirectory(menu); File.WriteAllText(link, "");
+                    using (RegistryKey k = Registry.CurrentUser.CreateSubKey(Run)) { k.SetValue("HgTestAgent", "\"/opt/odd/agent.exe\" --quiet"); k.SetValue("HgTestLink", link); }
                     TrayHost.Set(typeof(PrivacyAlerts), "scanAt", DateTime.MinValue);
                     Assert.True(Temp.WaitFor(() => { TrayHost.Get<AutoResetEvent>(tray.App, "wake").Set(); return stub.Bodies("/oblenia/agent/privacy-events").Count > 0; }, 15000), "no event");
-                    var e = (Dictionary<string, object>)((System.Collections.ArrayList)stub.Bodies("/oblenia/agent/privacy-events")[0]["events"])[0];
+                    var all = ((System.Collections.ArrayList)stub.Bodies("/oblenia/agent/privacy-events")[0]["events"]).Cast<Dictionary<string, object>>().ToList();
+                    var e = all.Single(x => (string)x["name"] == "agent.exe");
                     Assert.Equal("startup", e["kind"]);
                     Assert.Equal("agent.exe", e["name"]);
                     Assert.Equal("/opt/odd/agent.exe", e["path"]);
                     Assert.Equal("\"/opt/odd/agent.exe\" --quiet", e["detail"]);
+                    // An unquoted path with a space, as every startup-folder item has, names the whole file.
+                    Assert.Equal(link, all.Single(x => (string)x["name"] == "agent.lnk")["path"]);
                 }
             }
             finally
             {
-                using (RegistryKey k = Registry.CurrentUser.CreateSubKey(Run)) k.DeleteValue("HgTestAgent", false);
+                using (RegistryKey k = Registry.CurrentUser.CreateSubKey(Run)) { k.DeleteValue("HgTestAgent", false); k.DeleteValue("HgTestLink", false); }
                 File.Delete(baseline);
             }
         }

@@ -72,9 +72,10 @@ namespace WelreNix.PsaTray
             catch (WebException we)
             {
                 // HttpWebRequest throws on error statuses; reading the attached response keeps the
-                // server's error field. Status 0 means no reply at all.
+                // server's error field. Status 0 means no reply at all, or one whose body could
+                // not be read, as in the try above.
                 var rr = we.Response as HttpWebResponse;
-                if (rr != null) using (rr) return Read(rr);
+                if (rr != null) using (rr) { try { return Read(rr); } catch (Exception ex) { return new HgdHttp { Status = 0, Error = ex.Message }; } }
                 return new HgdHttp { Status = 0, Error = we.Message };
             }
             catch (Exception ex) { return new HgdHttp { Status = 0, Error = ex.Message }; }

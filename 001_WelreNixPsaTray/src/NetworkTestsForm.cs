@@ -110,7 +110,8 @@ namespace WelreNix.PsaTray
                     SiteNet.Result r;
                     try { r = SiteNet.Run(name); }
                     catch (Exception ex) { r = new SiteNet.Result { Title = name, Level = SiteNet.Level.Warn, Status = "Couldn't run", Detail = ex.Message }; }
-                    results.Add(r);
+                    // CopyReport reads the list on the UI thread while this runs, so both lock it.
+                    lock (results) results.Add(r);
                     try
                     {
                         // Controls may only be touched on the UI thread. BeginInvoke queues the
@@ -187,7 +188,9 @@ namespace WelreNix.PsaTray
             sb.AppendLine("WelreNix — site network tests");
             sb.AppendLine(Environment.MachineName + " · " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"));
             sb.AppendLine(new string('-', 40));
-            foreach (SiteNet.Result r in results)
+            SiteNet.Result[] done;
+            lock (results) done = results.ToArray();
+            foreach (SiteNet.Result r in done)
             {
                 // Each result gives a line such as "[WARN] Title — Status", then its detail if
                 // present, then a blank line.

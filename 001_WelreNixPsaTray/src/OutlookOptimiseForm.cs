@@ -128,7 +128,8 @@ namespace WelreNix.PsaTray
             optimiseBtn.Enabled = false; restoreBtn.Enabled = false; rebuildBtn.Enabled = false;
             statusLbl.Text = "Checking Outlook…";
             // Old cards are removed up front, so the list stays empty while the check runs.
-            list.Controls.Clear();
+            // Disposed, not only removed, so the old cards free their window handles.
+            while (list.Controls.Count > 0) list.Controls[0].Dispose();
 
             System.Threading.ThreadPool.QueueUserWorkItem(delegate(object o)
             {

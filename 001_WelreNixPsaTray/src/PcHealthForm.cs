@@ -287,7 +287,8 @@ namespace WelreNix.PsaTray
             busy = true;
             refreshBtn.Enabled = false;
             statusLbl.Text = "Reading your PC…";
-            list.Controls.Clear();
+            // Disposed, not only removed, so the old cards free their window handles.
+            while (list.Controls.Count > 0) list.Controls[0].Dispose();
             ThreadPool.QueueUserWorkItem(delegate(object _)
             {
                 List<PcHealth.Row> rows;

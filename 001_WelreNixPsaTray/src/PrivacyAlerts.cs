@@ -428,6 +428,9 @@ namespace WelreNix.PsaTray
                     int end = c.IndexOf('"', 1);
                     if (end > 1) return c.Substring(1, end - 1);
                 }
+                // Unquoted text that names an existing file (a startup-folder item, whose path holds
+                // "Start Menu") is taken whole.
+                if (File.Exists(c)) return c;
                 int i = c.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
                 // Unquoted, the text is cut after the first ".exe", so "C:\Tools\x.exe /s" yields
                 // C:\Tools\x.exe. Otherwise it is cut at the first space.

@@ -579,8 +579,11 @@ namespace WelreNix.PsaTray
             // Everything but digits is dropped. Example: "#T-1234" sends 1234; no digits sends 0
             // to unlink.
             string digits = Regex.Replace(s, "[^0-9]", "");
+            int ticket = 0;
+            // More digits than an int holds, e.g. a ticket number typed with a date, is refused.
+            if (digits.Length > 0 && !int.TryParse(digits, out ticket)) { BrandBox.Show(this, "That is not a ticket number.", Brand.Name); return; }
             var r = Ask("/lansavel/team-chat/" + open + "/do",
-                new Dictionary<string, object> { { "action", "ticket" }, { "ticket", digits.Length > 0 ? int.Parse(digits) : 0 } });
+                new Dictionary<string, object> { { "action", "ticket" }, { "ticket", ticket } });
             if (!Json.Bool(r, "ok")) BrandBox.Show(this, Json.Str(r, "error"), Brand.Name);
             // Reloads even after an error, so the heading and button show the server's state.
             Refresh(true);
@@ -614,9 +617,10 @@ namespace WelreNix.PsaTray
                     BrandBox.Show(this, "That file is bigger than 20 MB.", Brand.Name);
                     return;
                 }
-                attach.Enabled = false; attach.Text = "Sending…";
+                // The upload blocks this thread, so the label is painted before it starts.
+                attach.Enabled = false; attach.Text = "Sending…"; attach.Update();
                 ApiResult r = Api.Upload(settings.Server, "/lansavel/team-chat/" + open + "/upload", d.FileName, settings.Key);
-                attach.Enabled = true; attach.Text = "📎 Upload supporting documentation/image";
+                attach.Enabled = true; attach.Text = "📎 Attach a document / image";
                 if (!r.Ok)
                 {
                     string msg = r.Error != "" ? r.Error : "That file could not be sent.";

@@ -45,7 +45,7 @@ namespace WelreNix.PsaTray
             try { if (File.Exists(TokenFile)) return (File.ReadAllText(TokenFile) ?? "").Trim(); } catch { }
             return "";
         }
-        public static bool Enrolled() { return Token().Length > 0; }
+        public static bool Enrolled() { return File.Exists(TokenFile); }   // the tray may not read the file once the service has locked it
         public static void SetToken(string t)
         {
             try { if (string.IsNullOrEmpty(t)) { if (File.Exists(TokenFile)) File.Delete(TokenFile); } else File.WriteAllText(TokenFile, t.Trim()); } catch { }
@@ -243,6 +243,7 @@ namespace WelreNix.PsaTray
                     if (cmd == "recheck") last = DateTime.MinValue;
                     if ((DateTime.UtcNow - last).TotalSeconds >= st.pollSeconds)
                     {
+                        LockToken();
                         State again = CheckIn();
                         if (again.ok) st = again; else { st.error = again.error; st.ok = false; }
                         last = DateTime.UtcNow;
@@ -273,6 +274,23 @@ namespace WelreNix.PsaTray
                     System.Security.AccessControl.InheritanceFlags.ContainerInherit | System.Security.AccessControl.InheritanceFlags.ObjectInherit,
                     System.Security.AccessControl.PropagationFlags.None, System.Security.AccessControl.AccessControlType.Allow));
                 Directory.SetAccessControl(dir, ds);
+            }
+            catch { }
+        }
+
+        // The code is the service's secret: only SYSTEM and Administrators may read, change or delete it.
+        static void LockToken()
+        {
+            try
+            {
+                if (!File.Exists(TokenFile)) return;
+                System.Security.AccessControl.FileSecurity fs = new System.Security.AccessControl.FileSecurity();
+                fs.SetOwner(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null));
+                fs.SetAccessRuleProtection(true, false);
+                foreach (WellKnownSidType t in new WellKnownSidType[] { WellKnownSidType.LocalSystemSid, WellKnownSidType.BuiltinAdministratorsSid })
+                    fs.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(new SecurityIdentifier(t, null),
+                        System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+                File.SetAccessControl(TokenFile, fs);
             }
             catch { }
         }
@@ -348,6 +366,7 @@ namespace WelreNix.PsaTray
         readonly ContextMenuStrip menu;
         readonly System.Windows.Forms.Timer timer;
         Dictionary<string, string> _st;
+        Font bold;   // one for every rebuild of the menu
 
         public TelrezoTrayApp(string[] args)
         {
@@ -431,7 +450,7 @@ namespace WelreNix.PsaTray
         ToolStripMenuItem Header(string title)
         {
             ToolStripMenuItem h = new ToolStripMenuItem(title); h.Enabled = false;
-            h.Font = new Font(h.Font, FontStyle.Bold); return h;
+            h.Font = bold ?? (bold = new Font(h.Font, FontStyle.Bold)); return h;
         }
         ToolStripMenuItem Disabled(string title) { ToolStripMenuItem d = new ToolStripMenuItem(title); d.Enabled = false; return d; }
         ToolStripMenuItem Item(string title, EventHandler on) { ToolStripMenuItem m = new ToolStripMenuItem(title); m.Click += on; return m; }

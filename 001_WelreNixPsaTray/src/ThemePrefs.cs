@@ -14,9 +14,9 @@ namespace WelreNix.PsaTray
                 // Reading the handler into a local first means a subscriber leaving between the
                 // check and the call cannot null it.
                 var h = Changed;
-                // A listener that throws is swallowed, so it cannot break TrayTheme's own change
-                // event or the other listeners.
-                if (h != null) { try { h(); } catch { } }
+                // Each listener is called in its own try, so one that throws is swallowed and
+                // cannot break TrayTheme's own change event or the other listeners.
+                if (h != null) foreach (Action a in h.GetInvocationList()) { try { a(); } catch { } }
             };
         }
 

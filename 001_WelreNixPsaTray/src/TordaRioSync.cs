@@ -87,6 +87,8 @@ namespace WelreNix.PsaTray
         private static readonly ConcurrentDictionary<string, long> suppress = new ConcurrentDictionary<string, long>(StringComparer.OrdinalIgnoreCase);
         private static readonly List<Thread> threads = new List<Thread>();
         private static volatile bool running;
+        private static int generation;   // moved on by each Stop, so the loops of an earlier start end even when the drive runs again
+        private static bool Live(int gen) { return running && gen == generation; }
         private static volatile bool frozenNotified;
         private static readonly byte[] Identity = Encoding.UTF8.GetBytes("hgd");
         private static readonly string[] Ignore = { "desktop.ini", "thumbs.db", ".ds_store" };
@@ -245,6 +247,7 @@ namespace WelreNix.PsaTray
         {
             // Cleared first, so every loop leaves at its next check.
             running = false;
+            Interlocked.Increment(ref generation);
             try { if (watcher != null) { watcher.EnableRaisingEvents = false; watcher.Dispose(); watcher = null; } } catch { }
             RemoveLetter();
             try { if (connectionKey != 0) { CfApi.CfDisconnectSyncRoot(connectionKey); connectionKey = 0; } } catch { }
@@ -256,12 +259,21 @@ namespace WelreNix.PsaTray
                     // Only dehydrated placeholders are deleted. Files with local bytes stay in the
                     // folder.
                     foreach (var f in Directory.EnumerateFiles(Root, "*", SearchOption.AllDirectories))
-                        if (CfApi.Dehydrated(f)) { try { File.Delete(f); } catch { } }
+                        if (CfApi.Dehydrated(f))
+                        {
+                            try { File.Delete(f); } catch { continue; }
+                            // Its record goes too, and the library pulls again from seq 0, so a later start puts
+                            // the placeholder back instead of reading it as a local deletion.
+                            HgdLibState st; string rel;
+                            if (Where(f, out st, out rel)) lock (st) { st.Files.Remove(rel); st.Seq = 0; }
+                        }
                 }
                 catch { }
                 UnregisterShell();
                 try { CfApi.CfUnregisterSyncRoot(Root); } catch { }
             }
+            // Saved and forgotten, so a later start loads each library afresh and starts its pull loop.
+            lock (libs) { foreach (var s in libs.Values) SaveState(s); libs.Clear(); }
             StatusText = "Off";
             Log("TordaRio stopped");
         }
@@ -453,10 +465,11 @@ namespace WelreNix.PsaTray
 
         private static void SessionLoop()
         {
-            while (running)
+            int gen = generation;
+            while (Live(gen))
             {
                 Thread.Sleep(30000);
-                if (!running) break;
+                if (!Live(gen)) break;
                 // Checked every 30 seconds, the token is renewed within 10 minutes of expiry. An
                 // expiry of 0 renews it on every pass.
                 if (Now() >= tokenExpires - 600) Refresh();
@@ -796,8 +809,8 @@ namespace WelreNix.PsaTray
 
         private static void PullLoop(HgdLibState st)
         {
-            int idle = 5;
-            while (running)
+            int idle = 5, gen = generation;
+            while (Live(gen))
             {
                 bool present;
                 // A library dropped by ApplySession ends its own pull loop here.
@@ -820,7 +833,7 @@ namespace WelreNix.PsaTray
                 var items = Arr(hr.Data, "items");
                 foreach (var o in items)
                 {
-                    if (!running) return;
+                    if (!Live(gen)) return;
                     var it = o as Dictionary<string, object>;
                     if (it == null) continue;
                     try
@@ -1204,7 +1217,8 @@ namespace WelreNix.PsaTray
 
         private static void UploadLoop()
         {
-            while (running)
+            int gen = generation;
+            while (Live(gen))
             {
                 string item;
                 if (!changed.TryTake(out item, 5000)) { SettleIfQuiet(); continue; }
@@ -1224,7 +1238,7 @@ namespace WelreNix.PsaTray
                     // it are uploaded.
                     foreach (var p in batch.OrderBy(x => x.Length))
                     {
-                        if (!running) return;
+                        if (!Live(gen)) { changed.Add(p); continue; }   // kept for the loop of the next start
                         try { Handle(p); }
                         catch (Exception e) { Log("TordaRio: " + p + ": " + e.Message); }
                     }
@@ -1358,9 +1372,9 @@ namespace WelreNix.PsaTray
                 Suppress(full);
                 try { File.Move(full, conflict); } catch { return; }
                 st.Files.Remove(rel);
-                // Stepping back one entry makes the pull loop read the last change again, so the
-                // server's version is placed at the original name.
-                st.Seq = Math.Max(0, st.Seq - 1);   // re-read so the server's version surfaces
+                // The feed holds one entry per path, and this file's may lie anywhere in it: reading
+                // from seq 0 again places the server's version at the original name.
+                st.Seq = 0;   // re-read so the server's version surfaces
                 changed.Add(conflict);
                 return;
             }

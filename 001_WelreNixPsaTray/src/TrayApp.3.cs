@@ -203,6 +203,9 @@ namespace WelreNix.PsaTray
             catch { }
         }
 
+        // The last window menu, disposed when the next one is built; it has long closed by then.
+        private ContextMenuStrip hamburger;
+
         /// <summary>Pops the tray's menu open right under a window's "☰ Menu" button — the same links the
         /// tray right-click shows.</summary>
         public void ShowHamburger(Control anchor)
@@ -210,6 +213,8 @@ namespace WelreNix.PsaTray
             try
             {
                 var m = new ContextMenuStrip();
+                if (hamburger != null) hamburger.Dispose();
+                hamburger = m;
                 m.Font = menu.Font;
                 TrayTheme.StyleMenu(m);
                 AddOverflowItems(m.Items);

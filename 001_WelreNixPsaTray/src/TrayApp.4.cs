@@ -442,6 +442,7 @@ namespace WelreNix.PsaTray
 		{
 			ThreadPool.QueueUserWorkItem(delegate
 			{
+				bool failed = false;
 				try
 				{
 					ProcessStartInfo psi = new ProcessStartInfo("wsreset.exe");   // wsreset.exe clears the Store cache, then relaunches the Store
@@ -449,9 +450,9 @@ namespace WelreNix.PsaTray
 					// The balloon waits until wsreset exits or 60 s pass, whichever comes first.
 					using(Process p = Process.Start(psi)) { if(p != null) p.WaitForExit(60000); }
 				}
-				catch { }
-				string note = "Reset the Microsoft Store cache.";
-				ui.BeginInvoke((MethodInvoker)delegate { Balloon(note, ToolTipIcon.Info); });
+				catch { failed = true; }
+				string note = failed ? "Could not reset the Microsoft Store cache." : "Reset the Microsoft Store cache.";
+				ui.BeginInvoke((MethodInvoker)delegate { Balloon(note, failed ? ToolTipIcon.Warning : ToolTipIcon.Info); });
 				LogSelfFix("clear_store_cache", "Clear Microsoft Store cache", note);
 			});
 		}

@@ -633,7 +633,8 @@ namespace WelreNix.PsaTray
         {
             // An empty key has nothing to acknowledge on the server.
             if (string.IsNullOrEmpty(alertKey)) return;
-            try { settings.AckedPids.Add(alertKey); } catch { }
+            // Saved now, so the acknowledgement outlives a restart of the agent.
+            try { settings.AckedPids.Add(alertKey); settings.Save(); } catch { }
             try
             {
                 Dictionary<string, object> b = new Dictionary<string, object>();

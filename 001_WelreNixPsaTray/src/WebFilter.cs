@@ -140,9 +140,9 @@ namespace WelreNix.PsaTray
                             {
                                 if (e == null) continue;
                                 if ((e.GetValue("Comment", "") ?? "").ToString() != "HG web filtering") continue;
-                                // GenericDNSServers may list several servers in one string, so the
-                                // resolver only has to appear within it.
-                                if ((e.GetValue("GenericDNSServers", "") ?? "").ToString().Contains(ip)) return true;
+                                // GenericDNSServers may list several servers in one string, split by
+                                // ';', so the resolver has to equal one of them.
+                                if (Array.IndexOf((e.GetValue("GenericDNSServers", "") ?? "").ToString().Split(';'), ip) >= 0) return true;
                             }
                         }
                     }

@@ -141,7 +141,8 @@ namespace WelreNix.PsaTray
             statusLbl.Text = "Reading recent crash reports…";
             // Old rows are cleared before the worker starts, so they never sit beside the
             // "Reading…" status.
-            list.Controls.Clear();
+            // Disposed, not only removed, so the old cards free their window handles.
+            while (list.Controls.Count > 0) list.Controls[0].Dispose();
 
             System.Threading.ThreadPool.QueueUserWorkItem(_ =>
             {

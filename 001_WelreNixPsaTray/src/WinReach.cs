@@ -74,7 +74,8 @@ namespace WelreNix.PsaTray
                     if (p > 0) vals[line.Substring(0, p).Trim()] = line.Substring(p + 1).Trim();
                 }
             }
-            catch { }
+            // PowerShell not running is its own failure, not a failed name lookup.
+            catch (Exception ex) { steps.Add(new Step { Name = "Running the checks", Ok = false, Detail = "Couldn't run the checks: " + ex.Message }); return steps; }
 
             string ip = Get(vals, "ip");
             // No A-record address means the name lookup failed, and the chain ends here.

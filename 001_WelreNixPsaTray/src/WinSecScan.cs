@@ -49,7 +49,8 @@ namespace WelreNix.PsaTray
                     if (p > 0) vals[line.Substring(0, p).Trim()] = line.Substring(p + 1).Trim();
                 }
             }
-            catch { }
+            // A script that could not run is one failed row, not Off and Not needed rows.
+            catch (Exception ex) { return new List<Check> { new Check { Name = "Security checks", Good = false, Value = "Couldn't run: " + ex.Message } }; }
 
             var rows = new List<Check>();
 

@@ -133,7 +133,8 @@ namespace WelreNix.PsaTray
             scanBtn.Enabled = false;
             refreshBtn.Enabled = false;
             statusLbl.Text = "Checking your protection…";
-            list.Controls.Clear();
+            // Disposed, not only removed, so the old cards free their window handles.
+            while (list.Controls.Count > 0) list.Controls[0].Dispose();
 
             ThreadPool.QueueUserWorkItem(_ =>
             {

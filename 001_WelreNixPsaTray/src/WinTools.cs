@@ -122,7 +122,8 @@ namespace WelreNix.PsaTray
             busy = true;
             refreshBtn.Enabled = false;
             statusLbl.Text = "Reading what starts with your PC…";
-            list.Controls.Clear();
+            // Disposed, not only removed, so the old cards free their window handles.
+            while (list.Controls.Count > 0) list.Controls[0].Dispose();
 
             ThreadPool.QueueUserWorkItem(delegate
             {
@@ -575,7 +576,8 @@ namespace WelreNix.PsaTray
             busy = true;
             clearBtn.Enabled = false; refreshBtn.Enabled = false;
             statusLbl.Text = "Looking for space to free…";
-            list.Controls.Clear();
+            // Disposed, not only removed, so the old cards free their window handles.
+            while (list.Controls.Count > 0) list.Controls[0].Dispose();
 
             ThreadPool.QueueUserWorkItem(delegate
             {

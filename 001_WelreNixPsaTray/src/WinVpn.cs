@@ -282,7 +282,10 @@ namespace WelreNix.PsaTray
             lastReported = token;
             try
             {
-                Api.Post(server, "/oblenia/agent/vpn-state", new Dictionary<string, object> { { "state", state }, { "until", until } }, key);
+                ApiResult r = Api.Post(server, "/oblenia/agent/vpn-state", new Dictionary<string, object> { { "state", state }, { "until", until } }, key);
+                // A post lost to the network or a server error is not recorded, so the next poll
+                // sends this state again.
+                if (r.Status == 0 || r.Status >= 500) lastReported = "";
             }
             catch { }
         }
@@ -666,8 +669,9 @@ namespace WelreNix.PsaTray
             msg = "";
             string svc = Svc();
             string o;
-            // Elevation is used only when the plain sc stop exits non-zero.
-            if (!RunCapture("sc.exe", "stop \"" + svc + "\"", out o)) RunElevated("sc.exe stop \"" + svc + "\"\r\n", 20000);
+            // Elevation is used only when the plain sc stop exits non-zero and the service still runs;
+            // one already stopped or not installed needs no prompt.
+            if (!RunCapture("sc.exe", "stop \"" + svc + "\"", out o)) { runningAt = DateTime.MinValue; if (Running()) RunElevated("sc.exe stop \"" + svc + "\"\r\n", 20000); }
             runningAt = DateTime.MinValue;
         }
 
