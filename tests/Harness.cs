@@ -179,8 +179,9 @@ namespace Tests
 
         public void Dispose()
         {
-            // Exit as the tray's own Quit does: it stops the poller and the RMM channel too.
-            try { Ui(() => { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close(); Call(App, "Exit"); QuitLoop(); }); } catch { }
+            // Exit as the tray's own Quit does: it stops the poller and the RMM channel too. Not waited for: a tray that
+            // ended by itself (--preview) has no loop left, and Mono's Invoke would then wait forever.
+            try { ui.BeginInvoke((MethodInvoker)delegate { try { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close(); Call(App, "Exit"); QuitLoop(); } catch { } }); } catch { }
             thread.Join(5000);
         }
 
