@@ -114,7 +114,8 @@ namespace WelreNix.PsaTray
                     // is 0.
                     if (length > 0 && res.StatusCode != HttpStatusCode.PartialContent && offset > 0) return -1;
                     var buf = new byte[256 * 1024]; long n = 0; int c;
-                    while ((c = st.Read(buf, 0, buf.Length)) > 0) { dest.Write(buf, 0, c); n += c; }
+                    long want = length > 0 ? length : long.MaxValue;   // a 200 from byte 0 is cut at the asked length
+                    while (n < want && (c = st.Read(buf, 0, (int)Math.Min(buf.Length, want - n))) > 0) { dest.Write(buf, 0, c); n += c; }
                     return n;
                 }
             }

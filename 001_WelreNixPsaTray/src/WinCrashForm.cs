@@ -147,9 +147,11 @@ namespace WelreNix.PsaTray
             System.Threading.ThreadPool.QueueUserWorkItem(_ =>
             {
                 List<WinCrash.Entry> all;
-                // Any failure becomes an empty list, which shows the "nothing crashed" message.
+                // A failure (null) shows as such, not as the "nothing crashed" message.
                 try { all = WinCrash.Recent(); }
-                catch { all = new List<WinCrash.Entry>(); }
+                catch { all = null; }
+                bool unread = all == null;
+                if (unread) all = new List<WinCrash.Entry>();
 
                 // Groups entries by app name. order keeps the first-seen order from
                 // WinCrash.Recent(), which is both the on-screen and the summary order. The
@@ -184,7 +186,7 @@ namespace WelreNix.PsaTray
                             var sb = new System.Text.StringBuilder();
                             if (order.Count == 0)
                             {
-                                AddPlain("Nothing has crashed in the last 30 days — all stable.");
+                                AddPlain(unread ? "The crash reports could not be read." : "Nothing has crashed in the last 30 days — all stable.");
                             }
                             else
                             {
@@ -204,7 +206,7 @@ namespace WelreNix.PsaTray
                             // TrimEnd drops the trailing line break left by AppendLine. With no
                             // apps the summary is empty.
                             lastSummary = sb.ToString().TrimEnd();
-                            statusLbl.Text = order.Count == 0
+                            statusLbl.Text = unread ? "Couldn't read recent crash reports." : order.Count == 0
                                 ? "No recent crashes."
                                 : order.Count + (order.Count == 1 ? " app" : " apps") + " crashed or hung in the last 30 days.";
                             // The button and flag come back only after the list is rebuilt, so a

@@ -736,12 +736,12 @@ namespace WelreNix.PsaTray
             "ForEach-Object { $k = if ($_.Id -eq 1002) {'hang'} else {'crash'}; $n = ''; try { $n = $_.Properties[0].Value } catch {}; " +
             "if ($n) { \"$n|$($_.TimeCreated.ToString('yyyy-MM-dd HH:mm'))|$k\" } }";
 
-        /// <summary>Recent application crashes/hangs from the Windows event log. Safe to call off the UI thread.</summary>
+        /// <summary>Recent application crashes/hangs from the Windows event log, or null when PowerShell could not run. Safe to call off the UI thread.</summary>
         public static List<Entry> Recent()
         {
             List<Entry> list = new List<Entry>();
             string raw;
-            try { raw = PcHealth.RunPs(Script); } catch { return list; }
+            try { raw = PcHealth.RunPs(Script); } catch { return null; }
 
             // Carriage returns are removed first so that both CRLF and LF output split into the
             // same lines.
