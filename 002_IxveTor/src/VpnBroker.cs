@@ -42,7 +42,7 @@ namespace IxveTor
         private static DateTime lastFailOpen = DateTime.MinValue;
         private static int watching;
         private static bool autoLogged;
-        private static bool autoLogged2;
+        private static bool strictLogged;
         private static string escrowedKeyId = "";
         [ThreadStatic] private static uint callerPid;
         private static readonly HashSet<string> daclRepaired = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -135,7 +135,7 @@ namespace IxveTor
                 if (failedProbes < (cooling ? 1 : 2)) return;
 
                 // Strict mode: never drop the tunnel while the safety net is off.
-                if (AlwaysOnArmed()) { failedProbes = 0; if (!autoLogged2) { autoLogged2 = true; Store.Log("VPN: server not answering, but strict always-on is armed — keeping the tunnel up and blocking traffic (no fail-open)."); } return; }
+                if (AlwaysOnArmed()) { failedProbes = 0; if (!strictLogged) { strictLogged = true; Store.Log("VPN: server not answering, but strict always-on is armed — keeping the tunnel up and blocking traffic (no fail-open)."); } return; }
 
                 // Stop the tunnel service; the agent re-establishes it when it can.
                 Sc("stop \"" + WgService + "\"");
@@ -304,12 +304,12 @@ namespace IxveTor
             // deliberately narrow: nothing here touches the tunnel, the profile, or
             // the credentials.
 
-            int rWait;
+            int seconds;
             if (action == "wf-release")
             {
-                if (!int.TryParse(Get(req, "seconds"), out rWait) || rWait <= 0) rWait = 180;
-                rWait = Math.Min(rWait, 600);
-                WebFilterLocal.Release(rWait);
+                if (!int.TryParse(Get(req, "seconds"), out seconds) || seconds <= 0) seconds = 180;
+                seconds = Math.Min(seconds, 600);
+                WebFilterLocal.Release(seconds);
                 return Ok();
             }
 
@@ -379,7 +379,7 @@ namespace IxveTor
 
             if (action == "teardown")
             {
-                if (type == "openvpn") Sc("stop \"OpenVPNService\"");
+                if (type == "openvpn") Sc("stop \"" + OvpnService + "\"");
                 else
                 {
                     string exe = WireGuardExe();
@@ -412,8 +412,8 @@ namespace IxveTor
 
             // WireGuard is installed from WireGuard's own signed build the first time
             // a machine needs it.
-            string weErr;
-            if (type == "wireguard" && WireGuardExe() == "" && !InstallWireGuard(out weErr)) return Fail(weErr);
+            string installErr;
+            if (type == "wireguard" && WireGuardExe() == "" && !InstallWireGuard(out installErr)) return Fail(installErr);
 
             string err;
             bool started = (type == "openvpn")
