@@ -60,7 +60,7 @@ namespace IxveTor
                 if (sig == lastSig) return;
                 psScript = "$ErrorActionPreference='SilentlyContinue';"
                          + "Get-NetFirewallRule -DisplayName 'CALRIVAN RDP Protect*' | Remove-NetFirewallRule;"
-                         + "Get-NetFirewallRule -Group '@FirewallAPI.dll,-28752' | Enable-NetFirewallRule;";
+                         + "Get-NetFirewallRule -Group '" + RdpGroup + "' | Enable-NetFirewallRule;";
                 result = "off";
             }
 
