@@ -59,7 +59,7 @@ namespace IxveTor
 						var post = new Dictionary<string, object> {
 							{ "stream", stream ? 1 : 0 }, { "version", "1.35.91" },
 						};
-						string suser; post["signed_in"] = SignedIn(out suser) ? 1 : 0; post["user"] = suser;
+						string user; post["signed_in"] = SignedIn(out user) ? 1 : 0; post["user"] = user;
 						post["diag"] = diag;
 						var r = Api.Post(server, "/oblenia/agent/service/remote", post, key);
 						if(r != null && r.Ok)
@@ -190,9 +190,9 @@ namespace IxveTor
 							try
 							{
 								if(data == null || data.Length == 0) return;
-								var jr = Encoding.UTF8.GetString(data);
+								var request = Encoding.UTF8.GetString(data);
 								filesQ.Add(() => { try {
-									var reply = HGShared.RemoteFiles.Handle(jr, sControl, true, Act);
+									var reply = HGShared.RemoteFiles.Handle(request, sControl, true, Act);
 									if(reply != null) dc.send(reply);
 								} catch {} });
 							} catch {}
@@ -244,41 +244,41 @@ namespace IxveTor
 						diag = "gave up: no connection in 25 s (" + connState + ")";
 						return;
 					}
-					Dictionary<string, object> r = new Dictionary<string, object>();
-					r["session"] = id;
-					if(!answerAcked) r["answer"] = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(
+					Dictionary<string, object> rtc = new Dictionary<string, object>();
+					rtc["session"] = id;
+					if(!answerAcked) rtc["answer"] = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(
 						new Dictionary<string, object> { { "type", "answer" }, { "sdp", answer.sdp } });
-					object[] mics;
-					lock(pendingLock) { mics = pendingOut.ToArray(); pendingOut.Clear(); }
-					if(mics.Length > 0) r["ice"] = mics;
-					r["diag"] = "SYSTEM streamer " + gpuInfo + " conn=" + connState + " sent=" + framesSent + (lastDims != "" ? " " + lastDims : "") + (lastErr != "" ? " err=" + lastErr : "");
-					r["screens"] = sScreens;
-					r["shown"] = sShown;
+					object[] candidates;
+					lock(pendingLock) { candidates = pendingOut.ToArray(); pendingOut.Clear(); }
+					if(candidates.Length > 0) rtc["ice"] = candidates;
+					rtc["diag"] = "SYSTEM streamer " + gpuInfo + " conn=" + connState + " sent=" + framesSent + (lastDims != "" ? " " + lastDims : "") + (lastErr != "" ? " err=" + lastErr : "");
+					rtc["screens"] = sScreens;
+					rtc["shown"] = sShown;
 					var acts = TakeActions();
-					if(acts.Length > 0) r["actions"] = acts;
+					if(acts.Length > 0) rtc["actions"] = acts;
 					//a failed post must not destroy the live pair
 					Dictionary<string, object> body = new Dictionary<string, object>();
 					body["stream"] = 1;
-					string suser; body["signed_in"] = SignedIn(out suser) ? 1 : 0; body["user"] = suser;
-					body["rtc"] = r;
-					ApiResult x = null;
-					try { x = Api.Post(server, "/oblenia/agent/service/remote", body, key); }
-					catch { x = null; }
-					if(x != null && x.Ok) answerAcked = true;
+					string user; body["signed_in"] = SignedIn(out user) ? 1 : 0; body["user"] = user;
+					body["rtc"] = rtc;
+					ApiResult reply = null;
+					try { reply = Api.Post(server, "/oblenia/agent/service/remote", body, key); }
+					catch { reply = null; }
+					if(reply != null && reply.Ok) answerAcked = true;
 					//only an answered reply that dropped or replaced the session ends the pair
-					var l = x != null ? Json.Obj(x.Data, "live") : null;
-					if(x != null && x.Ok) { if(l == null) break; if(Json.Str(l, "id") != id) return; }
+					var latest = reply != null ? Json.Obj(reply.Data, "live") : null;
+					if(reply != null && reply.Ok) { if(latest == null) break; if(Json.Str(latest, "id") != id) return; }
 					//a fresh offer: end the pair so the outer loop answers it
-					if(l != null && Json.Str(l, "offer") != "" && Json.Str(l, "offer") != offer) { reoffered = true; return; }
-					if(l != null)
+					if(latest != null && Json.Str(latest, "offer") != "" && Json.Str(latest, "offer") != offer) { reoffered = true; return; }
+					if(latest != null)
 					{
-						bIceSeen = ApplyRemoteIce(pc, Json.Arr(l, "b_ice"), bIceSeen);
+						bIceSeen = ApplyRemoteIce(pc, Json.Arr(latest, "b_ice"), bIceSeen);
 					}
 					//live control toggling (Manage opens view-only until the tech takes control)
-					if(l != null)
+					if(latest != null)
 					{
-						var c = Json.Bool(l, "control", false);
-						if(sControl && !c) {
+						var control = Json.Bool(latest, "control", false);
+						if(sControl && !control) {
 							//release held keys behind any queued input frame
 							lock(inputQ) {
 								inputQ.Clear();
@@ -287,8 +287,8 @@ namespace IxveTor
 							}
 							ThreadPool.QueueUserWorkItem(_ => HGShared.RemoteFiles.Reset());
 						}
-						sControl = c;
-						var mon = Json.Int(l, "monitor");
+						sControl = control;
+						var mon = Json.Int(latest, "monitor");
 						if(mon >= -1 && mon <= 16) sMonitor = mon;
 					}
 					Thread.Sleep(1200);
@@ -562,7 +562,7 @@ namespace IxveTor
 		static Rect CaptureRect(int want, out int screens, out int shown)
 		{
 			var list = new List<Rect>();
-			int dpyNum = -1;
+			int primary = -1;
 			try
 			{
 				var found = new List<KeyValuePair<Rect, bool>>();
@@ -576,13 +576,13 @@ namespace IxveTor
 				found.Sort(delegate(KeyValuePair<Rect, bool> a, KeyValuePair<Rect, bool> b) {
 					return a.Key.X == b.Key.X ? a.Key.Y.CompareTo(b.Key.Y) : a.Key.X.CompareTo(b.Key.X);
 				});
-				for(int i = 0; i < found.Count; i++) { list.Add(found[i].Key); if(found[i].Value) dpyNum = i; }
+				for(int i = 0; i < found.Count; i++) { list.Add(found[i].Key); if(found[i].Value) primary = i; }
 			}
 			catch {}
 			screens = list.Count;
 			var vs = VirtualScreen();
 			if(screens <= 1 || want < 0) { shown = screens <= 1 ? 1 : -1; return screens == 1 ? list[0] : vs; }
-			int idx = want == 0 ? (dpyNum >= 0 ? dpyNum : 0) : Math.Min(want, screens) - 1;
+			int idx = want == 0 ? (primary >= 0 ? primary : 0) : Math.Min(want, screens) - 1;
 			shown = idx + 1;
 			return list[idx];
 		}
