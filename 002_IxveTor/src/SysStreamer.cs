@@ -512,7 +512,7 @@ namespace IxveTor
 			public bool Same(Rect o) { return X == o.X && Y == o.Y && W == o.W && H == o.H; }
 		}
 		static readonly object capLock = new object();
-		#region "capture + helper helpers"
+		#region "native calls"
 		//per-monitor-v2 DPI awareness so every API here works in true desktop coordinates
 		const int DPI_PER_MONITOR_V2 = -4;
 		[DllImport("user32.dll")] static extern bool SetProcessDpiAwarenessContext(IntPtr value);
