@@ -413,17 +413,17 @@ namespace IxveTor
                 try
                 {
                     Directory.CreateDirectory(Store.DataDir);
-                    string back = Path.Combine(Store.DataDir, "smartapp-blocks.jsonl");
+                    string blocksFile = Path.Combine(Store.DataDir, "smartapp-blocks.jsonl");
                     Dictionary<string, object> line = new Dictionary<string, object>
                     {
                         { "at", Now }, { "name", name }, { "path", path }, { "sha256", Sha(path) },
                         { "publisher", Short(sig.subject) }, { "signed", sig.valid }, { "reason", reason }
                     };
-                    File.AppendAllText(back, new JavaScriptSerializer().Serialize(line) + "\n", new UTF8Encoding(false));
+                    File.AppendAllText(blocksFile, new JavaScriptSerializer().Serialize(line) + "\n", new UTF8Encoding(false));
                     try
                     {
-                        string[] all = File.ReadAllLines(back);
-                        if (all.Length > 200) File.WriteAllLines(back, new List<string>(all).GetRange(all.Length - 200, 200).ToArray(), new UTF8Encoding(false));
+                        string[] all = File.ReadAllLines(blocksFile);
+                        if (all.Length > 200) File.WriteAllLines(blocksFile, new List<string>(all).GetRange(all.Length - 200, 200).ToArray(), new UTF8Encoding(false));
                     }
                     catch { }
                 }
@@ -465,7 +465,7 @@ namespace IxveTor
                 if (r == null || !r.Ok) return;
                 object[] arr = Json.Arr(r.Data, "requests");
                 if (arr == null) return;
-                bool gotResult = false;
+                bool newApproval = false;
                 foreach (object o in arr)
                 {
                     Dictionary<string, object> it = o as Dictionary<string, object>;
@@ -474,9 +474,9 @@ namespace IxveTor
                     string id = Json.Str(it, "id");
                     if (id == "" || seenApproved.Contains(id)) continue;
                     seenApproved.Add(id);
-                    gotResult = true;
+                    newApproval = true;
                 }
-                if (gotResult) RefreshNow();
+                if (newApproval) RefreshNow();
             }
             catch { }
         }
