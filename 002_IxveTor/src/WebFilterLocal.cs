@@ -10,7 +10,7 @@ namespace IxveTor
     // the tray's elevated fallback (001 WinVpn.ReleaseWebFilterDnsElevated).
     internal static class WebFilterLocal
     {
-        private static Timer back;
+        private static Timer repinTimer;
         private static readonly object gate = new object();
         private static long Now { get { return (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds; } }
 
@@ -47,8 +47,8 @@ namespace IxveTor
         {
             lock (gate)
             {
-                if (back != null) back.Dispose();
-                back = new Timer(delegate { Repin(); }, null, seconds * 1000, Timeout.Infinite);
+                if (repinTimer != null) repinTimer.Dispose();
+                repinTimer = new Timer(delegate { Repin(); }, null, seconds * 1000, Timeout.Infinite);
             }
         }
 
