@@ -67,7 +67,7 @@ namespace IxveTor
                     for (int i = 0; i < procs.Length; i++)
                     {
                         System.Diagnostics.Process p = procs[i];
-                        try { string mp = p.MainModule.FileName; if (!string.IsNullOrEmpty(mp)) RememberTray(mp); } catch { }
+                        try { string exe = p.MainModule.FileName; if (!string.IsNullOrEmpty(exe)) RememberTray(exe); } catch { }
                         return true;
                     }
                 }
@@ -83,7 +83,7 @@ namespace IxveTor
             {
                 if (Running()) { seen = true; return; }
                 if (!seen || trayPath == "") return;
-                if (WTSGetSession() == uint.MaxValue) return;
+                if (ConsoleSession() == uint.MaxValue) return;
                 if (Approved()) { seen = false; return; }
                 long now = Now;
                 relaunches.RemoveAll(delegate(long t) { return now - t > 600; });
@@ -107,6 +107,6 @@ namespace IxveTor
         [DllImport("kernel32.dll")]
         private static extern uint WTSGetActiveConsoleSessionId();
 
-        private static uint WTSGetSession() { try { return WTSGetActiveConsoleSessionId(); } catch { return uint.MaxValue; } }
+        private static uint ConsoleSession() { try { return WTSGetActiveConsoleSessionId(); } catch { return uint.MaxValue; } }
     }
 }
