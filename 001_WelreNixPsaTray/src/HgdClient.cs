@@ -55,7 +55,7 @@ namespace WelreNix.PsaTray
                 // code.
                 try { h.Data = Js.DeserializeObject(js) as Dictionary<string, object>; } catch { }
             }
-            if (h.Data != null && h.Data.ContainsKey("error")) h.Error = (string)Convert.ToString(h.Data["error"]);
+            if (h.Data != null && h.Data.ContainsKey("error")) h.Error = Convert.ToString(h.Data["error"]);
             return h;
         }
         private HgdHttp Send(HttpWebRequest req, byte[] body)
@@ -121,6 +121,6 @@ namespace WelreNix.PsaTray
             }
             catch { return -1; }
         }
-        public static string Q(string s) { return Uri.EscapeDataString(s); }
+        public static string Escape(string s) { return Uri.EscapeDataString(s); }
     }
 }

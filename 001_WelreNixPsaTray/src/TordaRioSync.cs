@@ -820,7 +820,7 @@ namespace WelreNix.PsaTray
                 // The long poll asks the server to wait 25 seconds, and the request times out
                 // after 40, so the server's wait ends first.
                 long since = st.Seq;   // a reset of Seq while this poll waits (unlock, restore, 409) must outlive its reply
-                var hr = client.Get("/v1/libs/" + HgdClient.Q(st.Id) + "/changes?since=" + since + "&wait=25&limit=500", 40000);
+                var hr = client.Get("/v1/libs/" + HgdClient.Escape(st.Id) + "/changes?since=" + since + "&wait=25&limit=500", 40000);
                 if (!hr.Ok)
                 {
                     // A 401 refreshes the session token before the retry.
@@ -1061,7 +1061,7 @@ namespace WelreNix.PsaTray
         private static bool UpdateHydrated(HgdLibState st, string path, string full, long size, long mtime, string hash)
         {
             // Fewest bytes: fetch only the changed chunks and splice local ones in place.
-            var cr = client.Get("/v1/libs/" + HgdClient.Q(st.Id) + "/chunks?path=" + HgdClient.Q(path), 60000);
+            var cr = client.Get("/v1/libs/" + HgdClient.Escape(st.Id) + "/chunks?path=" + HgdClient.Escape(path), 60000);
             if (!cr.Ok) return false;
             // The pin state is read before the file is replaced.
             bool wasPinned = CfApi.Pinned(full);
@@ -1278,7 +1278,7 @@ namespace WelreNix.PsaTray
             {
                 if (!st.Files.ContainsKey(rel))
                 {
-                    var r = client.PostJson("/v1/libs/" + HgdClient.Q(st.Id) + "/mkdir", new Dictionary<string, object> { { "path", rel } });
+                    var r = client.PostJson("/v1/libs/" + HgdClient.Escape(st.Id) + "/mkdir", new Dictionary<string, object> { { "path", rel } });
                     // The folder's entries are queued too, so a folder copied in whole also has
                     // its contents uploaded.
                     if (r.Ok) { st.Files[rel] = new HgdLocal { Path = rel, Kind = "d" }; MarkInSync(item, true); foreach (var c in Directory.EnumerateFileSystemEntries(item)) changed.Add(c); }
@@ -1300,7 +1300,7 @@ namespace WelreNix.PsaTray
             // ignored.
             if (st.Files.TryGetValue(rel, out var was))
             {
-                var r = client.PostJson("/v1/libs/" + HgdClient.Q(st.Id) + "/delete", new Dictionary<string, object> { { "path", rel } });
+                var r = client.PostJson("/v1/libs/" + HgdClient.Escape(st.Id) + "/delete", new Dictionary<string, object> { { "path", rel } });
                 if (r.Ok) { st.Files.Remove(rel); foreach (var k in st.Files.Keys.Where(k => k.StartsWith(rel + "/", StringComparison.OrdinalIgnoreCase)).ToList()) st.Files.Remove(k); }
                 // any other reply: the next pull reconciles either way (gone
                 // on the server -> we recreate it, still here -> it comes back)
@@ -1321,7 +1321,7 @@ namespace WelreNix.PsaTray
                 {
                     if (a.Files.ContainsKey(ra))
                     {
-                        var r = client.PostJson("/v1/libs/" + HgdClient.Q(a.Id) + "/move", new Dictionary<string, object> { { "from", ra }, { "to", rb } });
+                        var r = client.PostJson("/v1/libs/" + HgdClient.Escape(a.Id) + "/move", new Dictionary<string, object> { { "from", ra }, { "to", rb } });
                         if (r.Ok)
                         {
                             // Re-keys the item and everything below it; e.g. renaming "a/b" to
@@ -1365,7 +1365,7 @@ namespace WelreNix.PsaTray
                 { "hash", hash }, { "base", known != null ? known.Ver : 0L },
                 { "chunks", chunks.Select(c => new Dictionary<string, object> { { "h", c.Hash }, { "n", c.Length } }).ToArray() }
             };
-            var hr = client.PostJson("/v1/libs/" + HgdClient.Q(st.Id) + "/upload", body);
+            var hr = client.PostJson("/v1/libs/" + HgdClient.Escape(st.Id) + "/upload", body);
             if (hr.Status == 409 && hr.Error == "conflict")
             {
                 var conflict = ConflictName(full);
@@ -1400,12 +1400,12 @@ namespace WelreNix.PsaTray
                         fs.Seek(c.Offset, SeekOrigin.Begin);
                         int got = 0, n;
                         while (got < c.Length && (n = fs.Read(bytes, got, c.Length - got)) > 0) got += n;
-                        if (!client.PutBytes("/v1/uploads/" + HgdClient.Q(id) + "/" + c.Hash, bytes, 0, c.Length).Ok)
+                        if (!client.PutBytes("/v1/uploads/" + HgdClient.Escape(id) + "/" + c.Hash, bytes, 0, c.Length).Ok)
                         { changed.Add(full); return; }
                         sent.Add(c.Hash);
                     }
                 }
-                var done = client.PostJson("/v1/uploads/" + HgdClient.Q(id) + "/commit", new Dictionary<string, object>());
+                var done = client.PostJson("/v1/uploads/" + HgdClient.Escape(id) + "/commit", new Dictionary<string, object>());
                 if (done.Status == 423) { Frozen(done.Error); return; }
                 if (!done.Ok) { changed.Add(full); return; }
                 var entry = done.Data["entry"] as Dictionary<string, object>;
