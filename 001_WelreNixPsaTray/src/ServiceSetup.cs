@@ -50,7 +50,7 @@ namespace WelreNix.PsaTray
             if (!Installed()) return false;
             // Versions compare part by part, so an installed 1.35.9 is behind 1.35.96 because 9 <
             // 96. "" or "?" throws, so it counts as not behind.
-            try { Version mine = new Version(Version()), mult = new Version("1.35.96"); return mine < mult; }
+            try { Version mine = new Version(Version()), shipped = new Version(Brand.Version); return mine < shipped; }
             catch { return false; }
         }
 

@@ -85,7 +85,7 @@ namespace WelreNix.PsaTray
             body["name"] = Environment.MachineName;
             body["platform"] = "windows";
             body["os"] = OsName();
-            body["agent_version"] = "1.35.96";
+            body["agent_version"] = Brand.Version;
             if (stdCount >= 0) body["standing_admins"] = stdCount;
             ApiResult r = Api.Post(Server(), "/telrezo/agent/checkin", body, null, 30000);
             if (r == null || r.Status != 200 || r.Data == null || !Json.Bool(r.Data, "ok", false))
@@ -444,7 +444,7 @@ namespace WelreNix.PsaTray
                 menu.Items.Add(Item("Open my portal…", delegate(object s, EventArgs e) { try { Process.Start(Telrezo.Server() + "/telrezo/app"); } catch { } }));
             }
             menu.Items.Add(new ToolStripSeparator());
-            menu.Items.Add(Disabled(company + "  1.35.96"));
+            menu.Items.Add(Disabled(company + "  " + Brand.Version));
         }
 
         ToolStripMenuItem Header(string title)

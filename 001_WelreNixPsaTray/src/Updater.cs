@@ -156,7 +156,7 @@ namespace WelreNix.PsaTray
                 var req = (HttpWebRequest)WebRequest.Create(url);
                 // Redirects are off, and only a 200 is accepted, so a redirect ends the download
                 // with null.
-                req.Method = "GET"; req.UserAgent = "HG-PSA-Tray/1.35.96"; req.Timeout = 120000; req.ReadWriteTimeout = 120000; req.AllowAutoRedirect = false;
+                req.Method = "GET"; req.UserAgent = "HG-PSA-Tray/" + Brand.Version; req.Timeout = 120000; req.ReadWriteTimeout = 120000; req.AllowAutoRedirect = false;
                 using (var resp = (HttpWebResponse)req.GetResponse())
                 {
                     if (resp.StatusCode != HttpStatusCode.OK) return null;

@@ -518,7 +518,7 @@ namespace WelreNix.PsaTray
             try
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                using (WebClient wc = new WebClient()) { wc.Headers.Add("User-Agent", "HG-PSA-Tray/1.35.96"); wc.DownloadFile(url, path); }
+                using (WebClient wc = new WebClient()) { wc.Headers.Add("User-Agent", "HG-PSA-Tray/" + Brand.Version); wc.DownloadFile(url, path); }
                 return File.Exists(path) && new FileInfo(path).Length > 0;
             }
             catch { try { File.Delete(path); } catch { } return false; }
