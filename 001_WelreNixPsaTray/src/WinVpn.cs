@@ -64,7 +64,7 @@ namespace WelreNix.PsaTray
         public static string Name { get { lock (gate) { return profileName; } } }
         public static bool SnoozeUntilReboot { get { return snoozeReboot; } }
         public static DateTime SnoozeEndsAt { get { return snoozeUntil; } }
-        private const string HashKey = @"Software\WelreNix\HGVPN";
+        private const string VpnKey = @"Software\WelreNix\HGVPN";
 
         public static string State()
         {
@@ -106,7 +106,7 @@ namespace WelreNix.PsaTray
         /// GetTickCount64 gives milliseconds since boot.
         /// </summary>
         private static DateTime BootTime()
-        { try { return DateTime.Now - TimeSpan.FromMilliseconds((double)GetTickCount64()); } catch { return DateTime.MinValue; } }
+        { try { return DateTime.Now - TimeSpan.FromMilliseconds(GetTickCount64()); } catch { return DateTime.MinValue; } }
 
         /// <summary>
         /// Start times persist in HKCU so the uptime survives a tray restart. A stored time from
@@ -134,7 +134,7 @@ namespace WelreNix.PsaTray
         {
             try
             {
-                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(HashKey, false))
+                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(VpnKey, false))
                 {
                     string s = k != null ? k.GetValue("ConnectedSince") as string : null;
                     long ticks;
@@ -145,7 +145,7 @@ namespace WelreNix.PsaTray
 
         private static void StoreSince(DateTime when)
         {
-            try { using (RegistryKey k = Registry.CurrentUser.CreateSubKey(HashKey)) if (k != null) k.SetValue("ConnectedSince", when == DateTime.MinValue ? "0" : when.Ticks.ToString()); } catch { }
+            try { using (RegistryKey k = Registry.CurrentUser.CreateSubKey(VpnKey)) if (k != null) k.SetValue("ConnectedSince", when == DateTime.MinValue ? "0" : when.Ticks.ToString()); } catch { }
         }
 
         /// <summary>
@@ -178,11 +178,11 @@ namespace WelreNix.PsaTray
                     ApiResult r = Api.Post(server, "/oblenia/agent/vpn", new Dictionary<string, object>(), key);
                     if (r != null && r.Ok)
                     {
-                        bool a = Json.Bool(r.Data, "assigned", false);
+                        bool nowAssigned = Json.Bool(r.Data, "assigned", false);
                         lock (gate)
                         {
-                            assigned = a;
-                            if (a)
+                            assigned = nowAssigned;
+                            if (nowAssigned)
                             {
                                 profileName = Json.Str(r.Data, "name");
                                 // Any type other than "openvpn" is treated as WireGuard.
@@ -196,7 +196,7 @@ namespace WelreNix.PsaTray
                         // When the server withdraws the assignment, the tunnel is stopped and
                         // removed through the service. The stored hash is cleared only if the
                         // teardown succeeds; otherwise manual start is re-applied.
-                        if (!a)
+                        if (!nowAssigned)
                         {
                             try
                             {
@@ -298,9 +298,9 @@ namespace WelreNix.PsaTray
 
         public static bool Connect(string server, string key, out string msg)
         {
-            bool a; bool wg; string cfg;
-            lock (gate) { a = assigned; wg = profileType != "openvpn"; cfg = configText; }
-            if (!a) { msg = "No VPN is assigned to this PC."; return false; }
+            bool isAssigned; bool wg; string cfg;
+            lock (gate) { isAssigned = assigned; wg = profileType != "openvpn"; cfg = configText; }
+            if (!isAssigned) { msg = "No VPN is assigned to this PC."; return false; }
 
             CancelSnooze();
             // The config counts as changed when the service is missing or the stored hash differs.
@@ -553,7 +553,7 @@ namespace WelreNix.PsaTray
             // and leaves read access for SYSTEM and Administrators only. An existing tunnel
             // service is uninstalled before reinstalling. The hgwait loop retries for roughly 15 s
             // because the new service may not accept "start= demand" right away.
-            bool cancelled = RunElevated(
+            bool batchOk = RunElevated(
                 installMsi +
                 "if not exist \"" + confDir + "\" mkdir \"" + confDir + "\"\r\n" +
                 "if exist \"" + confDst + "\" del /f /q \"" + confDst + "\"\r\n" +
@@ -591,7 +591,7 @@ namespace WelreNix.PsaTray
                 msg = "VPN connected.";
                 return true;
             }
-            msg = cancelled ? "The VPN could not start — check the profile in HG RMM, or contact WelreNix." : "VPN setup was cancelled or blocked.";
+            msg = batchOk ? "The VPN could not start — check the profile in HG RMM, or contact WelreNix." : "VPN setup was cancelled or blocked.";
             return false;
         }
 
@@ -609,7 +609,7 @@ namespace WelreNix.PsaTray
             string dst = Path.Combine(autoDir, OvpnConfigName);
             // The profile is copied into OpenVPN's config-auto folder under OvpnConfigName, then
             // the service is set to demand start and started.
-            bool cancelled = RunElevated(
+            bool batchOk = RunElevated(
                 "if not exist \"" + autoDir + "\" mkdir \"" + autoDir + "\"\r\n" +
                 "copy /y \"" + src + "\" \"" + dst + "\"\r\n" +
                 "sc.exe config \"" + OvpnService + "\" start= demand\r\n" +
@@ -628,7 +628,7 @@ namespace WelreNix.PsaTray
                 msg = "VPN connected.";
                 return true;
             }
-            msg = cancelled ? "The VPN could not start — check the profile, or contact WelreNix." : "VPN setup was cancelled or blocked.";
+            msg = batchOk ? "The VPN could not start — check the profile, or contact WelreNix." : "VPN setup was cancelled or blocked.";
             return false;
         }
 
@@ -756,7 +756,7 @@ namespace WelreNix.PsaTray
         {
             try
             {
-                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(HashKey, false))
+                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(VpnKey, false))
                     return k == null ? "" : (k.GetValue("ConfigHash") as string ?? "");
             }
             catch { return ""; }
@@ -764,7 +764,7 @@ namespace WelreNix.PsaTray
 
         private static void StoreHash(string hash)
         {
-            try { using (RegistryKey k = Registry.CurrentUser.CreateSubKey(HashKey)) if (k != null) k.SetValue("ConfigHash", hash ?? ""); } catch { }
+            try { using (RegistryKey k = Registry.CurrentUser.CreateSubKey(VpnKey)) if (k != null) k.SetValue("ConfigHash", hash ?? ""); } catch { }
         }
 
         private static string lastServer = "";
