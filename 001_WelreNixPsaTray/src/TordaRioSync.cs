@@ -383,9 +383,9 @@ namespace WelreNix.PsaTray
             cancelCb = OnCancelFetch;
             var cbs = new[]
             {
-                new CfApi.CF_CALLBACK_REGISTRATION { Type = 0u, Callback = Marshal.GetFunctionPointerForDelegate(fetchCb) },          // fetch data
-                new CfApi.CF_CALLBACK_REGISTRATION { Type = 2u, Callback = Marshal.GetFunctionPointerForDelegate(cancelCb) },         // cancel fetch data
-                new CfApi.CF_CALLBACK_REGISTRATION { Type = uint.MaxValue, Callback = IntPtr.Zero },                                 // end of table
+                new CfApi.CF_CALLBACK_REGISTRATION { Type = CfApi.CF_CALLBACK_TYPE_FETCH_DATA, Callback = Marshal.GetFunctionPointerForDelegate(fetchCb) },          // fetch data
+                new CfApi.CF_CALLBACK_REGISTRATION { Type = CfApi.CF_CALLBACK_TYPE_CANCEL_FETCH_DATA, Callback = Marshal.GetFunctionPointerForDelegate(cancelCb) },         // cancel fetch data
+                new CfApi.CF_CALLBACK_REGISTRATION { Type = CfApi.CF_CALLBACK_TYPE_NONE, Callback = IntPtr.Zero },                                 // end of table
             };
             long key;
             int rc = CfApi.CfConnectSyncRoot(Root, cbs, IntPtr.Zero, 4u /* require full file path */, out key);
@@ -748,7 +748,7 @@ namespace WelreNix.PsaTray
             // The library's own top-level folder always yields false, like any path outside Root,
             // so neither uploads nor hydration ever treat that folder as a library item; only
             // paths below it get a library-relative path.
-            if (lib == null || bs < 0) return lib != null && bs < 0 && false;   // the folder itself, not its contents
+            if (lib == null || bs < 0) return false;   // the folder itself, not its contents
             rel = r.Substring(bs + 1).Replace('\\', '/');
             return rel.Length > 0;
         }
@@ -1103,7 +1103,7 @@ namespace WelreNix.PsaTray
                 }
                 // The rebuilt file must hash to the server's value, or the temporary file is
                 // discarded and the original stays untouched.
-                if (ok) { sha.TransformFinalBlock(new byte[0], 0, 0); ok = ok && TordaRio.HgdChunker.Hex(sha.Hash) == hash; }
+                if (ok) { sha.TransformFinalBlock(new byte[0], 0, 0); ok = TordaRio.HgdChunker.Hex(sha.Hash) == hash; }
             }
             if (!ok) { try { File.Delete(tmp); } catch { } return false; }
             try
@@ -1311,31 +1311,31 @@ namespace WelreNix.PsaTray
         private static void HandleRename(string from, string to)
         {
             if (Suppressed(from) || Suppressed(to)) return;
-            HgdLibState a, b; string ra, rb;
-            bool wa = Where(from, out a, out ra), wb = Where(to, out b, out rb);
+            HgdLibState fromLib, toLib; string fromRel, toRel;
+            bool fromInLib = Where(from, out fromLib, out fromRel), toInLib = Where(to, out toLib, out toRel);
             // A server move is used only within one writable library, and only for an item it
             // already knows. Everything else falls back to separate remove and create events.
-            if (wa && wb && a == b && a.Perm == "rw")
+            if (fromInLib && toInLib && fromLib == toLib && fromLib.Perm == "rw")
             {
-                lock (a)
+                lock (fromLib)
                 {
-                    if (a.Files.ContainsKey(ra))
+                    if (fromLib.Files.ContainsKey(fromRel))
                     {
-                        var r = client.PostJson("/v1/libs/" + HgdClient.Escape(a.Id) + "/move", new Dictionary<string, object> { { "from", ra }, { "to", rb } });
+                        var r = client.PostJson("/v1/libs/" + HgdClient.Escape(fromLib.Id) + "/move", new Dictionary<string, object> { { "from", fromRel }, { "to", toRel } });
                         if (r.Ok)
                         {
                             // Re-keys the item and everything below it; e.g. renaming "a/b" to
                             // "c/b" turns "a/b/x.txt" into "c/b/x.txt".
-                            foreach (var k in a.Files.Keys.Where(k => k.Equals(ra, StringComparison.OrdinalIgnoreCase) || k.StartsWith(ra + "/", StringComparison.OrdinalIgnoreCase)).ToList())
-                            { var v = a.Files[k]; a.Files.Remove(k); v.Path = rb + k.Substring(ra.Length); a.Files[v.Path] = v; }
+                            foreach (var k in fromLib.Files.Keys.Where(k => k.Equals(fromRel, StringComparison.OrdinalIgnoreCase) || k.StartsWith(fromRel + "/", StringComparison.OrdinalIgnoreCase)).ToList())
+                            { var v = fromLib.Files[k]; fromLib.Files.Remove(k); v.Path = toRel + k.Substring(fromRel.Length); fromLib.Files[v.Path] = v; }
                             return;
                         }
                         if (r.Status == 423) { Frozen(r.Error); return; }
                     }
                 }
             }
-            if (wa) changed.Add(from);   // the remove side, or a cross-library/cross-root move
-            if (wb) changed.Add(to);     // the create side
+            if (fromInLib) changed.Add(from);   // the remove side, or a cross-library/cross-root move
+            if (toInLib) changed.Add(to);     // the create side
         }
 
         private static void Upload(HgdLibState st, string rel, string full, HgdLocal known)
