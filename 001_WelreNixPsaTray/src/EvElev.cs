@@ -93,13 +93,13 @@ namespace WelreNix.PsaTray
         // Live mode arms the credential prompt: a standard user's elevation then always shows the
         // UAC credential prompt (ConsentPromptBehaviorUser 1) that the watcher holds to the server's
         // decision, where a policy of 0 would refuse it unseen. The value it replaced is kept beside
-        // DeviceKey so DisarmCredProvider puts it back, also after a crash.
+        // DeviceKey so Disarm puts it back, also after a crash.
         public static void SetMode(string m)
         {
             m = m == "live" ? "live" : "learn";
             if (m == mode) return;
             mode = m;
-            if (m == "live") Arm(); else DisarmCredProvider();
+            if (m == "live") Arm(); else Disarm();
         }
 
         static void Arm()
@@ -117,7 +117,7 @@ namespace WelreNix.PsaTray
             catch { }
         }
 
-        public static void DisarmCredProvider()
+        public static void Disarm()
         {
             try
             {

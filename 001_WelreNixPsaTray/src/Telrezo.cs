@@ -59,12 +59,12 @@ namespace WelreNix.PsaTray
                     if (k == null) return Environment.MachineName;
                     string v = k.GetValue("DeviceKey") as string;
                     if (!string.IsNullOrEmpty(v)) return v;
-                    string g = "";
+                    string machineGuid = "";
                     try { using (RegistryKey c = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Cryptography"))
-                          { if (c != null) g = c.GetValue("MachineGuid") as string; } } catch { }
-                    string nv = string.IsNullOrEmpty(g) ? Guid.NewGuid().ToString() : g;
-                    k.SetValue("DeviceKey", nv);
-                    return nv;
+                          { if (c != null) machineGuid = c.GetValue("MachineGuid") as string; } } catch { }
+                    string newKey = string.IsNullOrEmpty(machineGuid) ? Guid.NewGuid().ToString() : machineGuid;
+                    k.SetValue("DeviceKey", newKey);
+                    return newKey;
                 }
             }
             catch { }
@@ -75,18 +75,18 @@ namespace WelreNix.PsaTray
         public static State CheckIn()
         {
             State st = new State();
-            string sec = Token();
-            if (sec.Length == 0) { st.error = "Not set up yet"; return st; }
-            int stdCount = -1;
-            try { stdCount = EvElev.StandingAdminCount(); } catch { }
+            string token = Token();
+            if (token.Length == 0) { st.error = "Not set up yet"; return st; }
+            int standingAdmins = -1;
+            try { standingAdmins = EvElev.StandingAdminCount(); } catch { }
             Dictionary<string, object> body = new Dictionary<string, object>();
-            body["token"] = sec;
+            body["token"] = token;
             body["machine_uid"] = DeviceKey();
             body["name"] = Environment.MachineName;
             body["platform"] = "windows";
             body["os"] = OsName();
             body["agent_version"] = Brand.Version;
-            if (stdCount >= 0) body["standing_admins"] = stdCount;
+            if (standingAdmins >= 0) body["standing_admins"] = standingAdmins;
             ApiResult r = Api.Post(Server(), "/telrezo/agent/checkin", body, null, 30000);
             if (r == null || r.Status != 200 || r.Data == null || !Json.Bool(r.Data, "ok", false))
             {
@@ -99,13 +99,13 @@ namespace WelreNix.PsaTray
             if (st.mode.Length == 0) st.mode = "learn";
             st.enforce = Json.Bool(r.Data, "enforce", false);
             st.pending = Json.Int(r.Data, "pending");
-            int sec2 = Json.Int(r.Data, "poll_seconds");
-            st.pollSeconds = Math.Max(20, Math.Min(600, sec2 <= 0 ? 60 : sec2));
-            Dictionary<string, object> sa = Json.Obj(r.Data, "strip_admin");
-            if (sa != null && Json.Bool(sa, "enabled", false))
+            int pollSecs = Json.Int(r.Data, "poll_seconds");
+            st.pollSeconds = Math.Max(20, Math.Min(600, pollSecs <= 0 ? 60 : pollSecs));
+            Dictionary<string, object> stripAdmin = Json.Obj(r.Data, "strip_admin");
+            if (stripAdmin != null && Json.Bool(stripAdmin, "enabled", false))
             {
                 st.stripEnabled = true;
-                object[] keep = Json.Arr(sa, "keep");
+                object[] keep = Json.Arr(stripAdmin, "keep");
                 if (keep != null) foreach (object kv in keep) { string s = ((kv ?? "").ToString()).Trim(); if (s.Length > 0) st.keep.Add(s); }
             }
             return st;
@@ -260,7 +260,7 @@ namespace WelreNix.PsaTray
                 catch { }
                 for (int i = 0; i < 20 && !_stop; i++) Thread.Sleep(250);
             }
-            try { EvElev.DisarmCredProvider(); } catch { }
+            try { EvElev.Disarm(); } catch { }
         }
 
         static void MakeDirUsersWritable(string dir)
