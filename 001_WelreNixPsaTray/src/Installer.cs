@@ -40,17 +40,17 @@ namespace WelreNix.PsaTray
         {
             // The Explorer verb and the service install are handled before the preview check, so
             // they work from any copy.
-            int av = Array.IndexOf(args, "--request-admin");
-            if (av >= 0)
-            { AdminRequest.RequestFromShell(av + 1 < args.Length ? args[av + 1] : ""); return true; }
+            int adminAt = Array.IndexOf(args, "--request-admin");
+            if (adminAt >= 0)
+            { AdminRequest.RequestFromShell(adminAt + 1 < args.Length ? args[adminAt + 1] : ""); return true; }
 
-            int reqAt = Array.IndexOf(args, "--install-service");
-            if (reqAt >= 0)
+            int serviceAt = Array.IndexOf(args, "--install-service");
+            if (serviceAt >= 0)
             {
-                string server = reqAt + 1 < args.Length ? args[reqAt + 1] : "";
+                string server = serviceAt + 1 < args.Length ? args[serviceAt + 1] : "";
                 // The code may be missing. InstallHere passes it on only when it is 32 lower-case
                 // hex characters.
-                string code = reqAt + 2 < args.Length ? args[reqAt + 2] : "";
+                string code = serviceAt + 2 < args.Length ? args[serviceAt + 2] : "";
                 // The non-elevated ServiceSetup.Install waits for this process and reads this exit
                 // code: 0 ok, 1 failed, 3 no embedded service, 4 timed out, 5 not elevated.
                 Environment.ExitCode = ServiceSetup.InstallHere(server, code);
