@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 namespace WelreNix.PsaTray
 {
-    /// <summary>Modern Box v3.
+    /// <summary>
     /// Rich, guided messages (flat shell, drop shadow, rounded corners, orange
     /// accent). The head line is LARGE + BOLD and the BODY scrolls for long
     /// messages. TrayTheme-aware.</summary>

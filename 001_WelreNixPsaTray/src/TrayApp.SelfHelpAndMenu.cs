@@ -380,7 +380,7 @@ namespace WelreNix.PsaTray
 			});
 		}
 
-		// ----- Fix (rest): reconnect network drives -----
+		// ----- Reconnect network drives -----
 		void ReconnectDrives()
 		{
 			ThreadPool.QueueUserWorkItem(delegate
@@ -437,7 +437,7 @@ namespace WelreNix.PsaTray
 			});
 		}
 
-		// ----- Fix (rest): clear the Microsoft Store cache (wsreset) -----
+		// ----- Clear the Microsoft Store cache (wsreset) -----
 		void ClearStoreCache()
 		{
 			ThreadPool.QueueUserWorkItem(delegate

@@ -460,7 +460,7 @@ namespace WelreNix.PsaTray
             });
         }
 
-        // Fix 1 — Rebuild the Windows Search index (fixes Start/Explorer search failing). Needs
+        // Rebuild the Windows Search index (fixes Start/Explorer search failing). Needs
         // admin (a UAC prompt), so it's a single PowerShell step the user approves.
         private void FixSearch()
         {
@@ -495,7 +495,7 @@ namespace WelreNix.PsaTray
             });
         }
 
-        // Fix 2 — Reset OneDrive (its own standard reset, then it starts again). No admin needed.
+        // Reset OneDrive (its own standard reset, then it starts again). No admin needed.
         private void ResetOneDrive()
         {
             if (!Confirm("Reset OneDrive? This runs OneDrive's built-in reset and starts it again — the usual fix for sync that's stuck. Your files in OneDrive are safe; it just re-checks them.")) return;
@@ -527,7 +527,7 @@ namespace WelreNix.PsaTray
             });
         }
 
-        // Fix 3 — Fix audio / mic / camera for calls (restart the audio + frame-server services).
+        // Fix audio / mic / camera for calls (restart the audio + frame-server services).
         private void FixAudioCalls()
         {
             if (!Confirm("Restart the PC's audio and camera services? This fixes a mic, speaker or webcam that's stopped working in calls. Close your call app first. You'll be asked to allow it (administrator).")) return;
@@ -555,7 +555,7 @@ namespace WelreNix.PsaTray
             });
         }
 
-        // Fix 4 — Clear a stuck print job (restart the print spooler and clear its queue).
+        // Clear a stuck print job (restart the print spooler and clear its queue).
         private void FixPrinters()
         {
             if (!Confirm("Clear any stuck print jobs? This restarts the Windows print service so new documents can print — it won't remove your printers. You'll be asked to allow it (administrator).")) return;
