@@ -64,8 +64,8 @@ namespace WelreNix.PsaTray
             bool err = icon == MessageBoxIcon.Hand || icon == MessageBoxIcon.Error || icon == MessageBoxIcon.Stop;
             bool warn = icon == MessageBoxIcon.Warning || icon == MessageBoxIcon.Exclamation;
             bool ask = icon == MessageBoxIcon.Question;
-            accent = err ? Color.FromArgb(214, 40, 40)
-                    : (warn ? Color.FromArgb(230, 140, 20)
+            accent = err ? Brand.Red
+                    : (warn ? Brand.Amber
                     : TrayTheme.Accent);
 
             Text = caption;

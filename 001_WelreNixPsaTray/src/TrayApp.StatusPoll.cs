@@ -183,13 +183,13 @@ namespace WelreNix.PsaTray
         private void AddNotifyMenu(ToolStripItemCollection it)
         {
             ToolStripMenuItem notify = Item("Notifications: " + NotifyGate.Describe(), null);
-            if (NotifyGate.Mode != 0)
+            if (NotifyGate.Mode != NotifyGate.All)
                 notify.Font = new Font(menu.Font, FontStyle.Bold);
 
-            ToolStripMenuItem all = Item("All notifications", delegate { NotifyGate.Set(0, 0); RebuildSoon(); });
-            all.Checked = NotifyGate.Mode == 0;
-            ToolStripMenuItem crit = Item("Critical only", delegate { NotifyGate.Set(1, 0); RebuildSoon(); });
-            crit.Checked = NotifyGate.Mode == 1;
+            ToolStripMenuItem all = Item("All notifications", delegate { NotifyGate.Set(NotifyGate.All, 0); RebuildSoon(); });
+            all.Checked = NotifyGate.Mode == NotifyGate.All;
+            ToolStripMenuItem crit = Item("Critical only", delegate { NotifyGate.Set(NotifyGate.Critical, 0); RebuildSoon(); });
+            crit.Checked = NotifyGate.Mode == NotifyGate.Critical;
 
             notify.DropDownItems.Add(all);
             notify.DropDownItems.Add(crit);
@@ -201,13 +201,13 @@ namespace WelreNix.PsaTray
             DateTime tmr = DateTime.Today.AddDays(1).AddHours(8);
             long untilTomorrow = new DateTimeOffset(tmr).ToUnixTimeSeconds();
 
-            ToolStripMenuItem s1 = Item("Off for 1 hour", delegate { NotifyGate.Set(2, now + 3600); RebuildSoon(); });
-            ToolStripMenuItem s2 = Item("Off for 4 hours", delegate { NotifyGate.Set(2, now + 14400); RebuildSoon(); });
-            ToolStripMenuItem s3 = Item("Off until tomorrow (8:00)", delegate { NotifyGate.Set(2, untilTomorrow); RebuildSoon(); });
-            ToolStripMenuItem s4 = Item("Off until I turn them back on", delegate { NotifyGate.Set(2, 0); RebuildSoon(); });
+            ToolStripMenuItem s1 = Item("Off for 1 hour", delegate { NotifyGate.Set(NotifyGate.Off, now + 3600); RebuildSoon(); });
+            ToolStripMenuItem s2 = Item("Off for 4 hours", delegate { NotifyGate.Set(NotifyGate.Off, now + 14400); RebuildSoon(); });
+            ToolStripMenuItem s3 = Item("Off until tomorrow (8:00)", delegate { NotifyGate.Set(NotifyGate.Off, untilTomorrow); RebuildSoon(); });
+            ToolStripMenuItem s4 = Item("Off until I turn them back on", delegate { NotifyGate.Set(NotifyGate.Off, 0); RebuildSoon(); });
             // Only the open-ended silence gets a check. The timed ones show through the
             // Notifications label.
-            s4.Checked = NotifyGate.Mode == 2 && NotifyGate.OffUntil == 0;
+            s4.Checked = NotifyGate.Mode == NotifyGate.Off && NotifyGate.OffUntil == 0;
 
             notify.DropDownItems.Add(s1);
             notify.DropDownItems.Add(s2);
@@ -291,7 +291,7 @@ namespace WelreNix.PsaTray
         {
             // An empty hash means there is nothing to verify the download against, so nothing is
             // started.
-            if (Updater.Busy || !Newer(latestVersion, "1.35.96") || latestSha == "") return;
+            if (Updater.Busy || !Newer(latestVersion, Brand.Version) || latestSha == "") return;
             string server = settings.Server;
             // Copied now so the thread installs exactly what was checked, even if a later poll
             // changes the fields.
@@ -770,7 +770,7 @@ namespace WelreNix.PsaTray
             // Updates only on its own when the server pins a hash, the version is newer than this
             // build, the hash is not the running build, and the updater says an automatic run is
             // due.
-            if (mayUpdate && latestSha != "" && Newer(latestVersion, "1.35.96") && !Updater.IsRunningBuild(latestSha) && Updater.DueForAuto())
+            if (mayUpdate && latestSha != "" && Newer(latestVersion, Brand.Version) && !Updater.IsRunningBuild(latestSha) && Updater.DueForAuto())
                 StartUpdate(false);
             tickets = Json.Arr(data, "tickets") ?? new object[0];
             chats = Json.Arr(data, "chats") ?? new object[0];
