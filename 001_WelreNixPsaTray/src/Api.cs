@@ -33,8 +33,7 @@ namespace WelreNix.PsaTray
                 t = "https://" + t;
             Uri u;
             if (!Uri.TryCreate(t, UriKind.Absolute, out u)) return null;
-            bool loopback = u.IsLoopback;
-            if (u.Scheme != Uri.UriSchemeHttps && !(u.Scheme == Uri.UriSchemeHttp && loopback)) return null;
+            if (u.Scheme != Uri.UriSchemeHttps && !(u.Scheme == Uri.UriSchemeHttp && u.IsLoopback)) return null;
             // Only scheme, host and port are kept, so a typed path or query is dropped.
             return u.GetLeftPart(UriPartial.Authority);
         }

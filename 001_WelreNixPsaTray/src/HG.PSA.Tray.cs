@@ -194,11 +194,10 @@ namespace WelreNix.PsaTray
             int top = 20;
             int titleY = top;
             int gap = 8;
-            int bodyH2 = bodyH;
             int btnH = 34;
             // With the minimum heights of 26 and 54 this gives 20 + 26 + 8 + 54 + 16 = 124, so the
             // client height is 124 + 34 + 16 = 174.
-            int btnY = titleY + titleH + gap + bodyH2 + 16;
+            int btnY = titleY + titleH + gap + bodyH + 16;
             ClientSize = new Size(500, btnY + btnH + 16);
 
             Color pink = Brand.Pink;
@@ -223,18 +222,18 @@ namespace WelreNix.PsaTray
             sub.BorderStyle = BorderStyle.None;
             sub.BackColor = Color.White;
             sub.Location = new Point(pad, titleY + titleH + gap);
-            sub.Size = new Size(w, bodyH2);
+            sub.Size = new Size(w, bodyH);
             sub.TabStop = false;
 
-            int cancelW = Math.Max(120, TextRenderer.MeasureText("Sign in now", bodyFont).Width + 44);
+            int signInW = Math.Max(120, TextRenderer.MeasureText("Sign in now", bodyFont).Width + 44);
             int laterW = Math.Max(90, TextRenderer.MeasureText("Later", bodyFont).Width + 44);
 
             Button answer = new Button();
             answer.Text = "Sign in now";
             // The sign-in button sits 22 pixels in from the right edge, and Later sits 10 pixels
             // to its left.
-            answer.Location = new Point(500 - 22 - cancelW, btnY);
-            answer.Size = new Size(cancelW, btnH);
+            answer.Location = new Point(500 - 22 - signInW, btnY);
+            answer.Size = new Size(signInW, btnH);
             answer.FlatStyle = FlatStyle.Flat;
             answer.BackColor = pink;
             answer.ForeColor = Color.White;
@@ -242,7 +241,7 @@ namespace WelreNix.PsaTray
 
             Button later = new Button();
             later.Text = "Later";
-            later.Location = new Point(500 - 22 - cancelW - 10 - laterW, btnY);
+            later.Location = new Point(500 - 22 - signInW - 10 - laterW, btnY);
             later.Size = new Size(laterW, btnH);
             later.FlatStyle = FlatStyle.Flat;
             later.BackColor = Color.White;

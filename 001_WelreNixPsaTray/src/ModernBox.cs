@@ -185,7 +185,7 @@ namespace WelreNix.PsaTray
             int defIndex = def == MessageBoxDefaultButton.Button2 ? 1 : (def == MessageBoxDefaultButton.Button3 ? 2 : 0);
             if (defIndex >= labels.Count) defIndex = 0;
 
-            int bh = Brand.S(36), right2 = w - right, cx = right2;
+            int bh = Brand.S(36), cx = w - right;
             var buttonsArr = new Button[labels.Count];
             // Buttons are laid out from the last one leftwards, so the set is right-aligned. Each
             // is at least S(92) wide or its text plus S(36), with S(8) between.
@@ -202,16 +202,16 @@ namespace WelreNix.PsaTray
                 buttonsArr[i] = b; Controls.Add(b);
                 ModernUi.RoundButton(b);
             }
-            AcceptButton = (IButtonControl)buttonsArr[defIndex];
+            AcceptButton = buttonsArr[defIndex];
             // Esc maps to Cancel or No. With YesNoCancel the later Cancel wins; AbortRetryIgnore
             // maps nothing.
             foreach (var kv in labels)
             {
                 if (kv.Value == DialogResult.Cancel || kv.Value == DialogResult.No)
-                    foreach (var b in buttonsArr) if (b.DialogResult == kv.Value) CancelButton = (IButtonControl)b;
+                    foreach (var b in buttonsArr) if (b.DialogResult == kv.Value) CancelButton = b;
             }
             // A lone button answers Esc as well.
-            if (labels.Count == 1) CancelButton = (IButtonControl)buttonsArr[0];
+            if (labels.Count == 1) CancelButton = buttonsArr[0];
             ActiveControl = buttonsArr[defIndex];
 
             y += bh + Brand.S(18);
@@ -250,7 +250,7 @@ namespace WelreNix.PsaTray
             base.OnHandleCreated(e);
             // Attribute 33 with value 2 asks DWM for rounded corners. Where that is unsupported,
             // the returned error is ignored and the corners stay square.
-            try { int dark = 2; DwmSetWindowAttribute(Handle, 33, ref dark, 4); } catch { }
+            try { int round = 2; DwmSetWindowAttribute(Handle, 33, ref round, 4); } catch { }
         }
         protected override void OnPaint(PaintEventArgs e)
         {

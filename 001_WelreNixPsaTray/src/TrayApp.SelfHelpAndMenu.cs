@@ -258,8 +258,6 @@ namespace WelreNix.PsaTray
 					else body = "Could not run the full repair — the Kestrel agent did not respond (it may be an older version, or not running). Try again in a minute; if it still fails, restart the PC and retry.";
 				}
 				catch(Exception ex) { body = "The repair could not run: " + ex.Message; }
-				// Copied after the try so the UI delegate sees the final value.
-				bool rb = reboot;
 				try
 				{
 					// The worker can finish after the tray has closed; the result is still logged
@@ -268,14 +266,14 @@ namespace WelreNix.PsaTray
 						ui.BeginInvoke((MethodInvoker)delegate
 						{
 							NoticeForm.ShowNotice("Full network repair", body);
-							if(rb && Confirm("Restart this PC now to finish the network repair?"))
+							if(reboot && Confirm("Restart this PC now to finish the network repair?"))
 							{
 								try { Process.Start(new ProcessStartInfo("shutdown.exe", "/r /t 5 /c \"Kestrel network repair\"") { UseShellExecute = false, CreateNoWindow = true }); } catch { }
 							}
 						});
 				}
 				catch { }
-				LogSelfFix("net_repair", "Full network repair", rb ? "Ran; reboot required." : "Ran.");
+				LogSelfFix("net_repair", "Full network repair", reboot ? "Ran; reboot required." : "Ran.");
 			});
 		}
 

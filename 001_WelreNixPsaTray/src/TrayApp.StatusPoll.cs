@@ -600,22 +600,20 @@ namespace WelreNix.PsaTray
                     }
                     if (Json.Bool(m, "critical", false))
                     {
-                        string alertKey = pid;
                         NoticeForm.ShowCritical(Json.Str(m, "title"), Json.Str(m, "body"),
                             delegate
                             {
                                 // Only a non-empty key is recorded. AckAlert also ignores an empty
                                 // key.
-                                if (alertKey != "") settings.AckedPids.Add(alertKey);
-                                AckAlert(alertKey, key);
+                                if (pid != "") settings.AckedPids.Add(pid);
+                                AckAlert(pid, key);
                             },
-                            open, urlLabel, alertKey);
+                            open, urlLabel, pid);
                     }
                     else if (pid != "")
                     {
-                        string key2 = pid;
                         NoticeForm.ShowNotice(Json.Str(m, "title"), Json.Str(m, "body"),
-                            delegate { settings.AckedPids.Add(key2); AckAlert(key2, key); }, open, urlLabel, key2);
+                            delegate { settings.AckedPids.Add(pid); AckAlert(pid, key); }, open, urlLabel, pid);
                     }
                     else
                     {

@@ -287,8 +287,7 @@ namespace WelreNix.PsaTray
                             // life of the process. An empty id is never shown, and a repeat id is
                             // dropped.
                             if (id == "" || !shownMsgIds.Add(id)) return;
-                            string mid = id;
-                            NoticeForm.ShowBroadcast(title, body, col, "Got it", delegate { PostMessageAck(mid); });
+                            NoticeForm.ShowBroadcast(title, body, col, "Got it", delegate { PostMessageAck(id); });
                         }
                         else if (critical)
                         {
