@@ -229,25 +229,25 @@ namespace WelreNix.PsaTray
                 s.TicketAlerts = Json.Bool(d, "ticketAlerts", true);
                 s.LunchAlertDay = Json.Str(d, "lunchAlertDay");
                 s.StartWithWindows = Json.Bool(d, "startWithWindows", true);
-                object[] kt = Json.Arr(d, "knownTickets");
-                if (kt != null) { s.KnownTickets = new List<int>(); foreach (object o in kt) s.KnownTickets.Add(Convert.ToInt32(o)); }
-                object[] sc = Json.Arr(d, "seenCalls");
-                if (sc != null) foreach (object o in sc) s.SeenCalls.Add(Convert.ToInt32(o));
-                object[] rr = Json.Arr(d, "seenReminders");
-                if (rr != null) foreach (object o in rr) s.SeenReminders.Add(Convert.ToInt32(o));
-                object[] sk = Json.Arr(d, "seenChats");
-                if (sk != null) foreach (object o in sk) s.SeenChats.Add(Convert.ToInt32(o));
-                object[] ap = Json.Arr(d, "ackedPids");
+                object[] knownTickets = Json.Arr(d, "knownTickets");
+                if (knownTickets != null) { s.KnownTickets = new List<int>(); foreach (object o in knownTickets) s.KnownTickets.Add(Convert.ToInt32(o)); }
+                object[] seenCalls = Json.Arr(d, "seenCalls");
+                if (seenCalls != null) foreach (object o in seenCalls) s.SeenCalls.Add(Convert.ToInt32(o));
+                object[] seenReminders = Json.Arr(d, "seenReminders");
+                if (seenReminders != null) foreach (object o in seenReminders) s.SeenReminders.Add(Convert.ToInt32(o));
+                object[] seenChats = Json.Arr(d, "seenChats");
+                if (seenChats != null) foreach (object o in seenChats) s.SeenChats.Add(Convert.ToInt32(o));
+                object[] ackedPids = Json.Arr(d, "ackedPids");
                 // Empty ids are dropped, and the set absorbs duplicates.
-                if (ap != null) foreach (object o in ap) { string pid = Convert.ToString(o); if (!string.IsNullOrEmpty(pid)) s.AckedPids.Add(pid); }
+                if (ackedPids != null) foreach (object o in ackedPids) { string pid = Convert.ToString(o); if (!string.IsNullOrEmpty(pid)) s.AckedPids.Add(pid); }
                 s.SeenChatMessage = Json.Int(d, "seenChatMessage");
                 s.SeenTeamMessage = Json.Int(d, "seenTeamMessage");
-                Dictionary<string, object> sr = Json.Obj(d, "seenReplies");
+                Dictionary<string, object> seenReplies = Json.Obj(d, "seenReplies");
                 // Each entry has its own try, so a bad value skips only that entry, unlike the
                 // lists above, where one bad element ends the load.
-                if (sr != null) { s.SeenReplies = new Dictionary<string, int>(); foreach (KeyValuePair<string, object> p in sr) { try { s.SeenReplies[p.Key] = Convert.ToInt32(p.Value); } catch { } } }
-                Dictionary<string, object> st = Json.Obj(d, "seenTicketReply");
-                if (st != null) { s.SeenTicketReply = new Dictionary<string, int>(); foreach (KeyValuePair<string, object> p in st) { try { s.SeenTicketReply[p.Key] = Convert.ToInt32(p.Value); } catch { } } }
+                if (seenReplies != null) { s.SeenReplies = new Dictionary<string, int>(); foreach (KeyValuePair<string, object> p in seenReplies) { try { s.SeenReplies[p.Key] = Convert.ToInt32(p.Value); } catch { } } }
+                Dictionary<string, object> seenTicketReply = Json.Obj(d, "seenTicketReply");
+                if (seenTicketReply != null) { s.SeenTicketReply = new Dictionary<string, int>(); foreach (KeyValuePair<string, object> p in seenTicketReply) { try { s.SeenTicketReply[p.Key] = Convert.ToInt32(p.Value); } catch { } } }
             }
             catch { }
             return s;

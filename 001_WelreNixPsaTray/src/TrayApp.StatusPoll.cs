@@ -198,21 +198,21 @@ namespace WelreNix.PsaTray
             // These times are fixed when the menu is built, so "Off for 1 hour" counts from then,
             // not from the click. Tomorrow 8:00 is local time.
             long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            DateTime tmr = DateTime.Today.AddDays(1).AddHours(8);
-            long untilTomorrow = new DateTimeOffset(tmr).ToUnixTimeSeconds();
+            DateTime tomorrowAt8 = DateTime.Today.AddDays(1).AddHours(8);
+            long untilTomorrow = new DateTimeOffset(tomorrowAt8).ToUnixTimeSeconds();
 
-            ToolStripMenuItem s1 = Item("Off for 1 hour", delegate { NotifyGate.Set(NotifyGate.Off, now + 3600); RebuildSoon(); });
-            ToolStripMenuItem s2 = Item("Off for 4 hours", delegate { NotifyGate.Set(NotifyGate.Off, now + 14400); RebuildSoon(); });
-            ToolStripMenuItem s3 = Item("Off until tomorrow (8:00)", delegate { NotifyGate.Set(NotifyGate.Off, untilTomorrow); RebuildSoon(); });
-            ToolStripMenuItem s4 = Item("Off until I turn them back on", delegate { NotifyGate.Set(NotifyGate.Off, 0); RebuildSoon(); });
+            ToolStripMenuItem offHour = Item("Off for 1 hour", delegate { NotifyGate.Set(NotifyGate.Off, now + 3600); RebuildSoon(); });
+            ToolStripMenuItem offFourHours = Item("Off for 4 hours", delegate { NotifyGate.Set(NotifyGate.Off, now + 14400); RebuildSoon(); });
+            ToolStripMenuItem offTomorrow = Item("Off until tomorrow (8:00)", delegate { NotifyGate.Set(NotifyGate.Off, untilTomorrow); RebuildSoon(); });
+            ToolStripMenuItem offUntilOn = Item("Off until I turn them back on", delegate { NotifyGate.Set(NotifyGate.Off, 0); RebuildSoon(); });
             // Only the open-ended silence gets a check. The timed ones show through the
             // Notifications label.
-            s4.Checked = NotifyGate.Mode == NotifyGate.Off && NotifyGate.OffUntil == 0;
+            offUntilOn.Checked = NotifyGate.Mode == NotifyGate.Off && NotifyGate.OffUntil == 0;
 
-            notify.DropDownItems.Add(s1);
-            notify.DropDownItems.Add(s2);
-            notify.DropDownItems.Add(s3);
-            notify.DropDownItems.Add(s4);
+            notify.DropDownItems.Add(offHour);
+            notify.DropDownItems.Add(offFourHours);
+            notify.DropDownItems.Add(offTomorrow);
+            notify.DropDownItems.Add(offUntilOn);
 
             it.Add(notify);
         }
@@ -595,8 +595,8 @@ namespace WelreNix.PsaTray
                     Action open = null;
                     if (openUrl != "")
                     {
-                        string sv = settings.Server;
-                        open = delegate { Api.Open(sv, openUrl); };
+                        string server = settings.Server;
+                        open = delegate { Api.Open(server, openUrl); };
                     }
                     if (Json.Bool(m, "critical", false))
                     {
@@ -635,9 +635,9 @@ namespace WelreNix.PsaTray
             try { settings.AckedPids.Add(alertKey); settings.Save(); } catch { }
             try
             {
-                Dictionary<string, object> b = new Dictionary<string, object>();
-                b["key"] = alertKey;
-                Api.Post(settings.Server, "/hgpsa/tray/ack", b, key);
+                Dictionary<string, object> body = new Dictionary<string, object>();
+                body["key"] = alertKey;
+                Api.Post(settings.Server, "/hgpsa/tray/ack", body, key);
             }
             catch { }
         }
@@ -670,11 +670,11 @@ namespace WelreNix.PsaTray
 
                 DateTime due = unixEpoch.AddSeconds(deadline).ToLocalTime();
                 restartAsking = true;
-                RestartPrompt p = new RestartPrompt(due);
-                p.FormClosed += delegate
+                RestartPrompt prompt = new RestartPrompt(due);
+                prompt.FormClosed += delegate
                 {
                     restartAsking = false;
-                    if (p.Choice == 0)
+                    if (prompt.Choice == 0)
                     {
                         // Restart now.
                         try { Process.Start(new ProcessStartInfo("shutdown.exe",
@@ -687,11 +687,11 @@ namespace WelreNix.PsaTray
                     else
                     {
                         // Later: ask again after the hours chosen.
-                        nextRestartAsk = DateTime.Now.AddHours(p.Choice > 0 ? p.Choice : 1);
+                        nextRestartAsk = DateTime.Now.AddHours(prompt.Choice > 0 ? prompt.Choice : 1);
                     }
                 };
-                p.Show();
-                p.Activate();
+                prompt.Show();
+                prompt.Activate();
             }
             catch
             {
@@ -755,10 +755,10 @@ namespace WelreNix.PsaTray
 
             HandleDeviceMessages(Json.Arr(data, "notices") ?? new object[0], askedWith);
 
-            Dictionary<string, object> assistant2 = Json.Obj(data, "assistant");
-            assistantOn = assistant2 != null && Json.Bool(assistant2, "enabled", false);
+            Dictionary<string, object> assistant = Json.Obj(data, "assistant");
+            assistantOn = assistant != null && Json.Bool(assistant, "enabled", false);
             // Without a name from the server, the assistant is called "HG AI".
-            assistantName = assistant2 != null && Json.Str(assistant2, "name") != "" ? Json.Str(assistant2, "name") : "HG AI";
+            assistantName = assistant != null && Json.Str(assistant, "name") != "" ? Json.Str(assistant, "name") : "HG AI";
 
             // Auto-update: the server says what the fleet should be running. Acting on
             // it needs a SHA-pinned app in the portal - an unpinned one has nothing to
