@@ -21,10 +21,10 @@ namespace WelreNix.PsaTray
                 Label lbl = new Label(); lbl.Text = question; lbl.Bounds = new Rectangle(Brand.S(12), Brand.S(12), Brand.S(356), Brand.S(54));
                 TextBox tb = new TextBox(); tb.Bounds = new Rectangle(Brand.S(12), Brand.S(72), Brand.S(356), Brand.S(24));
                 Button ok = new Button(); ok.Text = "Request"; ok.DialogResult = DialogResult.OK; ok.Bounds = new Rectangle(Brand.S(196), Brand.S(104), Brand.S(84), Brand.S(26));
-                Button cn = new Button(); cn.Text = "Cancel"; cn.DialogResult = DialogResult.Cancel; cn.Bounds = new Rectangle(Brand.S(288), Brand.S(104), Brand.S(80), Brand.S(26));
-                f.Controls.AddRange(new Control[] { lbl, tb, ok, cn });
+                Button cancel = new Button(); cancel.Text = "Cancel"; cancel.DialogResult = DialogResult.Cancel; cancel.Bounds = new Rectangle(Brand.S(288), Brand.S(104), Brand.S(80), Brand.S(26));
+                f.Controls.AddRange(new Control[] { lbl, tb, ok, cancel });
                 // Enter presses OK and Esc presses Cancel, through these two assignments.
-                f.AcceptButton = ok; f.CancelButton = cn;
+                f.AcceptButton = ok; f.CancelButton = cancel;
                 try { TrayTheme.Apply(f); } catch { }
                 // Pressing OK on an empty field returns "", not null. Only Cancel, Esc or closing
                 // the window give null.
@@ -47,9 +47,9 @@ namespace WelreNix.PsaTray
                 TextBox tb = new TextBox(); tb.UseSystemPasswordChar = true; tb.Bounds = new Rectangle(Brand.S(12), Brand.S(72), Brand.S(356), Brand.S(24));
                 // A null label falls back to "OK".
                 Button ok = new Button(); ok.Text = okLabel ?? "OK"; ok.DialogResult = DialogResult.OK; ok.Bounds = new Rectangle(Brand.S(196), Brand.S(104), Brand.S(84), Brand.S(26));
-                Button cn = new Button(); cn.Text = "Cancel"; cn.DialogResult = DialogResult.Cancel; cn.Bounds = new Rectangle(Brand.S(288), Brand.S(104), Brand.S(80), Brand.S(26));
-                f.Controls.AddRange(new Control[] { lbl, tb, ok, cn });
-                f.AcceptButton = ok; f.CancelButton = cn;
+                Button cancel = new Button(); cancel.Text = "Cancel"; cancel.DialogResult = DialogResult.Cancel; cancel.Bounds = new Rectangle(Brand.S(288), Brand.S(104), Brand.S(80), Brand.S(26));
+                f.Controls.AddRange(new Control[] { lbl, tb, ok, cancel });
+                f.AcceptButton = ok; f.CancelButton = cancel;
                 try { TrayTheme.Apply(f); } catch { }
                 // Unlike Ask, the text is not trimmed, so spaces count as part of the password.
                 return f.ShowDialog() == DialogResult.OK ? tb.Text : null;

@@ -263,7 +263,7 @@ namespace WelreNix.PsaTray
                 string url = Json.Str(tk, "url");
                 string client = Json.Str(tk, "client");
                 var body = client != "" ? client : "Click to open it";
-                var show = 15000;
+                var lifeMs = 15000;
                 if (Json.Bool(tk, "needsResponse", false))
                 {
                     // A missing or zero response time shows as 15 minutes.
@@ -271,11 +271,11 @@ namespace WelreNix.PsaTray
                     var deadline = Json.Int(tk, "responseDeadline");
                     body = "⏱ Respond to the client within " + mins + " min" + (deadline > 0 ? " (by " + EpochLocalHHmm(deadline) + ")" : "") + (client != "" ? " · " + client : "");
                     // Tickets needing a response stay on screen for 30 s instead of 15 s.
-                    show = 30000;
+                    lifeMs = 30000;
                 }
                 Toast.Show("ticket-" + Json.Int(tk, "id"), colour, "NEW TICKET ASSIGNED TO YOU",
                     Json.Str(tk, "number") + "  ·  " + Json.Str(tk, "priorityLabel"),
-                    Short(Json.Str(tk, "subject"), 80), body, show,
+                    Short(Json.Str(tk, "subject"), 80), body, lifeMs,
                     delegate
                     {
                         StopFlashing();

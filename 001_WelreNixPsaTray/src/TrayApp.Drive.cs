@@ -17,9 +17,9 @@ namespace WelreNix.PsaTray
             };
             TordaRioSync.AskUnlock = delegate(string lib, string path, string password)
             {
-                Dictionary<string, object> b = new Dictionary<string, object>();
-                b["lib"] = lib; b["path"] = path; b["password"] = password;
-                ApiResult r = Api.Post(settings.Server, "/oblenia/agent/drive/unlock", b, settings.Key);
+                Dictionary<string, object> body = new Dictionary<string, object>();
+                body["lib"] = lib; body["path"] = path; body["password"] = password;
+                ApiResult r = Api.Post(settings.Server, "/oblenia/agent/drive/unlock", body, settings.Key);
                 return r != null ? r.Data : null;
             };
             TordaRioSync.Notify = delegate(string text, bool isError)

@@ -79,10 +79,10 @@ namespace WelreNix.PsaTray
                 {
                     if (p == null) return "";
                     // Both streams are read at once, so a full error pipe cannot stall the program.
-                    Task<string> o = p.StandardOutput.ReadToEndAsync(), e = p.StandardError.ReadToEndAsync();
+                    Task<string> stdout = p.StandardOutput.ReadToEndAsync(), stderr = p.StandardError.ReadToEndAsync();
                     if (!p.WaitForExit(60000)) { try { p.Kill(); } catch { } }
                     // A child the program left running can hold the pipes open; what came so far counts.
-                    return (o.Wait(3000) ? o.Result : "") + (e.Wait(1000) ? e.Result : "");
+                    return (stdout.Wait(3000) ? stdout.Result : "") + (stderr.Wait(1000) ? stderr.Result : "");
                 }
             }
             catch { return ""; }

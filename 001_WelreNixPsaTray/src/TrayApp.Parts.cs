@@ -55,12 +55,12 @@ namespace WelreNix.PsaTray
             {
                 string line = raw.Trim();
                 if (line == "" || smartAppShown.Contains(line)) continue;
-                Dictionary<string, object> b;
-                try { b = new JavaScriptSerializer().DeserializeObject(line) as Dictionary<string, object>; } catch { continue; }
-                if (b == null || (long)Json.Num(b, "at") < smartAppSince) continue;
+                Dictionary<string, object> entry;
+                try { entry = new JavaScriptSerializer().DeserializeObject(line) as Dictionary<string, object>; } catch { continue; }
+                if (entry == null || (long)Json.Num(entry, "at") < smartAppSince) continue;
                 smartAppShown.Add(line);
                 if (!NotifyGate.ShowInfo) continue;
-                string name = Json.Str(b, "name"), reason = Json.Str(b, "reason"), publisher = Json.Str(b, "publisher");
+                string name = Json.Str(entry, "name"), reason = Json.Str(entry, "reason"), publisher = Json.Str(entry, "publisher");
                 try
                 {
                     ui.BeginInvoke((MethodInvoker)delegate

@@ -106,11 +106,11 @@ namespace WelreNix.PsaTray
                 // 1073741824 is 1024³, so the byte counts show in GiB. For example, Used =
                 // 5368709120 and Quota = 16106127360 give "5.0 of 15 GB used". The usage part is
                 // left out when Quota is 0 or less.
-                var st = Item(Brand.Fix(TordaRioSync.StatusText + (TordaRioSync.Quota > 0
+                var usage = Item(Brand.Fix(TordaRioSync.StatusText + (TordaRioSync.Quota > 0
                     ? " · " + (TordaRioSync.Used / 1073741824.0).ToString("0.0") + " of " + (TordaRioSync.Quota / 1073741824.0).ToString("0") + " GB used"
                     : "")), null);
-                st.Enabled = false;
-                drive.DropDownItems.Add(st);
+                usage.Enabled = false;
+                drive.DropDownItems.Add(usage);
                 menu.Items.Add(drive);
             }
             menu.Items.Add(Item("Security Centre…", delegate { OpenSecurityDetails(); }));
@@ -125,14 +125,14 @@ namespace WelreNix.PsaTray
                 f.Text = "TordaRio — unlock a folder";
                 f.FormBorderStyle = FormBorderStyle.FixedDialog; f.StartPosition = FormStartPosition.CenterScreen;
                 f.MinimizeBox = f.MaximizeBox = false; f.ClientSize = new Size(420, 170);
-                var lbl1 = new Label { Text = "Folder", Left = 16, Top = 18, Width = 80 };
+                var folderLabel = new Label { Text = "Folder", Left = 16, Top = 18, Width = 80 };
                 var pick = new ComboBox { Left = 100, Top = 14, Width = 300, DropDownStyle = ComboBoxStyle.DropDownList };
                 // Items go in the same order as folders, so SelectedIndex indexes folders
                 // directly. DropDownList stops free text, so the index is always a real entry.
                 foreach (var kv in folders) pick.Items.Add(kv.Value);
                 // Index 0 exists because an empty list returned early above.
                 pick.SelectedIndex = 0;
-                var lbl2 = new Label { Text = "Password", Left = 16, Top = 58, Width = 80 };
+                var passwordLabel = new Label { Text = "Password", Left = 16, Top = 58, Width = 80 };
                 var pw = new TextBox { Left = 100, Top = 54, Width = 300, UseSystemPasswordChar = true };
                 var msg = new Label { Left = 16, Top = 90, Width = 390, Height = 34, ForeColor = Color.Firebrick };
                 // Unlike Cancel, Unlock has no DialogResult, so pressing it or Enter only closes
@@ -147,7 +147,7 @@ namespace WelreNix.PsaTray
                     if (err == "") { f.DialogResult = DialogResult.OK; f.Close(); }
                     else { msg.Text = err; pw.SelectAll(); }
                 };
-                f.Controls.AddRange(new Control[] { lbl1, pick, lbl2, pw, msg, ok, cancel });
+                f.Controls.AddRange(new Control[] { folderLabel, pick, passwordLabel, pw, msg, ok, cancel });
                 f.AcceptButton = ok; f.CancelButton = cancel;
                 if (f.ShowDialog() == DialogResult.OK) { try { Process.Start("explorer.exe", "\"" + TordaRioSync.Root + "\""); } catch { } }
             }

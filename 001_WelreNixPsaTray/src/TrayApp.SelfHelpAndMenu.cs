@@ -47,10 +47,10 @@ namespace WelreNix.PsaTray
 		// ----- Report a suspicious email (phishing) to the support team -----
 		void ReportPhish()
 		{
-			string[] r = PhishReportForm.Ask();
+			string[] answers = PhishReportForm.Ask();
 			// Null means the form was cancelled.
-			if(r == null) return;
-			string from = r[0], subject = r[1], note = r[2];
+			if(answers == null) return;
+			string from = answers[0], subject = answers[1], note = answers[2];
 			// If all three fields are empty there is nothing to report, so nothing is sent.
 			if(from == "" && subject == "" && note == "") return;
 			// Settings are read here, before the worker starts, so the post uses the values in
@@ -79,9 +79,9 @@ namespace WelreNix.PsaTray
 			{
 				// Checks the drive that holds Windows, falling back to C:\ when no root can be
 				// taken from that path.
-				DriveInfo c = new DriveInfo(Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows)) ?? "C:\\");
-				if(!c.IsReady) return;
-				long free = c.TotalFreeSpace, total = c.TotalSize;
+				DriveInfo drive = new DriveInfo(Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows)) ?? "C:\\");
+				if(!drive.IsReady) return;
+				long free = drive.TotalFreeSpace, total = drive.TotalSize;
 				// Integer division rounds down, so 7.9 GiB free is reported as 7 GB.
 				diskFreeGb = (int)(free / (1024L * 1024 * 1024));
 				// Low means under 8 GiB free, or under 8% of the drive free. For example, 30 GB
@@ -97,7 +97,7 @@ namespace WelreNix.PsaTray
 				lastDiskWarnDay = today;
 				ui.BeginInvoke((MethodInvoker)delegate
 				{
-					Toast.Show("lowdisk", Brand.Amber, "LOW DISK SPACE", "Your " + c.Name.TrimEnd('\\') + " drive is nearly full", "Only " + diskFreeGb + " GB free. Click to clear temporary files and free up space.", "", 20000,
+					Toast.Show("lowdisk", Brand.Amber, "LOW DISK SPACE", "Your " + drive.Name.TrimEnd('\\') + " drive is nearly full", "Only " + diskFreeGb + " GB free. Click to clear temporary files and free up space.", "", 20000,
 						delegate { if(Confirm("Clear temporary files? This is safe and can free up disk space.")) ClearTemp(); });
 				});
 			}
@@ -331,11 +331,11 @@ namespace WelreNix.PsaTray
 
 		static string Summary(List<NetFix.Finding> found)
 		{
-			List<string> p = new List<string>();
-			foreach(NetFix.Finding f in found) p.Add(f.Where + ": " + f.Detail);
+			List<string> parts = new List<string>();
+			foreach(NetFix.Finding f in found) parts.Add(f.Where + ": " + f.Detail);
 			// Ends with ". " so callers can append the outcome directly, e.g. "Proxy: on; DNS:
 			// custom. Nothing changed (flagged only)."
-			return string.Join("; ", p.ToArray()) + ". ";
+			return string.Join("; ", parts.ToArray()) + ". ";
 		}
 
 		// ----- Keyboard layout: UK <-> US, for when keys show the wrong symbol -----
@@ -360,19 +360,19 @@ namespace WelreNix.PsaTray
 					"$p='HKCU:\\Keyboard Layout\\Preload';$v=Get-ItemProperty $p;foreach($n in $v.PSObject.Properties.Name){if($v.$n -eq '" + other + "'){Remove-ItemProperty $p -Name $n}};" +
 					"Set-ItemProperty $p -Name '1' -Value '" + klid + "';$s='HKCU:\\Keyboard Layout\\Substitutes';Remove-ItemProperty $s -Name '" + klid + "','" + other + "';" +
 					"Write-Output KBDONE";
-				string outp = RunHidden("powershell.exe", "-NoProfile -WindowStyle Hidden -Command \"" + ps + "\"");
+				string output = RunHidden("powershell.exe", "-NoProfile -WindowStyle Hidden -Command \"" + ps + "\"");
 				// Errors are silenced in the script, so the marker means the script ran to the
 				// end, not that every step succeeded.
-				bool ok = outp.IndexOf("KBDONE", StringComparison.Ordinal) >= 0;
+				bool ok = output.IndexOf("KBDONE", StringComparison.Ordinal) >= 0;
 				try
 				{
 					// Best effort to apply the layout in the current session too. The balloon and
 					// log depend only on the script result.
-					IntPtr h = LoadKeyboardLayout(klid, 0x00000001);
-					if(h != IntPtr.Zero) PostMessage(new IntPtr(0xFFFF), 0x0050, IntPtr.Zero, h);
+					IntPtr layout = LoadKeyboardLayout(klid, 0x00000001);
+					if(layout != IntPtr.Zero) PostMessage(new IntPtr(0xFFFF), 0x0050, IntPtr.Zero, layout);
 				}
 				catch { }
-				string msg = ok ? "Your keyboard is now set to the " + name + " layout. If an app still types the wrong symbols, close and reopen it, or sign out and back in." : "Could not change the keyboard layout: " + outp.Trim();
+				string msg = ok ? "Your keyboard is now set to the " + name + " layout. If an app still types the wrong symbols, close and reopen it, or sign out and back in." : "Could not change the keyboard layout: " + output.Trim();
 				ui.BeginInvoke((MethodInvoker)delegate { Balloon(ok ? "Keyboard set to " + name + "." : "Could not change the keyboard layout.", ok ? ToolTipIcon.Info : ToolTipIcon.Warning); });
 				LogSelfFix("keyboard_layout", "Keyboard set to " + name, msg);
 			});
@@ -466,14 +466,14 @@ namespace WelreNix.PsaTray
 			{
 				// This throws for an unsigned file, which leaves publisher as "Not digitally
 				// signed".
-				X509Certificate2 c = new X509Certificate2(X509Certificate.CreateFromSignedFile(exe));
-				string simple = c.GetNameInfo(X509NameType.SimpleName, false);
-				publisher = string.IsNullOrEmpty(simple) ? c.Subject : simple;
+				X509Certificate2 cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(exe));
+				string simple = cert.GetNameInfo(X509NameType.SimpleName, false);
+				publisher = string.IsNullOrEmpty(simple) ? cert.Subject : simple;
 			}
 			catch { }
 			string agent = "not installed";
 			// A version of "" or "?" is shown as just "installed".
-			try { if(ServiceSetup.Installed()) { string sv = ServiceSetup.Version(); agent = (sv != "" && sv != "?" ? sv : "installed") + (ServiceSetup.Enrolled() ? ", enrolled" : ", not enrolled"); } }
+			try { if(ServiceSetup.Installed()) { string agentVersion = ServiceSetup.Version(); agent = (agentVersion != "" && agentVersion != "?" ? agentVersion : "installed") + (ServiceSetup.Enrolled() ? ", enrolled" : ", not enrolled"); } }
 			catch { }
 			BrandBox.Show(
 				Brand.Name + " Tray\r\nVersion " + Brand.Version + (version != "" ? "  (build " + version + ")" : "") + "\r\nSystem agent (Kestrel RMM): " + agent + "\r\n\r\n" +
@@ -494,8 +494,8 @@ namespace WelreNix.PsaTray
 			// accumulate.
 			menu.Items.Clear();
 			string who = Signed ? (settings.UserName != "" ? "Signed in as " + settings.UserName : "Signed in") : "Not signed in";
-			ToolStripMenuItem hdr = Item(Brand.Name + "  ·  " + who, null); hdr.Enabled = false; menu.Items.Add(hdr);
-			if(problem != "" && Signed) { ToolStripMenuItem ow = Item("⚠ " + problem, null); ow.Enabled = false; menu.Items.Add(ow); }
+			ToolStripMenuItem header = Item(Brand.Name + "  ·  " + who, null); header.Enabled = false; menu.Items.Add(header);
+			if(problem != "" && Signed) { ToolStripMenuItem problemLine = Item("⚠ " + problem, null); problemLine.Enabled = false; menu.Items.Add(problemLine); }
 			AddSgnWarning();
 			if(Newer(latestVersion, Brand.Version))
 			{
@@ -519,9 +519,9 @@ namespace WelreNix.PsaTray
 			}
 			if(Consent.Required)
 			{
-				ToolStripMenuItem cr = Item("⚠\uFE0F Review the monitoring notice…", delegate { ShowConsent(); });
-				cr.Font = new Font(menu.Font, FontStyle.Bold);
-				menu.Items.Add(cr);
+				ToolStripMenuItem review = Item("⚠\uFE0F Review the monitoring notice…", delegate { ShowConsent(); });
+				review.Font = new Font(menu.Font, FontStyle.Bold);
+				menu.Items.Add(review);
 				menu.Items.Add(new ToolStripSeparator());
 			}
 			if(Signed)
@@ -533,12 +533,12 @@ namespace WelreNix.PsaTray
 				if(assistantOn && Brand.On("assistant"))
 					menu.Items.Add(Item("✨ Ask " + assistantName + " about this PC", delegate { OpenAssistant(); }));
 
-				int tchUnread = team != null ? Json.Int(team, "unread") : 0;
-				ToolStripMenuItem tch = Item(tchUnread > 0 ? "Chat to Colleagues (" + tchUnread + ")" : "Chat to Colleagues",
+				int teamUnread = team != null ? Json.Int(team, "unread") : 0;
+				ToolStripMenuItem teamChat = Item(teamUnread > 0 ? "Chat to Colleagues (" + teamUnread + ")" : "Chat to Colleagues",
 					delegate { StopFlashing(); OpenTeamChat(0); });
-				if(tchUnread > 0) tch.Font = new Font(menu.Font, FontStyle.Bold);
+				if(teamUnread > 0) teamChat.Font = new Font(menu.Font, FontStyle.Bold);
 				// The item is built even when team chat is off; it is simply not added.
-				if(Brand.On("team_chat")) menu.Items.Add(tch);
+				if(Brand.On("team_chat")) menu.Items.Add(teamChat);
 
 				AddElevationLine(menu.Items);
 				AddSecurityDetailsLine();   // last of the everyday items
@@ -553,7 +553,7 @@ namespace WelreNix.PsaTray
 			else
 			{
 				// Signed-out users get only Sign In and the keyboard menu.
-				ToolStripMenuItem si = Item("Sign In…", delegate { ShowSignIn(); }); si.Font = new Font(menu.Font, FontStyle.Bold); menu.Items.Add(si);
+				ToolStripMenuItem signInItem = Item("Sign In…", delegate { ShowSignIn(); }); signInItem.Font = new Font(menu.Font, FontStyle.Bold); menu.Items.Add(signInItem);
 				menu.Items.Add(new ToolStripSeparator());
 				AddKeyboardMenu(menu.Items);
 			}

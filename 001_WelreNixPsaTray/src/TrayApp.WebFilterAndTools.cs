@@ -23,13 +23,13 @@ namespace WelreNix.PsaTray
             int pauseUntil = Math.Max(Rmm.WfPauseUntil, Rmm.WfLocalPauseUntil);
             // Seconds since the Unix epoch, in the same unit as the pause deadlines it is compared
             // with.
-            int nowUn = (int)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+            int now = (int)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
             // A pause outranks the reported state: while paused, the "Active" and "Not active"
             // lines are never shown.
-            bool paused = pauseUntil > nowUn;
+            bool paused = pauseUntil > now;
             if (paused)
             {
-                int left = pauseUntil - nowUn;
+                int left = pauseUntil - now;
                 // Adding 30 before dividing rounds to the nearest minute: 871 s left gives 901 /
                 // 60 = 15 min, and 89 s gives 1 min. Anything under 60 s reads "under a minute".
                 string when = left >= 60 ? (((left + 30) / 60).ToString() + " min") : "under a minute";
@@ -69,11 +69,11 @@ namespace WelreNix.PsaTray
                     // 0 stands for "until the next check-in"; PauseWebFilter turns it into a
                     // 90-second pause.
                     int[] secs = { 15 * 60, 60 * 60, 4 * 60 * 60, 0 };
-                    string[] lbls = { "For 15 minutes…", "For 1 hour…", "For 4 hours…", "Until the next check-in…" };
+                    string[] labels = { "For 15 minutes…", "For 1 hour…", "For 4 hours…", "Until the next check-in…" };
                     // Copying to s gives each lambda its own value. A lambda capturing the shared
                     // loop variable i would see i == 4 when clicked and index past the end of
                     // secs.
-                    for (int i = 0; i < secs.Length; i++) { int s = secs[i]; p.DropDownItems.Add(new ToolStripMenuItem(lbls[i], null, (sa, sb) => PauseWebFilter(s))); }
+                    for (int i = 0; i < secs.Length; i++) { int s = secs[i]; p.DropDownItems.Add(new ToolStripMenuItem(labels[i], null, (sa, sb) => PauseWebFilter(s))); }
                     menu.Items.Add(p);
                 }
             }
@@ -203,8 +203,8 @@ namespace WelreNix.PsaTray
                         {
                             // The remaining time is worked out when the balloon runs on the UI
                             // thread, using the same rounding as the menu line.
-                            int nowU = (int)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
-                            int left = until - nowU;
+                            int now = (int)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+                            int left = until - now;
                             string when = left >= 60 ? (((left + 30) / 60).ToString() + " min") : "under a minute";
                             icon.ShowBalloonTip(6000, Brand.NotifyName, "Web filtering paused — it will resume in " + when + ".", ToolTipIcon.Info);
                         }

@@ -491,14 +491,14 @@ namespace WelreNix.PsaTray
             int now = (int)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
             // The later of the server and local pause ends wins. For example, 1000 and 1600 give
             // 1600.
-            int localPause = Math.Max(Rmm.LanztPausedUntil, Rmm.LanztLocalPausedUntil);
+            int pausedUntil = Math.Max(Rmm.LanztPausedUntil, Rmm.LanztLocalPausedUntil);
             // The server's paused flag alone also counts as paused. With no future end time, the
             // resume time is left out.
-            bool paused = Rmm.LanztPaused || localPause > now;
+            bool paused = Rmm.LanztPaused || pausedUntil > now;
             if (paused)
             {
-                string when = localPause > now
-                    ? " (resumes at " + new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(localPause).ToLocalTime().ToString("HH:mm") + ")"
+                string when = pausedUntil > now
+                    ? " (resumes at " + new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(pausedUntil).ToLocalTime().ToString("HH:mm") + ")"
                     : "";
                 ToolStripMenuItem header = Item("⏸ LAN Zero Trust is paused" + when, null);
                 header.Enabled = false;
@@ -532,10 +532,10 @@ namespace WelreNix.PsaTray
             {
                 if (Rmm.LanztPauseMode == "locked")
                 {
-                    ToolStripMenuItem p = Item("    🔒 Managed by your IT provider", null);
-                    p.Enabled = false;
-                    p.ForeColor = Brand.Grey;
-                    it.Add(p);
+                    ToolStripMenuItem managed = Item("    🔒 Managed by your IT provider", null);
+                    managed.Enabled = false;
+                    managed.ForeColor = Brand.Grey;
+                    it.Add(managed);
                 }
                 return;
             }
@@ -639,9 +639,9 @@ namespace WelreNix.PsaTray
             ToolStripMenuItem tools = Item("🔧 Request an elevated tool…", null);
             foreach (string[] tool in ElevTools)
             {
-                string tk = tool[0];
-                string tl = tool[1];
-                tools.DropDownItems.Add(Item(tl, delegate { PromptAndRequestTool(tk, tl); }));
+                string toolKey = tool[0];
+                string toolLabel = tool[1];
+                tools.DropDownItems.Add(Item(toolLabel, delegate { PromptAndRequestTool(toolKey, toolLabel); }));
             }
             it.Add(tools);
         }
@@ -696,8 +696,8 @@ namespace WelreNix.PsaTray
             // signed-in device with an assigned VPN and the feature branded on.
             if (!Signed || !WinVpn.Assigned || !Brand.On("vpn")) return;
             string name = WinVpn.Name;
-            string st = WinVpn.State();
-            if (st == "on")
+            string state = WinVpn.State();
+            if (state == "on")
             {
                 string up = WinVpn.UptimeLabel();
                 ToolStripMenuItem header = Item("🔒 VPN: " + name + " — Connected" + (up != "" ? " · " + up : ""), null);
@@ -716,7 +716,7 @@ namespace WelreNix.PsaTray
                 menu.Items.Add(Item("     Turn the VPN off", delegate { VpnDisconnect(); }));
                 return;
             }
-            if (st == "snoozed")
+            if (state == "snoozed")
             {
                 // A snooze end of DateTime.MaxValue is also shown as lasting until the next
                 // reboot.

@@ -23,28 +23,28 @@ namespace WelreNix.PsaTray
             BackColor = TrayTheme.Bg;
             Font = new Font("Segoe UI", 9f);
 
-            Label h = new Label();
+            Label heading = new Label();
             // A null or empty title falls back to Brand.Name, so the heading is never blank.
-            h.Text = string.IsNullOrEmpty(title) ? Brand.Name : title;
-            h.Font = new Font("Segoe UI", 14f, FontStyle.Bold);
-            h.ForeColor = TrayTheme.Ink;
-            h.BackColor = Color.Transparent;
-            h.AutoSize = false;
-            h.Location = new Point(Brand.S(24), Brand.S(20));
-            h.Size = new Size(ClientSize.Width - Brand.S(48), Brand.S(48));
-            Controls.Add(h);
+            heading.Text = string.IsNullOrEmpty(title) ? Brand.Name : title;
+            heading.Font = new Font("Segoe UI", 14f, FontStyle.Bold);
+            heading.ForeColor = TrayTheme.Ink;
+            heading.BackColor = Color.Transparent;
+            heading.AutoSize = false;
+            heading.Location = new Point(Brand.S(24), Brand.S(20));
+            heading.Size = new Size(ClientSize.Width - Brand.S(48), Brand.S(48));
+            Controls.Add(heading);
 
-            Label b = new Label();
-            b.Text = body;
-            b.Font = new Font("Segoe UI", 10.5f);
-            b.ForeColor = TrayTheme.Sub;
-            b.BackColor = Color.Transparent;
-            b.AutoSize = false;
-            b.Location = new Point(Brand.S(24), Brand.S(72));
+            Label message = new Label();
+            message.Text = body;
+            message.Font = new Font("Segoe UI", 10.5f);
+            message.ForeColor = TrayTheme.Sub;
+            message.BackColor = Color.Transparent;
+            message.AutoSize = false;
+            message.Location = new Point(Brand.S(24), Brand.S(72));
             // The body stops 66 above the bottom, which leaves room for the button's 34 height
             // plus its 22 margin, with 10 to spare.
-            b.Size = new Size(ClientSize.Width - Brand.S(48), ClientSize.Height - Brand.S(72) - Brand.S(66));
-            Controls.Add(b);
+            message.Size = new Size(ClientSize.Width - Brand.S(48), ClientSize.Height - Brand.S(72) - Brand.S(66));
+            Controls.Add(message);
 
             Button ok = new Button();
             ok.Text = "OK";
