@@ -225,8 +225,8 @@ namespace WelreNix.PsaTray
                 using (var s = req.GetRequestStream()) s.Write(bytes, 0, bytes.Length);
                 using (var res = (HttpWebResponse)req.GetResponse())
                 {
-                    string ct = (res.ContentType ?? "").ToLowerInvariant();
-                    if (res.StatusCode != HttpStatusCode.OK || ct.IndexOf("audio") < 0) return null;
+                    string contentType = (res.ContentType ?? "").ToLowerInvariant();
+                    if (res.StatusCode != HttpStatusCode.OK || contentType.IndexOf("audio") < 0) return null;
                     using (var s = res.GetResponseStream())
                     using (var ms = new MemoryStream())
                     {

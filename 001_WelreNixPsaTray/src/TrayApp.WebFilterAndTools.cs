@@ -65,7 +65,7 @@ namespace WelreNix.PsaTray
                 }
                 else
                 {
-                    var p = Item("    Pause web filter…", null);
+                    var pause = Item("    Pause web filter…", null);
                     // 0 stands for "until the next check-in"; PauseWebFilter turns it into a
                     // 90-second pause.
                     int[] secs = { 15 * 60, 60 * 60, 4 * 60 * 60, 0 };
@@ -73,8 +73,8 @@ namespace WelreNix.PsaTray
                     // Copying to s gives each lambda its own value. A lambda capturing the shared
                     // loop variable i would see i == 4 when clicked and index past the end of
                     // secs.
-                    for (int i = 0; i < secs.Length; i++) { int s = secs[i]; p.DropDownItems.Add(new ToolStripMenuItem(labels[i], null, (sa, sb) => PauseWebFilter(s))); }
-                    menu.Items.Add(p);
+                    for (int i = 0; i < secs.Length; i++) { int s = secs[i]; pause.DropDownItems.Add(new ToolStripMenuItem(labels[i], null, (sa, sb) => PauseWebFilter(s))); }
+                    menu.Items.Add(pause);
                 }
             }
             // Sign in to public Wi-Fi without a password: only offered when web filtering or the VPN
