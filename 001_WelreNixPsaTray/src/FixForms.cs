@@ -153,11 +153,11 @@ namespace WelreNix.PsaTray
         {
             optimiseBtn = AddButton("Optimise", true, 120, delegate { Apply(false); });
             restoreBtn = AddButton("Restore defaults", false, 150, delegate { Apply(true); });
-            Shown += delegate { Refresh2(""); };
+            Shown += delegate { Reload(""); };
         }
 
         /// <summary>Re-reads every setting; note (the last action's outcome) leads the status line.</summary>
-        private void Refresh2(string note)
+        private void Reload(string note)
         {
             if (busy) return;
             optimiseBtn.Enabled = restoreBtn.Enabled = false;
@@ -186,7 +186,7 @@ namespace WelreNix.PsaTray
             statusLbl.Text = restore ? "Restoring defaults…" : "Applying settings…";
             Work(delegate { return NetOpt.Apply(restore); }, delegate(string err)
             {
-                Refresh2(err == "" ? (restore ? "Defaults restored. " : "Applied; some changes take effect after a restart. ")
+                Reload(err == "" ? (restore ? "Defaults restored. " : "Applied; some changes take effect after a restart. ")
                     : err == "cancelled" ? "Left as it was — permission wasn't given. " : "Couldn't change the settings: " + err + " ");
             });
         }
@@ -201,11 +201,11 @@ namespace WelreNix.PsaTray
             // 100% keeps it on whenever the PC is unplugged; 20% is Windows' own default.
             AddButton("Turn on", true, 120, delegate { Set(100); });
             AddButton("Back to normal", false, 140, delegate { Set(20); });
-            Shown += delegate { Refresh2("Battery saver only works while the PC runs on battery."); };
+            Shown += delegate { Reload("Battery saver only works while the PC runs on battery."); };
         }
 
         /// <summary>Reads the state again; note becomes the status line.</summary>
-        private void Refresh2(string note)
+        private void Reload(string note)
         {
             if (busy) return;
             list.Controls.Clear();
@@ -225,7 +225,7 @@ namespace WelreNix.PsaTray
             statusLbl.Text = "Changing the battery settings…";
             Work(delegate { return BatterySaver.SetThreshold(percent); }, delegate(bool ok)
             {
-                Refresh2(!ok ? "Couldn't change the battery settings." : percent >= 100 ? "Battery saver now runs whenever the PC is on battery." : "Battery saver turns on by itself at " + percent + "% again.");
+                Reload(!ok ? "Couldn't change the battery settings." : percent >= 100 ? "Battery saver now runs whenever the PC is on battery." : "Battery saver turns on by itself at " + percent + "% again.");
             });
         }
     }
@@ -273,11 +273,11 @@ namespace WelreNix.PsaTray
         public WinAppCatalogForm(string server, string key) : base("Install software", "Loading the software catalogue…")
         {
             this.server = server; this.key = key;
-            AddButton("Refresh", true, 120, delegate { Load2(); });
-            Shown += delegate { Load2(); };
+            AddButton("Refresh", true, 120, delegate { Reload(); });
+            Shown += delegate { Reload(); };
         }
 
-        private void Load2()
+        private void Reload()
         {
             if (busy) return;
             list.Controls.Clear();
@@ -308,11 +308,11 @@ namespace WelreNix.PsaTray
         {
             Settings s = Settings.Load();
             server = s.Server; key = s.Key;
-            AddButton("Refresh", true, 120, delegate { Load2(); });
-            Shown += delegate { Load2(); };
+            AddButton("Refresh", true, 120, delegate { Reload(); });
+            Shown += delegate { Reload(); };
         }
 
-        private void Load2()
+        private void Reload()
         {
             if (busy) return;
             list.Controls.Clear();

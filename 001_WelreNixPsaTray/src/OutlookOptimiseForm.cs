@@ -101,7 +101,7 @@ namespace WelreNix.PsaTray
 
             // The first check runs on Shown, when the window handle exists. Results come back
             // through BeginInvoke, which needs a handle.
-            Shown += (sender, e) => Refresh2();
+            Shown += (sender, e) => Reload();
         }
 
         private Button MakeButton(string text, bool primary)
@@ -121,7 +121,7 @@ namespace WelreNix.PsaTray
         /// Re-reads every setting on a pool thread and rebuilds the cards. It returns at once while
         /// busy is set, so an action that ends by calling this must clear busy first.
         /// </summary>
-        private void Refresh2()
+        private void Reload()
         {
             if (busy) return;
             busy = true;
@@ -187,8 +187,8 @@ namespace WelreNix.PsaTray
                     if (IsHandleCreated)
                         BeginInvoke(new MethodInvoker(() =>
                         {
-                            // Cleared before Refresh2 below, which returns early while busy is
-                            // set; Refresh2 then re-enables the buttons.
+                            // Cleared before Reload below, which returns early while busy is
+                            // set; Reload then re-enables the buttons.
                             busy = false;
                             statusLbl.Text = restore ? "Defaults restored." : "Applied. Restart Outlook for it to take effect.";
                             // The restart is offered only when an Outlook process exists.
@@ -200,7 +200,7 @@ namespace WelreNix.PsaTray
                                 // a pool thread to keep the window responsive.
                                 System.Threading.ThreadPool.QueueUserWorkItem(delegate(object x) { OutlookOpt.RestartOutlook(); });
                             }
-                            Refresh2();
+                            Reload();
                         }));
                     else busy = false;
                 }
@@ -240,7 +240,7 @@ namespace WelreNix.PsaTray
                                            : err == "no-ost" ? "No cached data file was found to rebuild."
                                            : "Couldn't rebuild the data file: " + err;
                             // The buttons are re-enabled here because this path does not go
-                            // through Refresh2.
+                            // through Reload.
                             optimiseBtn.Enabled = true; restoreBtn.Enabled = true; rebuildBtn.Enabled = true;
                         }));
                     else busy = false;

@@ -239,7 +239,7 @@ namespace WelreNix.PsaTray
             // lower edge.
             refreshBtn.Location = new Point(Brand.S(16), ClientSize.Height - Brand.S(48));
             refreshBtn.Anchor = AnchorStyles.Left | AnchorStyles.Bottom;
-            refreshBtn.Click += delegate { Refresh2(); };
+            refreshBtn.Click += delegate { Reload(); };
             Controls.Add(refreshBtn);
 
             var copyBtn = MakeButton("Copy for support", false);
@@ -249,7 +249,7 @@ namespace WelreNix.PsaTray
             copyBtn.Click += delegate { CopyReport(); };
             Controls.Add(copyBtn);
 
-            Shown += delegate { Refresh2(); };
+            Shown += delegate { Reload(); };
         }
 
         private Button MakeButton(string text, bool primary)
@@ -281,7 +281,7 @@ namespace WelreNix.PsaTray
         /// Old cards are cleared before the worker starts, so the list stays empty while reading.
         /// Copy stays enabled and copies the previous result until the new one lands.
         /// </summary>
-        private void Refresh2()
+        private void Reload()
         {
             if (busy) return;
             busy = true;

@@ -93,7 +93,7 @@ namespace WelreNix.PsaTray
             // the button, matching the list's left inset.
             refreshBtn.Location = new Point(Brand.S(16), ClientSize.Height - Brand.S(48));
             refreshBtn.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
-            refreshBtn.Click += (s, e) => Refresh2();
+            refreshBtn.Click += (s, e) => Reload();
             Controls.Add(refreshBtn);
 
             var copyBtn = MakeButton("Copy for support", false);
@@ -114,7 +114,7 @@ namespace WelreNix.PsaTray
 
             // Loading starts on Shown rather than in the constructor, so the form already has the
             // window handle that the worker's BeginInvoke needs.
-            Shown += (s, e) => Refresh2();
+            Shown += (s, e) => Reload();
         }
 
         private Button MakeButton(string text, bool primary)
@@ -133,7 +133,7 @@ namespace WelreNix.PsaTray
             };
         }
 
-        private void Refresh2()
+        private void Reload()
         {
             if (busy) return;
             busy = true;

@@ -99,12 +99,12 @@ namespace WelreNix.PsaTray
             // line.
             refreshBtn.Location = new Point(scanBtn.Right + Brand.S(8), ClientSize.Height - Brand.S(48));
             refreshBtn.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
-            refreshBtn.Click += (s, e) => Refresh2();
+            refreshBtn.Click += (s, e) => Reload();
             Controls.Add(refreshBtn);
 
             // Checks start on Shown, once the form has the handle that the worker's BeginInvoke
             // requires.
-            Shown += (s, e) => Refresh2();
+            Shown += (s, e) => Reload();
         }
 
         private Button MakeButton(string text, bool primary)
@@ -123,7 +123,7 @@ namespace WelreNix.PsaTray
             };
         }
 
-        private void Refresh2()
+        private void Reload()
         {
             // Either action already running makes this call do nothing.
             if (busy) return;

@@ -85,12 +85,12 @@ namespace WelreNix.PsaTray
             refreshBtn = MakeButton("Refresh", true);
             refreshBtn.Location = new Point(Brand.S(16), ClientSize.Height - Brand.S(48));
             refreshBtn.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
-            refreshBtn.Click += delegate { Refresh2(); };
+            refreshBtn.Click += delegate { Reload(); };
             Controls.Add(refreshBtn);
 
             // The first load waits for Shown so the window handle exists before the worker posts
             // back with BeginInvoke.
-            Shown += delegate { Refresh2(); };
+            Shown += delegate { Reload(); };
         }
 
         /// <summary>
@@ -114,7 +114,7 @@ namespace WelreNix.PsaTray
         }
 
         // ---- load + render -----------------------------------
-        private void Refresh2()
+        private void Reload()
         {
             // Not re-entrant. The Shown handler, the Refresh button and a successful toggle can
             // all call this, and a call made while a load is running is dropped.
@@ -279,7 +279,7 @@ namespace WelreNix.PsaTray
                             {
                                 if (onChange != null)
                                     onChange((it.Enabled ? "Turned off " : "Turned on ") + it.Name + " at startup.");
-                                Refresh2();
+                                Reload();
                             }
                             else
                             {
