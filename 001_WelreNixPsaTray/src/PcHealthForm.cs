@@ -66,11 +66,11 @@ namespace WelreNix.PsaTray
             catch { /* leave m empty → cards blank */ }
 
             // Processor
-            int cpu; if (int.TryParse(Num(m, "cpu"), out cpu))
+            int cpu; if (int.TryParse(Get(m, "cpu"), out cpu))
             {
                 // A missing or non-numeric cores value leaves 0, which only drops the "(over N
                 // cores)" suffix.
-                int cores; int.TryParse(Num(m, "cores"), out cores);
+                int cores; int.TryParse(Get(m, "cores"), out cores);
                 // The wording turns at 85%, but the card is flagged only from 90%.
                 rows.Add(new Row { Label = "Processor load", Value = cpu + "%" + (cores > 0 ? " (over " + cores + " cores)" : ""),
                     Detail = cpu >= 85 ? "The PC is working hard right now." : "Comfortable headroom.", Warn = cpu >= 90 });
@@ -81,7 +81,7 @@ namespace WelreNix.PsaTray
             // For example, 16,000,000 KB total and 1,000,000 KB free give 15,000,000 KB used,
             // shown as "14.3 of 15.3 GB used (94%)", which is flagged. memTotal > 0 guards the
             // division.
-            if (double.TryParse(Num(m, "mem_total"), out memTotal) && memTotal > 0 && double.TryParse(Num(m, "mem_free"), out memFree))
+            if (double.TryParse(Get(m, "mem_total"), out memTotal) && memTotal > 0 && double.TryParse(Get(m, "mem_free"), out memFree))
             {
                 double used = memTotal - memFree;
                 int pct = (int)Math.Round(used / memTotal * 100);
@@ -92,14 +92,14 @@ namespace WelreNix.PsaTray
             double diskFree, diskTotal;
             // Win32_LogicalDisk gives bytes, so no scaling is needed. The percentage is free
             // space: 40 GB free of 500 GB is 8%, under the 10% line, so it is flagged.
-            if (double.TryParse(Num(m, "disk_free"), out diskFree) && double.TryParse(Num(m, "disk_total"), out diskTotal) && diskTotal > 0)
+            if (double.TryParse(Get(m, "disk_free"), out diskFree) && double.TryParse(Get(m, "disk_total"), out diskTotal) && diskTotal > 0)
             {
                 int pct = (int)Math.Round(diskFree / diskTotal * 100);   // free percentage
                 rows.Add(new Row { Label = "System disk", Value = Gb(diskFree) + " GB free of " + Gb(diskTotal) + " GB (" + pct + "%)",
                     Detail = pct < 10 ? "Running low — a clear-up would help." : "Plenty of room.", Warn = pct < 10 });
             }
             // Uptime
-            int up; if (int.TryParse(Num(m, "uptime_sec"), out up))
+            int up; if (int.TryParse(Get(m, "uptime_sec"), out up))
             {
                 // The restart hint appears from 7 days, but the card is flagged only from 14.
                 int days = up / 86400;
@@ -107,25 +107,25 @@ namespace WelreNix.PsaTray
                     Detail = days >= 7 ? "A restart often clears up slowness." : "Recently restarted.", Warn = days >= 14 });
             }
             // Battery (only if present)
-            int batt; if (m.ContainsKey("battery") && int.TryParse(Num(m, "battery"), out batt))
+            int batt; if (m.ContainsKey("battery") && int.TryParse(Get(m, "battery"), out batt))
             {
-                string st = Num(m, "battery_status"); // 1 = discharging
+                string status = Get(m, "battery_status"); // 1 = discharging
                 // 2 reads as plugged in. Any other status code, including an empty one, is
                 // labelled charging.
-                string src = st == "1" ? "on battery" : st == "2" ? "plugged in" : "charging";
+                string power = status == "1" ? "on battery" : status == "2" ? "plugged in" : "charging";
                 // The hint starts at 20% and the flag at 15%, both only while discharging.
-                rows.Add(new Row { Label = "Battery", Value = batt + "%, " + src,
-                    Detail = (batt <= 20 && st == "1") ? "Getting low — plug in soon." : "", Warn = (batt <= 15 && st == "1") });
+                rows.Add(new Row { Label = "Battery", Value = batt + "%, " + power,
+                    Detail = (batt <= 20 && status == "1") ? "Getting low — plug in soon." : "", Warn = (batt <= 15 && status == "1") });
             }
             // What's using the CPU / memory (the early-warning hint)
-            string ct = Num(m, "cpu_top");
+            string cpuTop = Get(m, "cpu_top");
             // cpu_top ranks processes by Get-Process's CPU property, the processor time
             // accumulated since each process started. mem_top ranks by working set, shown in GB to
             // one decimal. Either line is empty when Get-Process returned nothing, and the card is
             // then skipped.
-            if (ct != "") rows.Add(new Row { Label = "Using the most CPU", Value = ct, Detail = "The busiest apps right now.", Warn = false });
-            string mt = Num(m, "mem_top");
-            if (mt != "") rows.Add(new Row { Label = "Using the most memory", Value = mt, Detail = "The heaviest apps right now.", Warn = false });
+            if (cpuTop != "") rows.Add(new Row { Label = "Using the most CPU", Value = cpuTop, Detail = "The busiest apps right now.", Warn = false });
+            string memTop = Get(m, "mem_top");
+            if (memTop != "") rows.Add(new Row { Label = "Using the most memory", Value = memTop, Detail = "The heaviest apps right now.", Warn = false });
 
             return rows;
         }
@@ -133,7 +133,7 @@ namespace WelreNix.PsaTray
         /// <summary>
         /// Missing keys read as "", so the TryParse calls above fail and the card is skipped.
         /// </summary>
-        private static string Num(Dictionary<string, string> m, string k) { string v; return m.TryGetValue(k, out v) ? v : ""; }
+        private static string Get(Dictionary<string, string> m, string k) { string v; return m.TryGetValue(k, out v) ? v : ""; }
 
         /// <summary>
         /// Binary gigabytes to one decimal place. ToString uses the current culture, so the
