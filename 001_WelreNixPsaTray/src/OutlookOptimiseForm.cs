@@ -277,8 +277,8 @@ namespace WelreNix.PsaTray
                 Margin = new Padding(0, 0, 0, Brand.S(8)), Padding = new Padding(Brand.S(10)),
                 AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink
             };
-            Color accentC = Accent(it.Optimal);
-            var bar = new Panel { Width = Brand.S(4), Dock = DockStyle.Left, BackColor = accentC };
+            Color accent = Accent(it.Optimal);
+            var bar = new Panel { Width = Brand.S(4), Dock = DockStyle.Left, BackColor = accent };
             card.Controls.Add(bar);
 
             // Text starts at S(14) to clear the S(4) side bar docked on the left.
@@ -290,15 +290,15 @@ namespace WelreNix.PsaTray
             string valueText = it.Optimal ? ("✓ " + it.Current) : (it.Current + "  →  " + it.Recommended);
             // A zero height in MaximumSize leaves the height open, so the auto-sized label wraps
             // at the card width instead of running past the edge.
-            var val = new Label { Text = valueText, AutoSize = true, Font = new Font("Segoe UI", 9.5f, FontStyle.Bold), ForeColor = accentC, Location = new Point(Brand.S(14), Brand.S(28)), MaximumSize = new Size(card.Width - Brand.S(30), 0), BackColor = Color.Transparent };
+            var val = new Label { Text = valueText, AutoSize = true, Font = new Font("Segoe UI", 9.5f, FontStyle.Bold), ForeColor = accent, Location = new Point(Brand.S(14), Brand.S(28)), MaximumSize = new Size(card.Width - Brand.S(30), 0), BackColor = Color.Transparent };
             card.Controls.Add(val);
 
             // Items with no Detail get no third label, and the auto-sizing card ends after the
             // value line.
             if (!string.IsNullOrEmpty(it.Detail))
             {
-                var regards = new Label { Text = it.Detail, AutoSize = true, Font = new Font("Segoe UI", 9f), ForeColor = Muted, Location = new Point(Brand.S(14), Brand.S(50)), MaximumSize = new Size(card.Width - Brand.S(30), 0), BackColor = Color.Transparent };
-                card.Controls.Add(regards);
+                var detail = new Label { Text = it.Detail, AutoSize = true, Font = new Font("Segoe UI", 9f), ForeColor = Muted, Location = new Point(Brand.S(14), Brand.S(50)), MaximumSize = new Size(card.Width - Brand.S(30), 0), BackColor = Color.Transparent };
+                card.Controls.Add(detail);
             }
             list.Controls.Add(card);
             // Width is set again after adding, because the new card can bring up the list's scroll
