@@ -38,11 +38,11 @@ namespace WelreNix.PsaTray
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 
             var hint = new Label { Text = "Tell us about the email and we'll take a look. If you still have it open, don't click any links or attachments.", AutoSize = false, Location = new Point(14, 12), Size = new Size(412, 40) };
-            var lf = new Label { Text = "Who it's from (sender):", AutoSize = true, Location = new Point(14, 58) };
+            var fromLbl = new Label { Text = "Who it's from (sender):", AutoSize = true, Location = new Point(14, 58) };
             from = new TextBox { Location = new Point(14, 78), Size = new Size(412, 24) };
-            var ls = new Label { Text = "Subject:", AutoSize = true, Location = new Point(14, 108) };
+            var subjectLbl = new Label { Text = "Subject:", AutoSize = true, Location = new Point(14, 108) };
             subject = new TextBox { Location = new Point(14, 128), Size = new Size(412, 24) };
-            var ln = new Label { Text = "Anything else you noticed (optional):", AutoSize = true, Location = new Point(14, 158) };
+            var noteLbl = new Label { Text = "Anything else you noticed (optional):", AutoSize = true, Location = new Point(14, 158) };
             // AcceptsReturn is left false, so Enter in this multi-line box presses Send rather
             // than adding a line.
             note = new TextBox { Location = new Point(14, 178), Size = new Size(412, 70), Multiline = true, ScrollBars = ScrollBars.Vertical };
@@ -55,7 +55,7 @@ namespace WelreNix.PsaTray
             btns.Controls.Add(send); btns.Controls.Add(cancel);
             AcceptButton = send; CancelButton = cancel;
 
-            Controls.Add(hint); Controls.Add(lf); Controls.Add(from); Controls.Add(ls); Controls.Add(subject); Controls.Add(ln); Controls.Add(note);
+            Controls.Add(hint); Controls.Add(fromLbl); Controls.Add(from); Controls.Add(subjectLbl); Controls.Add(subject); Controls.Add(noteLbl); Controls.Add(note);
             // Docked to the bottom. The fixed fields above end at y = 248, clear of its 48-pixel
             // height in the 320-pixel client area.
             Controls.Add(btns);
