@@ -44,7 +44,7 @@ namespace WelreNix.PsaTray
         private Panel foot, format, buttons, side, sendGap;
 
         // Ink is read at render time, so a theme change applies to new messages.
-        private Color inkC = Brand.Ink, mutedC = Brand.Grey;
+        private Color inkColor = Brand.Ink, mutedColor = Brand.Grey;
 
         public TeamChatForm(Settings settings, int openChat)
         {
@@ -227,7 +227,7 @@ namespace WelreNix.PsaTray
 
         private void ApplyTheme()
         {
-            inkC = ThemeInk; mutedC = ThemeMuted;
+            inkColor = ThemeInk; mutedColor = ThemeMuted;
             BackColor = ThemeFormBg;
             heading.ForeColor = ThemeInk; heading.BackColor = ThemeFormBg;
             said.BackColor = ThemeSaidBg; said.ForeColor = ThemeInk;
@@ -354,11 +354,11 @@ namespace WelreNix.PsaTray
                 // The list still updates when the thread fetch failed or nothing is open.
                 if (thread == null || open <= 0 || !Json.Bool(thread, "ok")) return;
                 if (redraw) { said.Clear(); lastMessage = 0; }
-                var ticket2 = Json.Obj(thread, "ticket");
+                var threadTicket = Json.Obj(thread, "ticket");
                 heading.Text = (chats.SelectedIndex >= 0 && chats.SelectedIndex < rows.Count
                     ? Json.Str(rows[chats.SelectedIndex], "name") : "Chat")
-                    + (ticket2 != null ? "   ·   " + Json.Str(ticket2, "number") + " " + Json.Str(ticket2, "subject") : "");
-                linkTicket.Text = ticket2 != null ? "Change ticket" : "Link a ticket";
+                    + (threadTicket != null ? "   ·   " + Json.Str(threadTicket, "number") + " " + Json.Str(threadTicket, "subject") : "");
+                linkTicket.Text = threadTicket != null ? "Change ticket" : "Link a ticket";
 
                 foreach (object o in Json.Arr(thread, "messages") ?? new object[0])
                 {
@@ -372,7 +372,7 @@ namespace WelreNix.PsaTray
                     DateTime at = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)
                         .AddSeconds(Json.Int(m, "at")).ToLocalTime();
                     said.SelectionFont = new Font("Segoe UI", 8.5f, FontStyle.Bold);
-                    said.SelectionColor = mutedC;
+                    said.SelectionColor = mutedColor;
                     // The year is left out for the current year. en-GB fixes English names and
                     // day-month order, e.g. "Tue 4 Mar · 14:05".
                     string when = at.ToString(at.Year == DateTime.Now.Year ? "ddd d MMM" : "ddd d MMM yyyy",
@@ -380,7 +380,7 @@ namespace WelreNix.PsaTray
                         + " · " + at.ToString("HH:mm");
                     said.AppendText(who + " · " + when + Environment.NewLine);
                     bool system = Json.Str(m, "kind") == "system";
-                    AppendHtml(said, Json.Str(m, "html"), system ? mutedC : inkC, system);
+                    AppendHtml(said, Json.Str(m, "html"), system ? mutedColor : inkColor, system);
                     AppendFile(said, Json.Obj(m, "file"));
                     said.AppendText(Environment.NewLine);
                 }
@@ -567,7 +567,7 @@ namespace WelreNix.PsaTray
             // A file with no url adds nothing.
             if (url.Length == 0) return;
             box.SelectionFont = new Font("Segoe UI", 9.5f, FontStyle.Regular);
-            box.SelectionColor = inkC;
+            box.SelectionColor = inkColor;
             box.AppendText("📎 " + Json.Str(file, "name") + " (" + Json.Str(file, "size") + ")\n" + url + "\n");
         }
 
