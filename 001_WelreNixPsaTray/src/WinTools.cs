@@ -367,11 +367,10 @@ namespace WelreNix.PsaTray
                 // The Recycle Bin is counted as freed whenever the PowerShell call doesn't throw,
                 // since its cmdlet runs with errors silenced.
                 if (c.Key == "recyclebin") { if (EmptyRecycle()) freed += c.Bytes; continue; }
-                long before = c.Bytes;
                 // The category's full pre-delete size is counted once at least one entry was
                 // removed, even if locked files stayed behind; this is why the total is
                 // approximate.
-                if (EmptyContents(c.Path)) freed += before;
+                if (EmptyContents(c.Path)) freed += c.Bytes;
             }
             return freed;
         }
