@@ -59,12 +59,12 @@ namespace WelreNix.PsaTray
             ApiResult r = Api.Post(server, "/oblenia/agent/tray-lock", null, key);
             // A failed poll keeps the last policy: going offline must not lift the lock.
             if (!r.Ok) return;
-            bool l = Json.Bool(r.Data, "locked");
-            string m = Json.Str(r.Data, "message");
+            bool nowLocked = Json.Bool(r.Data, "locked");
+            string nowMessage = Json.Str(r.Data, "message");
             lock (gate)
             {
-                if (l == locked && m == message) return;
-                locked = l; message = m;
+                if (nowLocked == locked && nowMessage == message) return;
+                locked = nowLocked; message = nowMessage;
                 SaveCache();
             }
         }
