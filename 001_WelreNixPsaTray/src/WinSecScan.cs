@@ -96,12 +96,12 @@ namespace WelreNix.PsaTray
             {
                 string raw = PcHealth.RunPs(script);
                 // Stays 0 when no threats= line comes back, which reads as a clean result.
-                int th = 0;
+                int threats = 0;
                 foreach (string line in raw.Replace("\r", "").Split('\n'))
-                    if (line.StartsWith("threats=")) int.TryParse(line.Substring("threats=".Length).Trim(), out th);
-                return th == 0
+                    if (line.StartsWith("threats=")) int.TryParse(line.Substring("threats=".Length).Trim(), out threats);
+                return threats == 0
                     ? "Quick scan finished — no threats found."
-                    : "Quick scan finished — " + th + " item(s) detected and handled by Defender. Please log a ticket so we can check.";
+                    : "Quick scan finished — " + threats + " item(s) detected and handled by Defender. Please log a ticket so we can check.";
             }
             catch (Exception ex)
             {
