@@ -29,10 +29,10 @@ namespace WelreNix.PsaTray
             get { return TrayTheme.IsDark; }
         }
 
-        public static void Set(bool d)
+        public static void Set(bool dark)
         {
             // Only switch to dark when it isn't dark already.
-            if (d)
+            if (dark)
             {
                 if (!TrayTheme.IsDark) TrayTheme.Current = TrayTheme.Mode.Dark;
             }
