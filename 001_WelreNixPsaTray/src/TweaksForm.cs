@@ -178,8 +178,8 @@ namespace WelreNix.PsaTray
                                 return;
                             }
                             int max = resp.ContainsKey("max") ? Convert.ToInt32(resp["max"]) : 28;
-                            int cur = resp.ContainsKey("current") ? Convert.ToInt32(resp["current"]) : max;
-                            string fam = Json.Str(resp, "family");
+                            int current = resp.ContainsKey("current") ? Convert.ToInt32(resp["current"]) : max;
+                            string family = Json.Str(resp, "family");
                             // At least 5, so Maximum never drops below the fixed Minimum of 5.
                             maxW = Math.Max(5, max);
                             slider.Maximum = maxW;
@@ -187,10 +187,10 @@ namespace WelreNix.PsaTray
                             // TrackBar.Value throws outside Minimum..Maximum, so the reading is
                             // clamped. With max 15 and current 3 the slider shows 5 W, while the
                             // status line still reports the raw 3 W.
-                            int show = Math.Max(5, Math.Min(maxW, cur));
+                            int show = Math.Max(5, Math.Min(maxW, current));
                             slider.Value = show;
                             valueLbl.Text = show + " W";
-                            statusLbl.Text = (fam != "" ? fam + " · " : "") + "now " + cur + " W · this device supports up to " + maxW + " W";
+                            statusLbl.Text = (family != "" ? family + " · " : "") + "now " + current + " W · this device supports up to " + maxW + " W";
                             // The button names the reported maximum as the stock value.
                             resetBtn.Text = "Reset to stock (" + maxW + " W)";
                             applyBtn.Enabled = true;
