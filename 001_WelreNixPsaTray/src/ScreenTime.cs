@@ -24,17 +24,17 @@ namespace WelreNix.PsaTray
             ApiResult r = Api.Post(server, "/oblenia/agent/screen-time", new Dictionary<string, object> { { "seconds", seconds } }, key);
             // A failed beat keeps the last state, so going offline does not lift the limits.
             if (!r.Ok) return;
-            string st = Json.Str(r.Data, "state"), was;
+            string newState = Json.Str(r.Data, "state"), was;
             lock (gate)
             {
                 was = state;
-                state = st;
+                state = newState;
                 limited = Json.Bool(r.Data, "limited");
                 apps = Strings(Json.Arr(r.Data, "apps"));
                 sites = Strings(Json.Arr(r.Data, "sites"));
             }
             // A state is announced when it starts, not on every beat.
-            if (st != was) onState(st, Json.Str(r.Data, "message"));
+            if (newState != was) onState(newState, Json.Str(r.Data, "message"));
             Dictionary<string, object> req = Json.Obj(r.Data, "request");
             string id = Json.Str(req, "id"), status = Json.Str(req, "status");
             if (id == "" || (status != "approved" && status != "denied")) return;
