@@ -76,14 +76,14 @@ namespace WelreNix.PsaTray
 
         static void Check(bool startup)
         {
-            bool port;
-            try { port = ScreenIsPortrait(); }
+            bool portrait;
+            try { portrait = ScreenIsPortrait(); }
             catch { return; }
             // The first call always gets past this because lastPortrait starts out null.
-            if (lastPortrait.HasValue && lastPortrait.Value == port) return;   // only act on a real change
-            lastPortrait = port;
+            if (lastPortrait.HasValue && lastPortrait.Value == portrait) return;   // only act on a real change
+            lastPortrait = portrait;
             if (startup) return;                                                // just record the state at boot
-            if (AutoPortrait) Set(port, true);
+            if (AutoPortrait) Set(portrait, true);
         }
 
         /// <summary>
