@@ -61,18 +61,18 @@ namespace WelreNix.PsaTray
                 // The new policy is applied only when the whole reply is Ok: status 200, a JSON
                 // object and a true "ok".
                 enabled = Json.Bool(r.Data, "enabled");
-                var w = new HashSet<string>();
-                var arr = Json.Arr(r.Data, "watch");
+                var newWatch = new HashSet<string>();
+                var watchList = Json.Arr(r.Data, "watch");
                 // Names are lower-cased because the watch set compares case-sensitively with
                 // "camera", "startup", "hosts" and the like. A missing "watch" array leaves an
                 // empty set, which stops all scanning.
-                if (arr != null) foreach (var x in arr) { var s = Convert.ToString(x); if (!string.IsNullOrEmpty(s)) w.Add(s.ToLowerInvariant()); }
+                if (watchList != null) foreach (var x in watchList) { var s = Convert.ToString(x); if (!string.IsNullOrEmpty(s)) newWatch.Add(s.ToLowerInvariant()); }
                 // Each set is built in full, then swapped in.
-                watch = w;
-                var ign = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                var ia = Json.Arr(r.Data, "ignore_publishers");
-                if (ia != null) foreach (var x in ia) { var s = Convert.ToString(x); if (!string.IsNullOrEmpty(s)) ign.Add(s.Trim()); }
-                ignore = ign;
+                watch = newWatch;
+                var newIgnore = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                var ignoreList = Json.Arr(r.Data, "ignore_publishers");
+                if (ignoreList != null) foreach (var x in ignoreList) { var s = Convert.ToString(x); if (!string.IsNullOrEmpty(s)) newIgnore.Add(s.Trim()); }
+                ignore = newIgnore;
             }
             catch { }
         }
