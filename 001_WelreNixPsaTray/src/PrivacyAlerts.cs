@@ -96,7 +96,7 @@ namespace WelreNix.PsaTray
             try { Api.Post(server, "/oblenia/agent/privacy-events", new Dictionary<string, object> { { "events", keep } }, key); } catch { }
         }
 
-        // ----- 1) camera / mic / location -----
+        // ----- camera / mic / location -----
         readonly static HashSet<string> sensorSeen = new HashSet<string>(); // sensor subkeys currently held open
 
         private static void ScanSensors(List<Dictionary<string, object>> events)
@@ -172,7 +172,7 @@ namespace WelreNix.PsaTray
             }
         }
 
-        // ----- 2) startup items and browser extensions -----
+        // ----- startup items and browser extensions -----
         private static void ScanBaselined(List<Dictionary<string, object>> events)
         {
             var baseline = LoadBaseline();
