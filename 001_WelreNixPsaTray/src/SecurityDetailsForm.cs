@@ -16,14 +16,14 @@ namespace WelreNix.PsaTray
     {
         private readonly FlowLayoutPanel list;
         private readonly Label statusLbl;
-        private readonly Button recheckBtn, fixBtn, blBtn, miBtn;
+        private readonly Button recheckBtn, fixBtn, bitLockerBtn, memoryIntegrityBtn;
         private readonly System.Windows.Forms.Timer tick;
         private volatile bool busy;
         // From the last check: the posture rows, the service's "name: state" lines (null: the
         // service did not answer) and memory integrity.
         private List<WinSecScan.Check> posture = new List<WinSecScan.Check>();
         private List<string> secLines;
-        private bool miOn;
+        private bool memoryIntegrityOn;
         private string shown = "";
 
         private static readonly Color Good = Color.FromArgb(46, 125, 50), Warn = Color.FromArgb(199, 122, 0);
@@ -94,10 +94,10 @@ namespace WelreNix.PsaTray
 
             recheckBtn = MakeButton("Re-check", false);
             fixBtn = MakeButton("Turn on what's missing", true);
-            blBtn = MakeButton("Turn on BitLocker", false);
-            miBtn = MakeButton("Turn on memory integrity", false);
+            bitLockerBtn = MakeButton("Turn on BitLocker", false);
+            memoryIntegrityBtn = MakeButton("Turn on memory integrity", false);
             int x = Brand.S(16);
-            foreach (Button b in new[] { recheckBtn, fixBtn, blBtn, miBtn })
+            foreach (Button b in new[] { recheckBtn, fixBtn, bitLockerBtn, memoryIntegrityBtn })
             {
                 b.Width = b == recheckBtn ? Brand.S(100) : Brand.S(170);
                 b.Location = new Point(x, ClientSize.Height - Brand.S(48));
@@ -108,8 +108,8 @@ namespace WelreNix.PsaTray
             }
             recheckBtn.Click += delegate { Check(null); };
             fixBtn.Click += delegate { TurnOnMissing(); };
-            blBtn.Click += delegate { TurnOnBitLocker(); };
-            miBtn.Click += delegate { Act("Turning on memory integrity…", new Dictionary<string, object> { { "action", "mi-guard" }, { "on", "1" } }, 60000,
+            bitLockerBtn.Click += delegate { TurnOnBitLocker(); };
+            memoryIntegrityBtn.Click += delegate { Act("Turning on memory integrity…", new Dictionary<string, object> { { "action", "mi-guard" }, { "on", "1" } }, 60000,
                 r => Json.Bool(r, "reboot") ? "Memory integrity will be on after the next restart." : "Memory integrity is on."); };
 
             Render();
@@ -166,7 +166,7 @@ namespace WelreNix.PsaTray
                 rows.Add(Tuple.Create("Web filtering", paused ? "Paused" : wf == "on" ? "Active" : wf == "off" ? "Not active" : "Checking…", !paused && wf == "on" ? Good : Warn));
             }
             foreach (WinSecScan.Check c in posture) rows.Add(Tuple.Create(c.Name, c.Value, c.Good ? Good : Warn));
-            if (secLines != null) rows.Add(Tuple.Create("Memory integrity", miOn ? "On" : "Off", miOn ? Good : Warn));
+            if (secLines != null) rows.Add(Tuple.Create("Memory integrity", memoryIntegrityOn ? "On" : "Off", memoryIntegrityOn ? Good : Warn));
 
             string sig = "";
             foreach (Tuple<string, string, Color> r in rows) sig += r.Item1 + "|" + r.Item2 + "|" + r.Item3.ToArgb() + "\n";
@@ -204,20 +204,20 @@ namespace WelreNix.PsaTray
             ThreadPool.QueueUserWorkItem(delegate
             {
                 List<string> lines = null;
-                bool mi = false;
+                bool memoryIntegrity = false;
                 Dictionary<string, object> r = NetFix.Pipe(new Dictionary<string, object> { { "action", "sec-check" } }, 120000);
                 if (r != null && Json.Bool(r, "ok"))
                 {
                     lines = new List<string>();
                     foreach (object o in Json.Arr(r, "lines") ?? new object[0]) lines.Add(Convert.ToString(o));
-                    mi = Json.Bool(NetFix.Pipe(new Dictionary<string, object> { { "action", "mi-info" } }, 30000), "enabled");
+                    memoryIntegrity = Json.Bool(NetFix.Pipe(new Dictionary<string, object> { { "action", "mi-info" } }, 30000), "enabled");
                 }
                 List<WinSecScan.Check> checks;
                 try { checks = WinSecScan.Posture(); }
                 catch { checks = new List<WinSecScan.Check>(); }
                 Post(delegate
                 {
-                    posture = checks; secLines = lines; miOn = mi;
+                    posture = checks; secLines = lines; memoryIntegrityOn = memoryIntegrity;
                     int bad = 0;
                     foreach (WinSecScan.Check c in checks) if (!c.Good) bad++;
                     Done(said ?? (bad == 0 ? "Your core protections are on." : bad + (bad == 1 ? " thing to look at." : " things to look at."))
@@ -280,7 +280,7 @@ namespace WelreNix.PsaTray
         {
             busy = true;
             statusLbl.Text = text;
-            foreach (Button b in new[] { recheckBtn, fixBtn, blBtn, miBtn }) b.Enabled = false;
+            foreach (Button b in new[] { recheckBtn, fixBtn, bitLockerBtn, memoryIntegrityBtn }) b.Enabled = false;
         }
 
         private void Done(string text)
@@ -289,8 +289,8 @@ namespace WelreNix.PsaTray
             statusLbl.Text = text;
             recheckBtn.Enabled = true;
             fixBtn.Enabled = Missing().Count > 0;
-            blBtn.Enabled = Off("bitlocker");
-            miBtn.Enabled = secLines != null && !miOn;
+            bitLockerBtn.Enabled = Off("bitlocker");
+            memoryIntegrityBtn.Enabled = secLines != null && !memoryIntegrityOn;
             Render();
         }
 
