@@ -45,10 +45,10 @@ namespace WelreNix.PsaTray
                 {
                     pipe.Connect(3000);
                     new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true }.WriteLine(new JavaScriptSerializer().Serialize(request));
-                    System.Threading.Tasks.Task<string> rd = new StreamReader(pipe, Encoding.UTF8).ReadLineAsync();
-                    string txt = rd.Wait(timeoutMs) ? rd.Result : null;
-                    if (string.IsNullOrEmpty(txt)) return null;
-                    return new JavaScriptSerializer().DeserializeObject(txt) as Dictionary<string, object>;
+                    System.Threading.Tasks.Task<string> reply = new StreamReader(pipe, Encoding.UTF8).ReadLineAsync();
+                    string line = reply.Wait(timeoutMs) ? reply.Result : null;
+                    if (string.IsNullOrEmpty(line)) return null;
+                    return new JavaScriptSerializer().DeserializeObject(line) as Dictionary<string, object>;
                 }
             }
             catch { return null; }
@@ -69,9 +69,9 @@ namespace WelreNix.PsaTray
             }
             catch { }
             // The WinHTTP proxy (Windows services, Office sign-in): "Direct access" prints no server line.
-            string wh = After(TrayApp.RunHidden("netsh", "winhttp show proxy"), "Proxy Server(s)");
-            if (wh != "" && !Answers(wh))
-                found.Add(new Finding { Kind = "winhttp", Where = "WinHTTP proxy", Detail = "set to " + wh + ", which doesn't answer" });
+            string winhttpProxy = After(TrayApp.RunHidden("netsh", "winhttp show proxy"), "Proxy Server(s)");
+            if (winhttpProxy != "" && !Answers(winhttpProxy))
+                found.Add(new Finding { Kind = "winhttp", Where = "WinHTTP proxy", Detail = "set to " + winhttpProxy + ", which doesn't answer" });
 
             string resolver = "";
             try { using (RegistryKey k = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WelreNix\OBLENIA", false)) if (k != null) resolver = (Convert.ToString(k.GetValue("WfResolver", "")) ?? "").Trim(); } catch { }
