@@ -144,16 +144,16 @@ namespace WelreNix.PsaTray
         // A short description of this PC, so the answer can fit it.
         private static string DescribePc()
         {
-            string d = Environment.MachineName + " · " + Environment.OSVersion.VersionString + (Environment.Is64BitOperatingSystem ? " (64-bit)" : "")
+            string description = Environment.MachineName + " · " + Environment.OSVersion.VersionString + (Environment.Is64BitOperatingSystem ? " (64-bit)" : "")
                 + " · " + Environment.ProcessorCount + " processors · tray " + Brand.Version;
             try
             {
-                DriveInfo c = new DriveInfo(Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows)) ?? "C:\\");
-                if (c.IsReady) d += " · " + (c.TotalFreeSpace / 1073741824L) + " GB free of " + (c.TotalSize / 1073741824L) + " GB on " + c.Name.TrimEnd('\\');
+                DriveInfo drive = new DriveInfo(Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows)) ?? "C:\\");
+                if (drive.IsReady) description += " · " + (drive.TotalFreeSpace / 1073741824L) + " GB free of " + (drive.TotalSize / 1073741824L) + " GB on " + drive.Name.TrimEnd('\\');
             }
             catch { }
-            if (Rmm.Compliance != "") d += " · compliance " + Rmm.Compliance;
-            return d;
+            if (Rmm.Compliance != "") description += " · compliance " + Rmm.Compliance;
+            return description;
         }
     }
 }
