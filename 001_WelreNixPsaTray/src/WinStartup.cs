@@ -39,7 +39,7 @@ namespace WelreNix.PsaTray
 
         public static bool Disable(Item it) { return Set(it, true); }
 
-        private static void FromRun(List<Item> items, RegistryKey root, string path, string sw, bool mine)
+        private static void FromRun(List<Item> items, RegistryKey root, string path, string switchKey, bool mine)
         {
             try
             {
@@ -47,7 +47,7 @@ namespace WelreNix.PsaTray
                 {
                     if (k == null) return;
                     foreach (string vn in k.GetValueNames())
-                        if (vn != "") items.Add(new Item { Name = vn, Command = Convert.ToString(k.GetValue(vn)), Enabled = On(root, sw, vn), Toggleable = mine, Switch = sw, Value = vn });
+                        if (vn != "") items.Add(new Item { Name = vn, Command = Convert.ToString(k.GetValue(vn)), Enabled = On(root, switchKey, vn), Toggleable = mine, Switch = switchKey, Value = vn });
                 }
             }
             catch { }
@@ -70,11 +70,11 @@ namespace WelreNix.PsaTray
         }
 
         /// <summary>Explorer's switch is 12 bytes whose first is even when on (02, 06) and odd when off (03); no value is on.</summary>
-        private static bool On(RegistryKey root, string sw, string value)
+        private static bool On(RegistryKey root, string switchKey, string value)
         {
             try
             {
-                using (RegistryKey k = root.OpenSubKey(Approved + sw))
+                using (RegistryKey k = root.OpenSubKey(Approved + switchKey))
                 {
                     byte[] b = k == null ? null : k.GetValue(value) as byte[];
                     return b == null || b.Length == 0 || (b[0] & 1) == 0;
