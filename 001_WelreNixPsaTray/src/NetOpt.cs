@@ -15,9 +15,9 @@ namespace WelreNix.PsaTray
         /// These are full key paths in the form Registry.GetValue takes, with the root hive spelled
         /// out.
         /// </summary>
-        const string MM = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile";
-        const string PSCHED = @"HKEY_LOCAL_MACHINE\SOFTWARE\Policies\Microsoft\Windows\Psched";
-        const string INET = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Internet Settings";
+        const string SystemProfileKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile";
+        const string PschedKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Policies\Microsoft\Windows\Psched";
+        const string InternetSettingsKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Internet Settings";
 
         /// <summary>
         /// Every text field starts as "" instead of null, so callers can show or compare them
@@ -77,7 +77,7 @@ namespace WelreNix.PsaTray
         static Item Throttling()
         {
             // If the value is absent, it is treated as 10.
-            long v = RegLong(MM, "NetworkThrottlingIndex", 10);
+            long v = RegLong(SystemProfileKey, "NetworkThrottlingIndex", 10);
             bool ok = v < 0 || v > 70;        // 0xFFFFFFFF (disabled) reads as a negative int
             return new Item { Key = "throttle", Title = "Network Throttling Index",
                 Current = v < 0 ? "disabled (unthrottled)" : v.ToString(), Recommended = "disabled", Optimal = ok,
@@ -88,7 +88,7 @@ namespace WelreNix.PsaTray
         {
             // -1 stands for "value absent", which is shown as the 20% default. Only an explicit 0
             // counts as optimal.
-            long v = RegLong(PSCHED, "NonBestEffortLimit", -1);
+            long v = RegLong(PschedKey, "NonBestEffortLimit", -1);
             bool ok = v == 0;
             return new Item { Key = "qos", Title = "QoS reserved bandwidth",
                 Current = v < 0 ? "20% reserved (default)" : v + "%", Recommended = "0% reserved", Optimal = ok,
@@ -99,7 +99,7 @@ namespace WelreNix.PsaTray
         {
             // If the value is absent or 0, it is shown as the default of 2. Only 10 or more counts
             // as optimal.
-            long v = RegLong(INET, "MaxConnectionsPerServer", 0);
+            long v = RegLong(InternetSettingsKey, "MaxConnectionsPerServer", 0);
             bool ok = v >= 10;
             return new Item { Key = "wininet", Title = "Legacy app connections per server",
                 Current = v <= 0 ? "default (2)" : v.ToString(), Recommended = "10", Optimal = ok,
@@ -119,7 +119,7 @@ namespace WelreNix.PsaTray
             {
                 // The marker must match the one Apply writes. One tuned profile is enough, and
                 // profiles that can't be read are skipped.
-                try { string uj = Path.Combine(p, "user.js"); if (File.Exists(uj) && File.ReadAllText(uj).Contains("HG network tweaks")) tuned = true; } catch { }
+                try { string userJs = Path.Combine(p, "user.js"); if (File.Exists(userJs) && File.ReadAllText(userJs).Contains("HG network tweaks")) tuned = true; } catch { }
             }
             return new Item { Key = "firefox", Title = "Firefox connections", Current = tuned ? "tuned" : "default",
                 Recommended = "tuned", Optimal = tuned, Detail = "Raises Firefox's maximum and per-server connections (via user.js). Restart Firefox for it to take effect." };
@@ -168,11 +168,11 @@ namespace WelreNix.PsaTray
             foreach (string p in FirefoxProfiles())
             {
                 // PowerShell also treats the typographic single quotes as quote characters.
-                string uj = p.Replace("'", "''").Replace("\u2018", "\u2018\u2018").Replace("\u2019", "\u2019\u2019")
+                string userJs = p.Replace("'", "''").Replace("\u2018", "\u2018\u2018").Replace("\u2019", "\u2019\u2019")
                     .Replace("\u201A", "\u201A\u201A").Replace("\u201B", "\u201B\u201B") + "\\user.js";
                 // The path is inside single quotes, so each quote character in it has been doubled
                 // above; a ' in a folder name becomes ''. A missing file starts as empty text.
-                ps.Append("$f='" + uj + "'; if (Test-Path -LiteralPath $f) { $c = [string](Get-Content -Raw -LiteralPath $f) } else { $c = '' };");
+                ps.Append("$f='" + userJs + "'; if (Test-Path -LiteralPath $f) { $c = [string](Get-Content -Raw -LiteralPath $f) } else { $c = '' };");
                 // Any earlier block is removed first, so applying twice never leaves two blocks.
                 // (?s) lets .*? run across lines and stop at the first end marker.
                 ps.Append("$c = [regex]::Replace($c, '(?s)// HG network tweaks.*?// end HG network tweaks', '').TrimEnd();");
