@@ -138,12 +138,12 @@ namespace WelreNix.PsaTray
                         {
                             try
                             {
-                                using (RegistryKey ak = k.OpenSubKey(name))
+                                using (RegistryKey addin = k.OpenSubKey(name))
                                 {
-                                    object b = ak == null ? null : ak.GetValue("LoadBehavior");
+                                    object loadBehavior = addin == null ? null : addin.GetValue("LoadBehavior");
                                     // Unreadable or non-numeric LoadBehavior values are skipped by
                                     // the inner catch.
-                                    if (b != null && Convert.ToInt32(b) >= 3) n++;   // 3 = loads at startup
+                                    if (loadBehavior != null && Convert.ToInt32(loadBehavior) >= 3) n++;   // 3 = loads at startup
                                 }
                             }
                             catch { }
