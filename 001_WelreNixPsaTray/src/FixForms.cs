@@ -320,15 +320,15 @@ namespace WelreNix.PsaTray
             Work(delegate { return Api.Post(server, "/oblenia/agent/software/updates", new Dictionary<string, object>(), key); }, delegate(ApiResult r)
             {
                 if (r == null || !r.Ok) { statusLbl.Text = "Couldn't check for updates. Check your connection and press Refresh."; return; }
-                object[] ups = Json.Arr(r.Data, "updates") ?? new object[0];
-                foreach (object o in ups)
+                object[] updates = Json.Arr(r.Data, "updates") ?? new object[0];
+                foreach (object o in updates)
                 {
                     Dictionary<string, object> u = o as Dictionary<string, object>;
                     if (u == null) continue;
                     AddCard(Json.Str(u, "name"), Json.Str(u, "current") + "  →  " + Json.Str(u, "available"), Amber, "", "Update",
                         delegate(Button b) { SoftwareRequest.Install(this, server, key, Json.Str(u, "id"), Json.Str(u, "name"), b, statusLbl); });
                 }
-                statusLbl.Text = ups.Length == 0 ? "Everything is up to date." : ups.Length + (ups.Length == 1 ? " update is" : " updates are") + " waiting.";
+                statusLbl.Text = updates.Length == 0 ? "Everything is up to date." : updates.Length + (updates.Length == 1 ? " update is" : " updates are") + " waiting.";
             });
         }
     }
