@@ -136,13 +136,13 @@ namespace WelreNix.PsaTray
                     {
                         foreach (string subName in policy.GetSubKeyNames())
                         {
-                            using (RegistryKey e = policy.OpenSubKey(subName, false))
+                            using (RegistryKey rule = policy.OpenSubKey(subName, false))
                             {
-                                if (e == null) continue;
-                                if ((e.GetValue("Comment", "") ?? "").ToString() != "HG web filtering") continue;
+                                if (rule == null) continue;
+                                if ((rule.GetValue("Comment", "") ?? "").ToString() != "HG web filtering") continue;
                                 // GenericDNSServers may list several servers in one string, split by
                                 // ';', so the resolver has to equal one of them.
-                                if (Array.IndexOf((e.GetValue("GenericDNSServers", "") ?? "").ToString().Split(';'), ip) >= 0) return true;
+                                if (Array.IndexOf((rule.GetValue("GenericDNSServers", "") ?? "").ToString().Split(';'), ip) >= 0) return true;
                             }
                         }
                     }
