@@ -164,17 +164,17 @@ namespace WelreNix.PsaTray
             Color accent = Accent(r.Level);
             var bar = new Panel { Width = Brand.S(4), Dock = DockStyle.Left, BackColor = accent };
             card.Controls.Add(bar);
-            var t = new Label { Text = r.Title, AutoSize = true, Font = new Font("Segoe UI", 10.5f, FontStyle.Bold), ForeColor = Ink, Location = new Point(Brand.S(14), Brand.S(8)), BackColor = Color.Transparent };
-            card.Controls.Add(t);
+            var title = new Label { Text = r.Title, AutoSize = true, Font = new Font("Segoe UI", 10.5f, FontStyle.Bold), ForeColor = Ink, Location = new Point(Brand.S(14), Brand.S(8)), BackColor = Color.Transparent };
+            card.Controls.Add(title);
             // A MaximumSize height of 0 means no height limit, so the auto-sized label wraps at
             // the card width minus 30 px instead of widening the card.
-            var st = new Label { Text = r.Status, AutoSize = true, Font = new Font("Segoe UI", 9.5f, FontStyle.Bold), ForeColor = accent, Location = new Point(Brand.S(14), Brand.S(28)), MaximumSize = new Size(card.Width - Brand.S(30), 0), BackColor = Color.Transparent };
-            card.Controls.Add(st);
+            var status = new Label { Text = r.Status, AutoSize = true, Font = new Font("Segoe UI", 9.5f, FontStyle.Bold), ForeColor = accent, Location = new Point(Brand.S(14), Brand.S(28)), MaximumSize = new Size(card.Width - Brand.S(30), 0), BackColor = Color.Transparent };
+            card.Controls.Add(status);
             int detailTop = Brand.S(50);
             if (!string.IsNullOrEmpty(r.Detail))
             {
-                var d = new Label { Text = r.Detail, AutoSize = true, Font = new Font("Consolas", 9f), ForeColor = Muted, Location = new Point(Brand.S(14), detailTop), MaximumSize = new Size(card.Width - Brand.S(30), 0), BackColor = Color.Transparent };
-                card.Controls.Add(d);
+                var detail = new Label { Text = r.Detail, AutoSize = true, Font = new Font("Consolas", 9f), ForeColor = Muted, Location = new Point(Brand.S(14), detailTop), MaximumSize = new Size(card.Width - Brand.S(30), 0), BackColor = Color.Transparent };
+                card.Controls.Add(detail);
             }
             list.Controls.Add(card);
             // The width is set again once the card is in the list, because adding it can change
