@@ -749,13 +749,13 @@ namespace WelreNix.PsaTray
             {
                 string line = ln.Trim();
                 if (line == "") continue;
-                string[] f = line.Split(new char[] { '|' });
+                string[] fields = line.Split(new char[] { '|' });
                 // Lines with fewer than three fields are dropped; any field beyond the third is
                 // ignored.
-                if (f.Length < 3) continue;
+                if (fields.Length < 3) continue;
                 // If parsing fails, When stays DateTime.MinValue and the entry is still kept.
-                DateTime when; DateTime.TryParse(f[1], out when);
-                list.Add(new Entry { App = CleanName(f[0]), When = when, Kind = f[2] });
+                DateTime when; DateTime.TryParse(fields[1], out when);
+                list.Add(new Entry { App = CleanName(fields[0]), When = when, Kind = fields[2] });
             }
             return list;
         }
