@@ -119,9 +119,9 @@ namespace WelreNix.PsaTray
                         {
                             if (store == null) continue;
                             ScanConsentContainer(store, kind, false, inUse, events);
-                            using (var np = store.OpenSubKey("NonPackaged"))
+                            using (var nonPackagedKey = store.OpenSubKey("NonPackaged"))
                             {
-                                if (np != null) ScanConsentContainer(np, kind, true, inUse, events);
+                                if (nonPackagedKey != null) ScanConsentContainer(nonPackagedKey, kind, true, inUse, events);
                             }
                         }
                     }
@@ -191,14 +191,14 @@ namespace WelreNix.PsaTray
             if (watch.Contains("hosts"))
             {
                 string hostsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "drivers\\etc\\hosts");
-                string h = HashFile(hostsPath);
+                string hash = HashFile(hostsPath);
                 string prev = baseline.ContainsKey("hostsHash") ? Convert.ToString(baseline["hostsHash"]) : "";
                 // No alert fires on the first run, when no hash was stored yet, or when the file
                 // can't be hashed. An empty hash is still saved, so the next readable hash becomes
                 // the new reference without an alert.
-                if (!firstEver && prev != "" && h != "" && h != prev)
+                if (!firstEver && prev != "" && hash != "" && hash != prev)
                     events.Add(Event("hosts", "hosts", hostsPath, "", "", "The hosts file was edited"));
-                baseline["hostsHash"] = h;
+                baseline["hostsHash"] = hash;
             }
 
             // Startup and extension sets are saved even for kinds that are not watched. Turning a
