@@ -23,7 +23,7 @@ namespace WelreNix.PsaTray
             int pauseUntil = Math.Max(Rmm.WfPauseUntil, Rmm.WfLocalPauseUntil);
             // Seconds since the Unix epoch, in the same unit as the pause deadlines it is compared
             // with.
-            int now = (int)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+            int now = UnixNow();
             // A pause outranks the reported state: while paused, the "Active" and "Not active"
             // lines are never shown.
             bool paused = pauseUntil > now;
@@ -203,7 +203,7 @@ namespace WelreNix.PsaTray
                         {
                             // The remaining time is worked out when the balloon runs on the UI
                             // thread, using the same rounding as the menu line.
-                            int now = (int)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+                            int now = UnixNow();
                             int left = until - now;
                             string when = left >= 60 ? (((left + 30) / 60).ToString() + " min") : "under a minute";
                             icon.ShowBalloonTip(6000, Brand.NotifyName, "Web filtering paused — it will resume in " + when + ".", ToolTipIcon.Info);

@@ -488,7 +488,7 @@ namespace WelreNix.PsaTray
         {
             if (!Signed || !Rmm.LanztOn) return;
             // Current time in Unix seconds, the same scale as the pause-until values.
-            int now = (int)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+            int now = UnixNow();
             // The later of the server and local pause ends wins. For example, 1000 and 1600 give
             // 1600.
             int pausedUntil = Math.Max(Rmm.LanztPausedUntil, Rmm.LanztLocalPausedUntil);
